@@ -136,7 +136,7 @@ internal static class TextureCodec {
 
 	private static byte ToByte(float value) => (byte)Math.Clamp((int)Math.Round(value * 255), 0, 255);
 
-	private static Image<Rgba32> ToImage(IImage image) {
+	private static Image<Rgba32> ToImage(Pfim.IImage image) {
 		var pixels = new Rgba32[image.Width * image.Height];
 		byte[] data = image.Data;
 		int stride = image.Stride;

@@ -351,8 +351,8 @@ public static class YtdEngine
         Width: texture.Width,
         Height: texture.Height,
         Format: TextureCodec.FormatName(texture.Format),
-        Levels: texture.Levels,
-        ByteSize: texture.Data?.FullData?.Length ?? 0,
+        Mips: texture.Levels,
+        Bytes: texture.Data?.FullData?.Length ?? 0,
         Bucket: TextureFit.Bucket(texture.Width, texture.Height),
         Usage: texture.Usage.ToString());
 

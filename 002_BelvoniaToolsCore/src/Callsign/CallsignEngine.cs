@@ -640,7 +640,7 @@ public static class CallsignEngine
                 // as DXT5 diffuse textures under their lowercased name.
                 var pow2 = int.IsPow2(image.Width) && int.IsPow2(image.Height);
                 // Mips only when both sides are powers of two.
-                Put(Named(TextureCodec.Encode(image, TextureFormat.D3DFMT_DXT5, linear: true, mips: pow2), atlas.ToLowerInvariant(), TextureUsage.DIFFUSE));
+                Put(Named(TextureCodec.Encode(image, TextureFormat.D3DFMT_DXT5, highQuality: true, mipmaps: pow2), atlas.ToLowerInvariant(), TextureUsage.DIFFUSE));
             }
             // A blank_normal already in the dictionary is kept as it was; only a missing one is
             // made.
@@ -649,7 +649,7 @@ public static class CallsignEngine
                 // A 4 by 4 image of one colour, (128, 128, 255), which is the flat normal the
                 // summary describes.
                 using var normal = new Image<Rgba32>(4, 4, new Rgba32(128, 128, 255));
-                Put(Named(TextureCodec.Encode(normal, TextureFormat.D3DFMT_DXT5, linear: true, mips: false), "blank_normal", TextureUsage.NORMAL));
+                Put(Named(TextureCodec.Encode(normal, TextureFormat.D3DFMT_DXT5, highQuality: true, mipmaps: false), "blank_normal", TextureUsage.NORMAL));
             }
             // Rebuilding from keep puts every kept, replaced and added texture into the saved file
             // under the original file name.

@@ -13,7 +13,7 @@ public sealed record CallsignInput(
     string Model,
     string Prefix,
     IReadOnlyList<CallsignPart> Parts,
-    (string Slot, byte[] Bytes)? Ytd,
+    (string Name, byte[] Data)? Ytd,
     IReadOnlyList<MetaFileText> Metas,
     string? Colour = null,
     int Paint = 0);

@@ -41,7 +41,7 @@ internal static class LiveryShader
         // parallel.
         if (index < 0) index = plist.Count;
         plist.Insert(index, new ShaderParameter { DataType = 1, Data = value });
-        hlist.Insert(index, name);
+        hlist.Insert(index, (MetaName)(uint)name);
     }
 
     private static bool HasParam(List<MetaName> hlist, ShaderParamNames name) =>

@@ -23,7 +23,7 @@ public sealed class MetaSet
     public List<MetaDoc> Docs { get; } = [];
 
     /// assets: asset paths, stored with forward slashes
-    public MetaSet(IEnumerable<MetaFileText> files, IEnumerable<string> assets)
+    public MetaSet(IEnumerable<MetaFileText> files, IEnumerable<string> assets = null)
     {
         // File order is preserved, so the first-match lookups below favour earlier files.
         foreach (var f in files) Docs.Add(MetaDoc.Read(f, false));
@@ -47,19 +47,19 @@ public sealed class MetaSet
     /// Each item is paired with its source doc so callers keep the path; a doc lacking the
     /// container element contributes nothing through the ?? [] fallback.
     /// </summary>
-    public IEnumerable<(MetaDoc doc, XElement el)> VehicleItems() =>
+    public IEnumerable<(MetaDoc Doc, XElement Item)> VehicleItems() =>
         Of(MetaKind.Vehicles).SelectMany(d => d.Doc!.Root!.Element("InitDatas")?.Elements("Item")
             .Select(i => (d, i)) ?? []);
 
-    public IEnumerable<(MetaDoc doc, XElement el)> VariationItems() =>
+    public IEnumerable<(MetaDoc Doc, XElement Item)> VariationItems() =>
         Of(MetaKind.Variations).SelectMany(d => d.Doc!.Root!.Element("variationData")?.Elements("Item")
             .Select(i => (d, i)) ?? []);
 
-    public IEnumerable<(MetaDoc doc, XElement el)> HandlingItems() =>
+    public IEnumerable<(MetaDoc Doc, XElement Item)> HandlingItems() =>
         Of(MetaKind.Handling).SelectMany(d => d.Doc!.Root!.Element("HandlingData")?.Elements("Item")
             .Select(i => (d, i)) ?? []);
 
-    public IEnumerable<(MetaDoc doc, XElement el)> KitItems() =>
+    public IEnumerable<(MetaDoc Doc, XElement Item)> KitItems() =>
         Of(MetaKind.Carcols).SelectMany(d => d.Doc!.Root!.Element("Kits")?.Elements("Item")
             .Select(i => (d, i)) ?? []);
 
@@ -67,14 +67,14 @@ public sealed class MetaSet
     /// The cast to a nullable tuple makes FirstOrDefault return null instead of a default tuple
     /// when no model matches.
     /// </summary>
-    public (MetaDoc doc, XElement el)? Vehicle(string model) =>
-        VehicleItems().Where(v => Same(Xml.Text(v.el, "modelName"), model)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
+    public (MetaDoc Doc, XElement Item)? Vehicle(string model) =>
+        VehicleItems().Where(v => Same(Xml.Text(v.Item, "modelName"), model)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
 
-    public (MetaDoc doc, XElement el)? Variation(string model) =>
-        VariationItems().Where(v => Same(Xml.Text(v.el, "modelName"), model)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
+    public (MetaDoc Doc, XElement Item)? Variation(string model) =>
+        VariationItems().Where(v => Same(Xml.Text(v.Item, "modelName"), model)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
 
-    public (MetaDoc doc, XElement el)? Handling(string name) =>
-        HandlingItems().Where(v => Same(Xml.Text(v.el, "handlingName"), name)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
+    public (MetaDoc Doc, XElement Item)? Handling(string name) =>
+        HandlingItems().Where(v => Same(Xml.Text(v.Item, "handlingName"), name)).Select(v => ((MetaDoc, XElement)?)v).FirstOrDefault();
 
     /// <summary>
     /// When a is null it never equals a non-null b.
@@ -137,29 +137,29 @@ public sealed class MetaSet
         var kits = Kits();
         return VehicleItems().Select(v =>
         {
-            var model = Xml.Text(v.el, "modelName");
-            var txd = Xml.Text(v.el, "txdName");
+            var model = Xml.Text(v.Item, "modelName");
+            var txd = Xml.Text(v.Item, "txdName");
             // txd relationships are searched only in the vehicle's own doc and kept when the child
             // equals either the txdName or the modelName.
-            var txds = (v.doc.Doc!.Root!.Element("txdRelationships")?.Elements("Item")
+            var txds = (v.Doc.Doc!.Root!.Element("txdRelationships")?.Elements("Item")
                     .Select(i => new TxdLink(Xml.Text(i, "parent"), Xml.Text(i, "child"), Xml.Line(i))) ?? [])
                 .Where(l => Same(l.Child, txd) || Same(l.Child, model)).ToArray();
             // The is var pattern captures the lookup once so the null test and VariationOf use the
             // same result.
-            var variation = Variation(model) is var vt && vt != null ? VariationOf(vt.Value.doc, vt.Value.el) : null;
-            var handlingId = Xml.Text(v.el, "handlingId");
+            var variation = Variation(model) is var vt && vt != null ? VariationOf(vt.Value.Doc, vt.Value.Item) : null;
+            var handlingId = Xml.Text(v.Item, "handlingId");
             var handling = Handling(handlingId) is var h && h != null
-                ? new HandlingView(h.Value.doc.Path, Xml.Line(h.Value.el), Xml.Text(h.Value.el, "handlingName"), FieldsOf(h.Value.el))
+                ? new HandlingView(h.Value.Doc.Path, Xml.Line(h.Value.Item), Xml.Text(h.Value.Item, "handlingName"), FieldsOf(h.Value.Item))
                 : null;
             // A vehicle without a variation gets no kits; kits with the same name in several
             // carcols docs all match.
             var match = variation == null ? [] : kits.Where(k => variation.Kits.Any(n => Same(n, k.Name))).ToArray();
             return new VehicleView(
                 model,
-                v.doc.Path,
-                Xml.Line(v.el),
-                v.el.Elements().Select(Field).ToArray(),
-                Tokens(Xml.Text(v.el, "flags")), txds, variation, match, handling);
+                v.Doc.Path,
+                Xml.Line(v.Item),
+                v.Item.Elements().Select(Field).ToArray(),
+                Tokens(Xml.Text(v.Item, "flags")), txds, variation, match, handling);
         }).ToArray();
     }
 
@@ -205,22 +205,22 @@ public sealed class MetaSet
     public KitView[] Kits() =>
         KitItems().Select(k =>
         {
-            var path = k.doc.Path;
-            var line = Xml.Line(k.el);
-            var name = Xml.Text(k.el, "kitName");
+            var path = k.Doc.Path;
+            var line = Xml.Line(k.Item);
+            var name = Xml.Text(k.Item, "kitName");
             // A missing or non-integer id becomes -1.
             var id = long.TryParse(
-                k.el.Element("id")?.Attribute("value")?.Value,
+                k.Item.Element("id")?.Attribute("value")?.Value,
                 System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out var kitId)
                 ? kitId
                 : -1L;
-            var type = Xml.Text(k.el, "kitType");
+            var type = Xml.Text(k.Item, "kitType");
             // These counts include items without a modelName, while mods drops empty names and
             // duplicates, so mods can be shorter than visibleCount.
-            var visibleCount = k.el.Element("visibleMods")?.Elements("Item").Count() ?? 0;
-            var statCount = k.el.Element("statMods")?.Elements("Item").Count() ?? 0;
-            var mods = k.el.Element("visibleMods")?.Elements("Item")
+            var visibleCount = k.Item.Element("visibleMods")?.Elements("Item").Count() ?? 0;
+            var statCount = k.Item.Element("statMods")?.Elements("Item").Count() ?? 0;
+            var mods = k.Item.Element("visibleMods")?.Elements("Item")
                 .Select(m => Xml.Text(m, "modelName")).Where(m => m.Length > 0)
                 .Distinct().ToArray() ?? [];
             return new KitView(path, line, name, id, type, visibleCount, statCount, mods);

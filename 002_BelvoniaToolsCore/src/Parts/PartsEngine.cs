@@ -23,7 +23,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Belvonia.Tools.Core.Livery;
-using static Belvonia.Tools.Core.Parts.SkeletonEdit;
+using static Belvonia.Tools.Core.SkeletonEdit;
 
 namespace Belvonia.Tools.Core.Parts;
 
@@ -108,7 +108,7 @@ public static class PartsEngine
         {
             // A part placed twice resolves to its first placement's scene, so both placements must
             // carry the same textures.
-            var scene = input.Placements.First(p => p.Part == part).Scene;
+            var scene = input.Placements.First(p => p.Placement.Part == part).Scene;
             var emissive = EmissiveShaders.Contains(material.Shader);
             foreach (var (sampler, name) in material.Textures)
             {

@@ -8,7 +8,6 @@
  */
 using CodeWalker.GameFiles;
 using Belvonia.Tools.Core.Livery;
-using Belvonia.Tools.Core.Schema;
 using Belvonia.Tools.Core.Strip;
 using SharpDX;
 using SixLabors.ImageSharp;

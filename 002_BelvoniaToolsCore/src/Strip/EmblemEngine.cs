@@ -79,7 +79,7 @@ public static class EmblemEngine
             {
                 using var image = Image.Load<Rgba32>(badge.TexturePng);
                 // Alpha is kept so the logo's transparent edges stay transparent on the paint.
-                var texture = TextureCodec.Encode(image, TextureFormat.D3DFMT_DXT5, mipMaps: true, keepAlpha: true);
+                var texture = TextureCodec.Encode(image, TextureFormat.D3DFMT_DXT5, highQuality: true, mipmaps: true);
 
                 JenkIndex.Ensure(badge.TextureName);
                 texture.Name = badge.TextureName;
@@ -98,7 +98,7 @@ public static class EmblemEngine
                 // Four by four is enough for a single colour; 128,128,255 is the usual encoding of
                 // a normal that points straight out, so the bump sampler leaves the logo unbent.
                 using var flat = new Image<Rgba32>(4, 4, new Rgba32(128, 128, 255, 255));
-                var texture = TextureCodec.Encode(flat, TextureFormat.D3DFMT_DXT5, mipMaps: true, keepAlpha: false);
+                var texture = TextureCodec.Encode(flat, TextureFormat.D3DFMT_DXT5, highQuality: true, mipmaps: true);
                 JenkIndex.Ensure("blank_normal");
                 texture.Name = "blank_normal";
                 texture.NameHash = JenkHash.GenHash("blank_normal");

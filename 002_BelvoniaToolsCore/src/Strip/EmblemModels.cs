@@ -17,14 +17,4 @@ namespace Belvonia.Tools.Core.Strip
         float[] Axis,
         float Slot,
         string Bone);
-
-    public sealed record EmblemInput(
-        IReadOnlyList<(string Name, byte[] Bytes)> Yfts,
-        string? YtdName,
-        byte[]? Ytd,
-        IReadOnlyList<EmblemPlace> Places);
-
-    public sealed record EmblemResult(
-        IReadOnlyList<LiveryFile> Files,
-        IReadOnlyList<string> Notes);
 }

@@ -15,7 +15,7 @@ public sealed record UnitAtlas(string Name, int Width, int Height, IReadOnlyList
 public sealed record UnitPart(string Slot, string Glyph, string Atlas, float[] Positions, float[] Normals, float[] Uvs, int[] Indices, string Bone = "chassis");
 
 /// <summary>Build input — model, prefix and parts plus texture dictionary and metadata</summary>
-public sealed record UnitInput(string Model, string Prefix, IReadOnlyList<UnitPart> Parts, (string Name, byte[] Bytes)? Ytd, IReadOnlyList<MetaFileText> Metas, string? Colour = null, int Paint = 0);
+public sealed record UnitInput(string Model, string Prefix, IReadOnlyList<UnitPart> Parts, (string Name, byte[] Data)? Ytd, IReadOnlyList<MetaFileText> Metas, string? Colour = null, int Paint = 0);
 
 /// <summary>Build outputs as embeddable file payloads</summary>
 public sealed record UnitResult(IReadOnlyList<LiveryFile> Yfts, LiveryFile Ytd, IReadOnlyList<LiveryFile> Metas, string Mods, string Kit, IReadOnlyList<string> Notes);

@@ -722,18 +722,18 @@ public static class UnitEngine
         {
             var v = set.Variation(model);
             if (v == null) return [];
-            return v.Value.Kit.Element("kits")?.Elements("Item").Select(i => i.Value.Trim()).ToList() ?? [];
+            return v.Value.Item.Element("kits")?.Elements("Item").Select(i => i.Value.Trim()).ToList() ?? [];
         }
-        (MetaDoc Doc, XElement Kit) Find() => set.KitItems().FirstOrDefault(k => Bought().Any(n => MetaSet.Same(n, Xml.Text(k.Kit, "kitName"))));
+        (MetaDoc Doc, XElement Kit) Find() => set.KitItems().FirstOrDefault(k => Bought().Any(n => MetaSet.Same(n, Xml.Text(k.Item, "kitName"))));
         var kit = Find();
         if (kit.Kit == null)
         {
             // Fallback when no listed kit is found: a kit is taken only if it is the only one and
             // no variation names it.
             var all = set.KitItems().ToList();
-            var referenced = set.VariationItems().SelectMany(v => v.Kit.Element("kits")?.Elements("Item").Select(i => i.Value.Trim()) ?? []).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var referenced = set.VariationItems().SelectMany(v => v.Item.Element("kits")?.Elements("Item").Select(i => i.Value.Trim()) ?? []).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // A single kit that no variation uses is taken as this model's.
-            if (all.Count == 1 && !referenced.Contains(Xml.Text(all[0].Kit, "kitName"))) kit = all[0];
+            if (all.Count == 1 && !referenced.Contains(Xml.Text(all[0].Item, "kitName"))) kit = all[0];
         }
         if (kit.Kit == null)
         {

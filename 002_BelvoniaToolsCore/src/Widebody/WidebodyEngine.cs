@@ -630,7 +630,7 @@ public static class WidebodyEngine
                 break;
             case VertexComponentType.Half4:
                 var h = vd.GetHalf4(v, slot);
-                vd.SetHalf4(v, slot, new Half4(new Half(value.X), new Half(value.Y), new Half(value.Z), h.W));
+                vd.SetHalf4(v, slot, new Half4(new SharpDX.Half(value.X), new SharpDX.Half(value.Y), new SharpDX.Half(value.Z), h.W));
                 break;
             case VertexComponentType.RGBA8SNorm:
                 var ns = vd.GetRGBA8SNorm(v, slot);

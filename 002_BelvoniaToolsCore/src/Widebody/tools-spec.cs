@@ -10,5 +10,5 @@ public sealed record WidebodyArch(string Axle, IReadOnlyList<string> Wheels, flo
 /// inward.
 /// </summary>
 public sealed record WidebodyFlare(float[][] Points, float Outer, float Width, float Spread, float Wheels = 0f, IReadOnlyList<string>? WheelBones = null);
-public sealed record WidebodyInput(IReadOnlyList<(string Name, byte[] Bytes)> Yfts, IReadOnlyList<WidebodyFlare>? Flares, string Shape, float Depth);
+public sealed record WidebodyInput(IReadOnlyList<(string FileName, byte[] Bytes)> Yfts, IReadOnlyList<WidebodyFlare>? Flares, string Shape, float Depth);
 public sealed record WidebodyResult(IReadOnlyList<Livery.LiveryFile> Files, int Moved, IReadOnlyList<string> Notes);

@@ -11,8 +11,8 @@ namespace Belvonia.Tools.Core.Windows
     /// CollisionInflate defaults to 0.012.
     /// </summary>
     public sealed record WindowsEdit(
-        IReadOnlyDictionary<string, float>? Tint,
-        IReadOnlyDictionary<string, string>? Armor,
+        Dictionary<string, float>? Tint,
+        Dictionary<string, string>? Armor,
         bool ClearInner = false,
         bool GlassLast = false,
         bool RebuildCollision = false,
@@ -22,12 +22,4 @@ namespace Belvonia.Tools.Core.Windows
     public sealed record WindowsResult(
         IReadOnlyList<LiveryFile> Files,
         IReadOnlyList<string> Notes);
-
-    public sealed record WindowsInspection(
-        string Model,
-        IReadOnlyList<WindowReport> Windows,
-        IReadOnlyList<LooseGlass> Loose,
-        int Shattered,
-        GlassOrder Order,
-        int NameFixes);
 }
