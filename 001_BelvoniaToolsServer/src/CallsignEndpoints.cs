@@ -158,7 +158,7 @@ public static class CallsignEndpoints
                         Model: model,
                         Prefix: string.IsNullOrWhiteSpace(car.Prefix) ? model : car.Prefix!,
                         Parts: picked,
-                        Source: source,
+                        Ytd: source,
                         Metas: metas.Select(m => new MetaFileText(m.Key, m.Value)).ToList(),
                         Colour: car.Colour,
                         Paint: car.Paint ?? 0));

@@ -6,6 +6,8 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Http;
 
+using Belvonia.Tools.Core.Dlc;
+
 namespace Belvonia.Tools.Server;
 
 /// <summary>

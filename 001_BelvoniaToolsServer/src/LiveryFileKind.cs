@@ -1,5 +1,5 @@
 /*
- * Lists six file kinds with fixed numeric values 0 through 5.
+ * Lists the file kinds with fixed numeric values 0 through 6; Unknown is never classified.
  */
 namespace Belvonia.Tools.Server;
 
@@ -11,4 +11,5 @@ public enum LiveryFileKind
 	CarVariations = 3,
 	Vehicles = 4,
 	Image = 5,
+	Unknown = 6,
 }

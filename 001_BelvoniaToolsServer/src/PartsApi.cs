@@ -4,7 +4,6 @@
  * read the library through the holder.
  */
 using System.Collections.Concurrent;
-using System.Windows.Forms;
 using Belvonia.Tools.Core.Parts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;

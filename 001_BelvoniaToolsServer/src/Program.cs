@@ -20,7 +20,9 @@ internal static class Program
     {
         // Take the working directory out of the DLL search before anything
         // loads native code.
+#if WINDOWS
         SetDllDirectory("");
+#endif
         GraphicsChoice.PreferGpu();
 
         // Velopack's install/update/restart launches must exit before any of
@@ -31,13 +33,15 @@ internal static class Program
         if (RuntimeGuard.DebuggerAttached())
         {
             // Under --server there is no window, so the warning goes to standard error.
-            if (args.Contains("--server"))
+            if (args.Contains("--server") || !OperatingSystem.IsWindows())
                 Console.Error.WriteLine("Close the debugger, then open Belvonia Tools.");
+#if WINDOWS
             else
                 System.Windows.Forms.MessageBox.Show("Close the debugger, then open Belvonia Tools.",
                     "Belvonia Tools",
                     System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Warning);
+#endif
             return;
         }
 
@@ -59,6 +63,11 @@ internal static class Program
         }
         else
         {
+#if !WINDOWS
+            // The window is WinForms and WebView2, which only Windows has.
+            Console.Error.WriteLine("The Belvonia Tools window needs Windows. Start it with --server.");
+            Environment.ExitCode = 1;
+#else
             // These WinForms settings must come before the first window, so they precede even the
             // seal's message box.
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
@@ -73,6 +82,7 @@ internal static class Program
                 return;
             }
             DesktopShell.Run();
+#endif
         }
     }
 }

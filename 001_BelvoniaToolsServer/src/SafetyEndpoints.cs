@@ -1,16 +1,14 @@
 /*
  * Reports a fixed siren limit and saves safety lights for a stored session. The save reads a JSON
  * part from a multipart form and maps its light entries to SafetyLight values, filling in
- * defaults. It also filters the metadata texts, then runs SafetyService.Save on a worker thread.
- * The response carries the backup path, the warnings, and each changed file as base64.
+ * defaults. It also filters the metadata texts, then runs SafetyEngine.Apply on the session's files
+ * on a worker thread. The response carries the warnings and each changed file as base64.
  */
 namespace Belvonia.Tools.Server;
 
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Builder;
-using Belvonia.Tools.Core.Check;
-using Belvonia.Tools.Core.Configuration;
 using Belvonia.Tools.Core.Meta;
 using Belvonia.Tools.Core.Safety;
 using Belvonia.Tools.Core.Siren;
@@ -41,12 +39,9 @@ public static class SafetyEndpoints
         // ── Save safety lights ──────────────────────────────────────
         app.MapPost("/api/safety/{id:guid}/save", async (Guid id, HttpRequest request, HttpResponse response, StripSessionStore store, ILogger<StripSessionStore> logger) =>
         {
-            var session = store.Get(id);
+            var session = store.Find(id);
             if (session is null) return Results.NotFound(new { error = "Strip session not found." });
 
-            // The using keeps this progress stage open until the handler returns, including on
-            // every early error return.
-            using var stage = SetupProgress.Stage(session, "savingSafety");
             var form = await request.ReadFormAsync();
 
             SafetyLightRequest[]? legacyLights = null;
@@ -83,15 +78,17 @@ public static class SafetyEndpoints
 
             SafetyResult result;
             // Any exception from the save is logged and returned as a 400 with its message.
-            try { result = await Task.Run(() => SafetyService.Save(session.GamePath, session.CallsignPaths, lights, SetupProgress.ReportFor(session), metaSources)); }
+            // The model file, its high-detail model when there is one, and the car's ytd when one was opened with it.
+            var yfts = new[] { session.Yft, session.Hi }.OfType<LiveryUpload>().Select(y => (y.Name, y.Data)).ToList();
+            var ytd = session.Ytds.FirstOrDefault(t => string.Equals(Path.GetFileNameWithoutExtension(t.Name), session.Scene.Model, StringComparison.OrdinalIgnoreCase));
+            try { result = await Task.Run(() => SafetyEngine.Apply(new SafetyInput(session.Scene.Model, yfts, ytd.Name, ytd.Data, metaSources, lights))); }
             catch (Exception ex) { logger.LogError(ex, "Safety save failed"); return Results.BadRequest(new { error = ex.Message }); }
 
             return Results.Ok(new
             {
-                backup = result.BackupPath,
                 lights = lights.Length,
-                warnings = result.Warnings,
-                changed = result.Changed.Select(c => new { path = c.Path, data = Convert.ToBase64String(c.Data) })
+                warnings = result.Notes,
+                changed = result.Files.Select(c => new { path = c.Name, data = Convert.ToBase64String(c.Data) })
             });
         }).DisableAntiforgery();
     }

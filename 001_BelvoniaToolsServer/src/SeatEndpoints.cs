@@ -134,7 +134,7 @@ public static class SeatEndpoints
 
             // Only the files of the car being edited.
             var selected = session.Yfts.Where(y => string.Equals(
-                LiveryEngine.ModelName(y.path), session.Scene.Model, StringComparison.OrdinalIgnoreCase)).ToList();
+                LiveryEngine.ModelName(y.Name), session.Scene.Model, StringComparison.OrdinalIgnoreCase)).ToList();
             if (selected.Count == 0)
                 return Results.BadRequest(new { error = "ملف YFT الأصلي مو موجود في الجلسة." });
 

@@ -76,7 +76,7 @@ public static class WheelEndpoints
             {
                 var wheels = new WheelSave(edits, body.MatchRadius, body.ClearCollision, body.Clearance);
                 // Each file is edited from its own session bytes with the same WheelSave settings.
-                var saved = originals.Select(y => (Name: y.Name, Bytes: WheelEngine.Save(y.Bytes, y.Name, wheels))).ToList();
+                var saved = originals.Select(y => (Name: y.Name, Bytes: WheelEngine.Save(y.Data, y.Name, wheels))).ToList();
                 // A single result is sent as-is under its own file name, with no archive.
                 if (saved.Count == 1) return Results.File(saved[0].Bytes, "application/octet-stream", saved[0].Name);
                 // Conversion kept an lo YFT alongside — both get the result, packed together.
@@ -117,7 +117,7 @@ public static class WheelEndpoints
             var first = yfts.FirstOrDefault(t => !t.Name.EndsWith("_hi.yft", StringComparison.OrdinalIgnoreCase));
             // A non-null Bytes value shows a match was found. For example, if both x.yft and
             // x_hi.yft match, x.yft is returned.
-            if (first.Bytes != null) return first;
+            if (first.Data != null) return first;
             // Only _hi files matched, or none did. In the second case the result is the default
             // tuple with null Bytes.
             return yfts.FirstOrDefault();

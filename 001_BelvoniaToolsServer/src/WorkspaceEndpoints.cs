@@ -7,6 +7,8 @@
  */
 using Microsoft.Extensions.Configuration;
 
+using Belvonia.Tools.Core;
+
 namespace Belvonia.Tools.Server;
 
 public static class WorkspaceEndpoints

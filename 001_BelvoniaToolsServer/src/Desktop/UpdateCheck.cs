@@ -72,6 +72,7 @@ public static class UpdateCheck
 		}
 	}
 
+#if WINDOWS
 	/// <summary>Check at launch, and if a newer release exists, offer to install it.</summary>
 	public static async Task OfferAsync(Form owner, string feed)
 	{
@@ -104,6 +105,7 @@ public static class UpdateCheck
 		{
 		}
 	}
+#endif
 
 	/// <summary>Download the newest release and restart into it. No confirmation prompt.</summary>
 	public static async Task<Status> InstallAsync(string? feed)

@@ -70,7 +70,45 @@ public static class WheelEngine
         }
     }
 
-    public static byte[] Save(byte[] yftData, string yftName, WheelSave save) => yftData;
+    // Each edited wheel's corner (wheel, hub, brake, suspension) is moved out by Offset metres on
+    // its own side, and the wheel itself turns by Camber about the car's length and Toe about the
+    // upright, in degrees, signed by side so positive toe points the front in and negative camber
+    // tips the top in. Edits are applied to the file given, so re-applying to a saved one stacks.
+    public static byte[] Save(byte[] yftData, string yftName, WheelSave save)
+    {
+        lock (LiveryEngine.Gate)
+        {
+            var yft = LiveryEngine.Load(yftData, yftName);
+            var skeleton = yft.Fragment?.Drawable?.Skeleton;
+            var bones = skeleton?.Bones?.Items;
+            if (bones is null || bones.Length == 0)
+                throw new InvalidDataException("الملف ما فيه عظام.");
+            skeleton!.BuildTransformations();
+            var analysis = LiveryEngine.Analyze(yft);
+
+            var pose = new Dictionary<int, (Vector3 offset, Quaternion delta, bool pivot)>();
+            foreach (var bone in bones)
+            {
+                var corner = bone?.Name is null ? Match.Empty : CornerName.Match(bone.Name);
+                if (!corner.Success || WheelFor(bones, corner) is not { } wheel || !save.Wheels.TryGetValue(wheel.Name, out var edit)) continue;
+                var side = SideOf(wheel);
+                var turn = Quaternion.RotationAxis(Vector3.UnitY, edit.Camber * side * MathF.PI / 180f)
+                    * Quaternion.RotationAxis(Vector3.UnitZ, edit.Toe * side * MathF.PI / 180f);
+                pose[bone.Index] = (new Vector3(edit.Offset * side, 0f, 0f), turn, bone == wheel);
+            }
+
+            // The vertices go first: they turn about each pivot's position before the bones move.
+            if (pose.Count > 0)
+            {
+                MoveVisual(analysis, bones, pose);
+                MoveBones(skeleton, bones, pose);
+                MovePhysics(yft, skeleton, bones, pose);
+            }
+            if (save.MatchRadius) MatchRadii(yft, skeleton, bones, analysis);
+            if (save.ClearCollision) ClearBody(yft, skeleton, bones, analysis, save.Clearance);
+            return yft.Save();
+        }
+    }
 
     // The world box of the body's collision, wheels left out.
     public static float[] Body(byte[] yftData, string yftName) => Collision(yftData, yftName).chassis;

@@ -5,11 +5,6 @@ using SharpDX;
 
 namespace CodeWalker.GameFiles
 {
-    public class YcdFile
-    {
-        public ClipMapEntry[] ClipMapEntries { get; set; }
-        public byte[] Save() => throw new NotImplementedException();
-    }
 
     public class ClipMapEntry
     {

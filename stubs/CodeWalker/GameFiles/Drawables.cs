@@ -103,16 +103,20 @@ namespace CodeWalker.GameFiles
 
     }
 
+    /// <summary>The 4-bit type code of one vertex component, as packed into VertexDeclaration.Types.</summary>
     public enum VertexComponentType : byte
     {
-        Half2,
-        Float2,
-        Half4,
-        Float3,
-        Float4,
-        UByte4,
-        Colour,
-        RGBA8SNorm,
+        Nothing = 0,
+        Half2 = 1,
+        Float = 2,
+        Half4 = 3,
+        FloatUnk = 4,
+        Float2 = 5,
+        Float3 = 6,
+        Float4 = 7,
+        UByte4 = 8,
+        Colour = 9,
+        RGBA8SNorm = 10,
     }
 
     public static class VertexComponentTypes

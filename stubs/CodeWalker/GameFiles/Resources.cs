@@ -1,6 +1,13 @@
 // Stand-in for the CodeWalker library (Resources): not the real library, written from the calls that Belvonia Tools makes.
+//
+// The four resource files are the stand-in's RSC7 container (Rsc7.cs) around one payload: the
+// stand-in's own XML of the object graph (ResourceXml.cs), UTF-8 and deflated. The payload roots
+// are <TextureDictionary> (ytd), <Fragment> (yft), <DrawableDictionary> (ydd) and
+// <ClipDictionary> (ycd).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 using SharpDX;
 
 namespace CodeWalker.GameFiles
@@ -9,23 +16,81 @@ namespace CodeWalker.GameFiles
     {
         public string Name { get; set; }
         public TextureDictionary TextureDict { get; set; }
-        public void Load(byte[] data) => throw new NotImplementedException();
-        public byte[] Save() => throw new NotImplementedException();
+
+        public void Load(byte[] data)
+        {
+            var root = Rsc7.Read(data, "TextureDictionary");
+            Name ??= root.Attribute("name")?.Value;
+            TextureDict = new ResourceXml(null).ReadTextureDict(root);
+        }
+
+        public byte[] Save()
+        {
+            var writer = new ResourceXml(null);
+            var root = writer.TextureDict("TextureDictionary", TextureDict);
+            if (Name != null) root.Add(new XAttribute("name", Name));
+            return Rsc7.Write(Rsc7.YtdVersion, root, writer.GraphicsBytes);
+        }
     }
 
     public class YftFile
     {
         public string Name { get; set; }
         public FragType Fragment { get; set; }
-        public void Load(byte[] data) => throw new NotImplementedException();
-        public byte[] Save() => throw new NotImplementedException();
+
+        public void Load(byte[] data)
+        {
+            var root = Rsc7.Read(data, "Fragment");
+            Name ??= root.Attribute("file")?.Value;
+            Fragment = new ResourceXml(null).ReadFragment(root);
+        }
+
+        public byte[] Save()
+        {
+            if (Fragment == null) return null;
+            var writer = new ResourceXml(null);
+            var root = writer.Fragment(Fragment);
+            if (Name != null) root.Add(new XAttribute("file", Name));
+            return Rsc7.Write(Rsc7.YftVersion, root, writer.GraphicsBytes);
+        }
     }
 
     public class YddFile
     {
         public Drawable[] Drawables { get; set; }
-        public void Load(byte[] data) => throw new NotImplementedException();
-        public byte[] Save() => throw new NotImplementedException();
+
+        public void Load(byte[] data)
+        {
+            var root = Rsc7.Read(data, "DrawableDictionary");
+            Drawables = ResourceXml.ReadDrawableDictionary(root, null);
+        }
+
+        public byte[] Save()
+        {
+            if (Drawables == null) return null;
+            var writer = new ResourceXml(null);
+            var root = new XElement("DrawableDictionary",
+                Drawables.Select(d => d == null ? new XElement("Item", new XAttribute("null", 1)) : writer.Drawable("Item", d)));
+            return Rsc7.Write(Rsc7.YddVersion, root, writer.GraphicsBytes);
+        }
+    }
+
+    public class YcdFile
+    {
+        public ClipMapEntry[] ClipMapEntries { get; set; }
+
+        public void Load(byte[] data)
+        {
+            var root = Rsc7.Read(data, "ClipDictionary");
+            ClipMapEntries = (ClipMapEntry[])ResourceXml.ReadGeneric(root.Element("ClipMapEntries"), typeof(ClipMapEntry[]));
+        }
+
+        public byte[] Save()
+        {
+            var root = new XElement("ClipDictionary");
+            if (ClipMapEntries != null) root.Add(ResourceXml.Generic("ClipMapEntries", typeof(ClipMapEntry[]), ClipMapEntries));
+            return Rsc7.Write(Rsc7.YcdVersion, root, 0);
+        }
     }
 
     public class FragType
@@ -74,7 +139,11 @@ namespace CodeWalker.GameFiles
 
     public struct FragPhysNameStruct_s
     {
+        private readonly string text;
 
+        internal FragPhysNameStruct_s(string text) { this.text = text; }
+
+        public override string ToString() => text ?? "";
     }
 
     public class FragPhysTypeChild
@@ -91,16 +160,44 @@ namespace CodeWalker.GameFiles
         public byte ItemCount2 { get; set; }
     }
 
+    /// <summary>A 3x4 matrix (three rows of four), kept as its twelve numbers row by row.</summary>
     public struct Matrix3_s
     {
-        public Matrix3_s(float[] values) { }
+        private readonly float[] values;
+
+        public Matrix3_s(float[] values)
+        {
+            this.values = new float[12];
+            if (values != null) Array.Copy(values, this.values, Math.Min(12, values.Length));
+        }
+
+        internal float[] Values => values ?? new float[12];
     }
 
     public class FragVehicleGlassWindows
     {
         public Window[] Windows { get; set; }
         public ushort ItemCount { get; set; }
-        public void BuildOffsets() => throw new NotImplementedException();
+
+        /// <summary>Byte offset of each row's item data, rebuilt by BuildOffsets.</summary>
+        internal uint[] Offsets { get; private set; } = Array.Empty<uint>();
+
+        /// <summary>
+        /// Recomputes the table's offsets after rows were added or removed: each row's item data
+        /// follows the fixed row headers (0x70 bytes a row) and the item data of the rows before it.
+        /// </summary>
+        public void BuildOffsets()
+        {
+            var rows = Windows ?? Array.Empty<Window>();
+            var offsets = new uint[rows.Length];
+            uint at = (uint)(rows.Length * 0x70);
+            for (int i = 0; i < rows.Length; i++)
+            {
+                offsets[i] = at;
+                at += rows[i]?.ItemDataByteLength ?? 0;
+            }
+            Offsets = offsets;
+        }
 
         public class Window
         {

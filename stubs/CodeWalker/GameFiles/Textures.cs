@@ -1,6 +1,7 @@
 // Stand-in for the CodeWalker library (Textures): not the real library, written from the calls that Belvonia Tools makes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SharpDX;
 
 namespace CodeWalker.GameFiles
@@ -8,7 +9,20 @@ namespace CodeWalker.GameFiles
     public class TextureDictionary
     {
         public ResourcePointerArray64<Texture> Textures { get; set; }
-        public void BuildFromTextureList(System.Collections.Generic.List<Texture> textures) => throw new NotImplementedException();
+
+        /// <summary>Name hashes of Textures, in the same order (ascending), as a game dictionary keeps them.</summary>
+        public ResourceSimpleList64<uint> TextureNameHashes { get; set; }
+
+        /// <summary>
+        /// Replaces the dictionary's contents with the given textures, sorted by NameHash (ties keep
+        /// their list order); null entries are left out.
+        /// </summary>
+        public void BuildFromTextureList(System.Collections.Generic.List<Texture> textures)
+        {
+            var items = (textures ?? new List<Texture>()).Where(t => t != null).OrderBy(t => t.NameHash).ToArray();
+            Textures = new ResourcePointerArray64<Texture> { data_items = items };
+            TextureNameHashes = new ResourceSimpleList64<uint> { data_items = items.Select(t => t.NameHash).ToArray() };
+        }
     }
 
     public class TextureBase
@@ -41,18 +55,20 @@ namespace CodeWalker.GameFiles
 
     public enum TextureFormat : uint
     {
-        D3DFMT_A8R8G8B8,
-        D3DFMT_X8R8G8B8,
-        D3DFMT_A1R5G5B5,
-        D3DFMT_A8,
-        D3DFMT_L8,
-        D3DFMT_A8B8G8R8,
-        D3DFMT_DXT1,
-        D3DFMT_DXT3,
-        D3DFMT_DXT5,
-        D3DFMT_ATI1,
-        D3DFMT_ATI2,
-        D3DFMT_BC7,
+        // The Direct3D 9 format codes; the block formats use their FourCC. BC7 has no D3D9 code,
+        // so this stand-in gives it the FourCC "BC7 " (0x20374342).
+        D3DFMT_A8R8G8B8 = 21,
+        D3DFMT_X8R8G8B8 = 22,
+        D3DFMT_A1R5G5B5 = 25,
+        D3DFMT_A8 = 28,
+        D3DFMT_L8 = 50,
+        D3DFMT_A8B8G8R8 = 32,
+        D3DFMT_DXT1 = 0x31545844,
+        D3DFMT_DXT3 = 0x33545844,
+        D3DFMT_DXT5 = 0x35545844,
+        D3DFMT_ATI1 = 0x31495441,
+        D3DFMT_ATI2 = 0x32495441,
+        D3DFMT_BC7 = 0x20374342,
     }
 
     public enum TextureUsage : byte
