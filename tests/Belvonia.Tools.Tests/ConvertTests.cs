@@ -5,9 +5,9 @@ using System.Text;
 using System.Text.Json;
 using Belvonia.Tools.Core.Livery;
 using Belvonia.Tools.Server;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.TestHost;
+using CodeWalker.GameFiles;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
@@ -16,7 +16,7 @@ namespace Belvonia.Tools.Tests;
 public class ConvertTests
 {
     // A small car as a .obj: a 1.8 x 4.4 x 1.2 body box and four wheel boxes, each its own object.
-    static byte[] CarObj()
+    internal static byte[] CarObj()
     {
         var text = new StringBuilder();
         var vertices = 0;
@@ -30,6 +30,7 @@ public class ConvertTests
                 text.Append("f ").Append(string.Join(' ', f.Select(v => v + 1 + vertices))).Append('\n');
             vertices += 8;
         }
+        text.Append("mtllib testcar.mtl\nusemtl paint\n");
         Box("body", -0.9f, -2.2f, 0.3f, 0.9f, 2.2f, 1.5f);
         Box("wheel_lf", -0.95f, 1.2f, 0f, -0.75f, 1.8f, 0.6f);
         Box("wheel_rf", 0.75f, 1.2f, 0f, 0.95f, 1.8f, 0.6f);
@@ -38,19 +39,21 @@ public class ConvertTests
         return Encoding.UTF8.GetBytes(text.ToString());
     }
 
-    static async Task<(WebApplication App, HttpClient Client)> Host()
+    // The body's material and its 16x16 orange image, drawn here.
+    static byte[] Mtl() => Encoding.UTF8.GetBytes("newmtl paint\nKd 1 0.5 0\nmap_Kd body.png\n");
+
+    static byte[] Png()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseTestServer();
-        var app = builder.Build();
-        app.MapConvert();
-        await app.StartAsync();
-        return (app, app.GetTestClient());
+        using var image = new Image<Rgba32>(16, 16, new Rgba32(240, 120, 10, 255));
+        using var stream = new MemoryStream();
+        image.SaveAsPng(stream);
+        return stream.ToArray();
     }
 
-    static async Task<HttpResponseMessage> Upload(HttpClient client, string name, byte[] data)
+    static async Task<HttpResponseMessage> Upload(HttpClient client, params (string Name, byte[] Data)[] files)
     {
-        var form = new MultipartFormDataContent { { new ByteArrayContent(data), "files", name } };
+        var form = new MultipartFormDataContent();
+        foreach (var (name, data) in files) form.Add(new ByteArrayContent(data), "files", name);
         return await client.PostAsync("/api/convert", form);
     }
 
@@ -60,9 +63,9 @@ public class ConvertTests
     [Fact]
     public async Task ImportAndExport_GiveAZipWhoseModelOpensWithTheCarsMeshes()
     {
-        var (app, client) = await Host();
-        await using var _ = app;
-        var opened = await Upload(client, "testcar.obj", CarObj());
+        await using var host = await TestHost.Start(app => app.MapConvert());
+        var client = host.Client;
+        var opened = await Upload(client, ("testcar.obj", CarObj()), ("testcar.mtl", Mtl()), ("body.png", Png()));
         Assert.Equal(HttpStatusCode.OK, opened.StatusCode);
         var id = JsonDocument.Parse(await opened.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
 
@@ -71,6 +74,10 @@ public class ConvertTests
         using var zip = new ZipArchive(new MemoryStream(await export.Content.ReadAsByteArrayAsync()));
         var entry = zip.Entries.Single(e => e.FullName == "stream/testcar.yft");
         Assert.Contains(zip.Entries, e => e.FullName.EndsWith(".meta"));
+        using var ytdBytes = new MemoryStream();
+        zip.Entries.Single(e => e.FullName == "stream/testcar.ytd").Open().CopyTo(ytdBytes);
+        var ytd = RpfFile.GetResourceFile<YtdFile>(ytdBytes.ToArray());
+        Assert.Contains(ytd.TextureDict.Textures.data_items, t => t.Name == "testcar_body" && t.Width == 16);
         using var yftBytes = new MemoryStream();
         entry.Open().CopyTo(yftBytes);
 
@@ -88,13 +95,13 @@ public class ConvertTests
     [Fact]
     public async Task Import_WithoutAModel_AndExport_WithoutDummies_AreRefused()
     {
-        var (app, client) = await Host();
-        await using var _ = app;
-        var none = await Upload(client, "readme.txt", Encoding.UTF8.GetBytes("no model here"));
+        await using var host = await TestHost.Start(app => app.MapConvert());
+        var client = host.Client;
+        var none = await Upload(client, ("readme.txt", Encoding.UTF8.GetBytes("no model here")));
         Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
         Assert.Equal("Drop a .z3d from ZModeler, or a .obj with its .mtl and images.", await Error(none));
 
-        var opened = await Upload(client, "testcar.obj", CarObj());
+        var opened = await Upload(client, ("testcar.obj", CarObj()));
         var id = JsonDocument.Parse(await opened.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString();
         var empty = await client.PostAsync($"/api/convert/{id}/export", new StringContent("null", Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);

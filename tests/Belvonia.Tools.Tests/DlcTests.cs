@@ -5,9 +5,6 @@ using System.Text;
 using System.Text.Json;
 using Belvonia.Tools.Server;
 using CodeWalker.GameFiles;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.TestHost;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
@@ -16,25 +13,20 @@ namespace Belvonia.Tools.Tests;
 [Collection("GameKeys")]
 public sealed class DlcTests : IAsyncLifetime
 {
-    private WebApplication app = null!;
+    private TestHost host = null!;
     private HttpClient client = null!;
     private readonly List<string> opened = new();
 
     public async Task InitializeAsync()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseTestServer();
-        builder.Services.AddSingleton<DlcSessionStore>();
-        app = builder.Build();
-        app.MapDlc();
-        await app.StartAsync();
-        client = app.GetTestClient();
+        host = await TestHost.Start(app => app.MapDlc());
+        client = host.Client;
     }
 
     public async Task DisposeAsync()
     {
         foreach (string id in opened) await client.DeleteAsync($"/api/dlc/{id}");
-        await app.DisposeAsync();
+        await host.DisposeAsync();
     }
 
     /// <summary>A resource payload standing in for a model: only its bytes travel, nothing parses them.</summary>
@@ -162,7 +154,7 @@ public sealed class DlcTests : IAsyncLifetime
     [Fact]
     public async Task DlcOpen_UnreadableNestedArchive_IsAWarning()
     {
-        JsonElement report = (await Open(Pack().File("x64/levels/gta5/broken.rpf", "RPF7 but not really"u8.ToArray()))).GetProperty("report");
+        JsonElement report = (await Open(Pack().File("x64/levels/gta5/broken.rpf", "not an archive"u8.ToArray()))).GetProperty("report");
         Assert.Contains(report.GetProperty("issues").EnumerateArray(), i => i.GetProperty("level").GetString() == "warn"
             && i.GetProperty("text").GetString() == "Part of dlcpacks/belvcar/dlc.rpf couldn't be read: Not an RPF7 archive.");
         Assert.Single(report.GetProperty("cars").EnumerateArray());

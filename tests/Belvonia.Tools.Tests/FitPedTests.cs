@@ -1,10 +1,10 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using Belvonia.Tools.Core.Clothes;
+using Belvonia.Tools.Core.Dlc;
 using Belvonia.Tools.Server;
 using CodeWalker.GameFiles;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.TestHost;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
@@ -12,16 +12,24 @@ namespace Belvonia.Tools.Tests;
 /// <summary>
 /// A game folder made here: a placeholder executable (keys can't be read, only found) and OPEN
 /// archives holding the freemode ped's drawables, textures and a walk clip. The ped is extracted
-/// once through the fit-ped-ensure route; the cache it leaves is removed again afterwards.
+/// once through the fit-ped-ensure route; the cache it leaves is removed again afterwards. GameKeys
+/// is process-wide, so it is emptied first and put back afterwards.
 /// </summary>
 public sealed class FitPedGame : IAsyncLifetime
 {
     public string Game = Path.Combine(Path.GetTempPath(), "belvonia-fitped-" + Guid.NewGuid().ToString("N"));
-    public WebApplication App = null!;
+    private TestHost host = null!;
     public HttpClient Client = null!;
     public JsonElement Extracted;
     private string cacheRoot = "", model = "";
     private bool rootWasEmpty, modelExisted;
+    private readonly (bool, string?) keys = (GameKeys.Loaded, GameKeys.Folder);
+
+    private static void Keys(bool loaded, string? at)
+    {
+        typeof(GameKeys).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, loaded);
+        typeof(GameKeys).GetProperty(nameof(GameKeys.Folder))!.SetValue(null, at);
+    }
 
     /// <summary>A rigid drawable baked by the fit tools, its height spread over the given span.</summary>
     private static byte[] Ydd(string name, float height)
@@ -59,19 +67,17 @@ public sealed class FitPedGame : IAsyncLifetime
         rootWasEmpty = !Directory.EnumerateFileSystemEntries(cacheRoot).Any();
         modelExisted = Directory.Exists(model);
 
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseTestServer();
-        App = builder.Build();
-        App.MapFit();
-        await App.StartAsync();
-        Client = App.GetTestClient();
+        Keys(false, null);
+        host = await TestHost.Start(app => app.MapFit());
+        Client = host.Client;
         var res = await Client.PostAsJsonAsync("/api/fit/ped/ensure", new { gameFolder = Game, gender = "male", force = true });
         Extracted = await res.Content.ReadFromJsonAsync<JsonElement>();
     }
 
     public async Task DisposeAsync()
     {
-        await App.DisposeAsync();
+        await host.DisposeAsync();
+        Keys(keys.Item1, keys.Item2);
         Directory.Delete(Game, true);
         // Leaves the cache folder as it was found: the repo's assets/fit-ped when built in place.
         if (!modelExisted && Directory.Exists(model)) Directory.Delete(model, true);

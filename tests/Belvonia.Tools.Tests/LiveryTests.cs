@@ -1,5 +1,15 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Belvonia.Tools.Core;
+using Belvonia.Tools.Core.Importing;
 using Belvonia.Tools.Core.Livery;
+using Belvonia.Tools.Server;
 using SharpDX;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
@@ -8,6 +18,173 @@ namespace Belvonia.Tools.Tests;
 // way Layout calls it: the charted geometries and their depth maps.
 public class LiveryTests
 {
+    // A car made by the program's own converter from a .obj: a body box put on body paint and four
+    // wheel boxes, packed as testcar.yft.
+    internal static readonly Lazy<byte[]> Converted = new(() =>
+    {
+        var text = new StringBuilder();
+        var vertices = 0;
+        void Box(string name, float x0, float y0, float z0, float x1, float y1, float z1)
+        {
+            text.Append("o ").Append(name).Append('\n');
+            for (var i = 0; i < 8; i++)
+                text.Append(FormattableString.Invariant($"v {((i & 1) == 0 ? x0 : x1)} {((i & 2) == 0 ? y0 : y1)} {((i & 4) == 0 ? z0 : z1)}\n"));
+            int[][] faces = [[0, 2, 3, 1], [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5]];
+            foreach (var f in faces)
+                text.Append("f ").Append(string.Join(' ', f.Select(v => v + 1 + vertices))).Append('\n');
+            vertices += 8;
+        }
+        Box("body", -0.9f, -2.2f, 0.3f, 0.9f, 2.2f, 1.5f);
+        Box("wheel_lf", -0.95f, 1.2f, 0f, -0.75f, 1.8f, 0.6f);
+        Box("wheel_rf", 0.75f, 1.2f, 0f, 0.95f, 1.8f, 0.6f);
+        Box("wheel_lr", -0.95f, -1.8f, 0f, -0.75f, -1.2f, 0.6f);
+        Box("wheel_rr", 0.75f, -1.8f, 0f, 0.95f, -1.2f, 0.6f);
+        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = Encoding.UTF8.GetBytes(text.ToString()) });
+        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, new ConvertJob("testcar", 1f, [], ["paint"]))));
+        using var data = new MemoryStream();
+        zip.GetEntry("stream/testcar.yft")!.Open().CopyTo(data);
+        return data.ToArray();
+    });
+
+    static byte[] Png(int edge, Rgba32 colour)
+    {
+        using var image = new Image<Rgba32>(edge, edge, colour);
+        using var stream = new MemoryStream();
+        image.SaveAsPng(stream);
+        return stream.ToArray();
+    }
+
+    // The car's texture dictionary, holding a red livery sheet testcar_sign_1.
+    static byte[] Ytd()
+    {
+        var file = YtdEngine.Create("testcar.ytd");
+        YtdEngine.Add(file, Png(64, new Rgba32(220, 20, 20, 255)), "testcar_sign_1.png", "", "DXT5", "", true, false);
+        return YtdEngine.Commit(file);
+    }
+
+    static MultipartFormDataContent Files(params (string Name, byte[] Data)[] files)
+    {
+        var form = new MultipartFormDataContent();
+        foreach (var (name, data) in files) form.Add(new ByteArrayContent(data), "files", name);
+        return form;
+    }
+
+    static async Task<(TestHost Host, string Id, JsonElement Opened)> Open(params (string Name, byte[] Data)[] extras)
+    {
+        var host = await TestHost.Start(app => app.MapLivery());
+        var response = await host.Client.PostAsync("/api/livery", Files([("testcar.yft", Converted.Value), .. extras]));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var opened = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        return (host, opened.GetProperty("id").GetString()!, opened);
+    }
+
+    [Fact]
+    public async Task OpenFilesAndClose_ShowTheCarAndKeepItsExtras()
+    {
+        var (host, id, opened) = await Open(("readme.txt", [1, 2, 3]));
+        await using var _ = host;
+        Assert.Equal("testcar", opened.GetProperty("model").GetString());
+        Assert.Contains(opened.GetProperty("materials").EnumerateArray(), m => m.GetProperty("shader").GetString() == "vehicle_paint1");
+        Assert.Equal("readme.txt", opened.GetProperty("skipped")[0].GetString());
+        Assert.NotEmpty(await host.Client.GetByteArrayAsync($"/api/livery/{id}/mesh"));
+
+        // An extra .ytd joins the session; a second main .yft is refused with a note.
+        var added = JsonDocument.Parse(await (await host.Client.PostAsync($"/api/livery/{id}/files",
+            Files(("testcar.ytd", Ytd()), ("other.yft", Converted.Value)))).Content.ReadAsStringAsync()).RootElement;
+        Assert.Contains(added.GetProperty("files").EnumerateArray(), f => f.GetProperty("name").GetString() == "testcar.ytd");
+        Assert.Contains("already open", added.GetProperty("skipped")[0].GetString());
+        var removed = await host.Client.DeleteAsync($"/api/livery/{id}/files?name=testcar.ytd");
+        Assert.DoesNotContain("testcar.ytd", await removed.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await host.Client.DeleteAsync($"/api/livery/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"/api/livery/{id}/mesh")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Open_WithoutAYft_IsRefused()
+    {
+        await using var host = await TestHost.Start(app => app.MapLivery());
+        var response = await host.Client.PostAsync("/api/livery", Files(("car.ytd", Ytd())));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("YFT", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Layout_GivesEveryPaintedGeometryViewsAndCoordinates()
+    {
+        var (host, id, opened) = await Open();
+        await using var _ = host;
+        var paint = opened.GetProperty("materials").EnumerateArray().First(m => m.GetProperty("shader").GetString() == "vehicle_paint1").GetProperty("id").GetInt32();
+        var response = await host.Client.PostAsJsonAsync($"/api/livery/{id}/layout", new { materials = new[] { paint }, overrides = new Dictionary<string, int>() });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var layout = await response.Content.ReadAsByteArrayAsync();
+        // Each geometry starts with a flag; the painted body's flag is 1 and carries its 12 triangles.
+        Assert.Equal(1u, BitConverter.ToUInt32(layout, 0));
+        Assert.True(layout.Length > 4 + 12 + 12 * 6 * 4);
+    }
+
+    [Fact]
+    public async Task BaseSheet_IsTheLiverySheetOfTheSessionsYtd()
+    {
+        var (host, id, _) = await Open(("testcar.ytd", Ytd()));
+        await using var __ = host;
+        var response = await host.Client.GetAsync($"/api/livery/{id}/base-sheet?size=256");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        using var sheet = Image.Load<Rgba32>(await response.Content.ReadAsByteArrayAsync());
+        Assert.Equal(256, sheet.Width);
+        Assert.True(sheet[128, 128].R > 180 && sheet[128, 128].G < 80);
+
+        // Without a .ytd there is no sheet to start from.
+        await LiveryEndpointsRemove(host, id, "testcar.ytd");
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"/api/livery/{id}/base-sheet")).StatusCode);
+    }
+
+    static Task LiveryEndpointsRemove(TestHost host, string id, string name) => host.Client.DeleteAsync($"/api/livery/{id}/files?name={name}");
+
+    static async Task<byte[]> Entry(HttpResponseMessage response, string name)
+    {
+        using var zip = new ZipArchive(new MemoryStream(await response.Content.ReadAsByteArrayAsync()));
+        using var data = new MemoryStream();
+        zip.GetEntry(name)!.Open().CopyTo(data);
+        return data.ToArray();
+    }
+
+    [Fact]
+    public async Task Paint_ReplacesTheLiverySheetInTheYtd()
+    {
+        var (host, id, _) = await Open(("testcar.ytd", Ytd()));
+        await using var __ = host;
+        var form = new MultipartFormDataContent { { new ByteArrayContent(Png(64, new Rgba32(20, 20, 220, 255))), "sheet", "sheet.png" }, { new StringContent("256"), "size" } };
+        var response = await host.Client.PostAsync($"/api/livery/{id}/paint", form);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+
+        using var sheet = Image.Load<Rgba32>(LiveryEngine.ExistingSheetPng(await Entry(response, "testcar.ytd"), "testcar.ytd", "testcar", [], 256)!);
+        Assert.True(sheet[128, 128].B > 180 && sheet[128, 128].R < 80);
+    }
+
+    [Fact]
+    public async Task Build_RewritesThePaintedPartsAndAddsTheSign()
+    {
+        var (host, id, opened) = await Open(("testcar.ytd", Ytd()));
+        await using var __ = host;
+        var paint = opened.GetProperty("materials").EnumerateArray().First(m => m.GetProperty("shader").GetString() == "vehicle_paint1").GetProperty("id").GetInt32();
+        var plan = JsonSerializer.Serialize(new { materials = new[] { paint }, views = new[] { new { view = 0, s = 0.01f } } });
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(plan), "plan" }, { new ByteArrayContent(Png(64, new Rgba32(20, 200, 20, 255))), "sign", "sign.png" }, { new StringContent("256"), "size" },
+        };
+        var response = await host.Client.PostAsync($"/api/livery/{id}/build", form);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("1", response.Headers.GetValues("X-Belvonia-Liveries").Single());
+
+        // The rebuilt model opens again, and the dictionary now holds the sign.
+        Assert.Equal("testcar", LiveryEngine.Open(await Entry(response, "testcar.yft"), "testcar.yft").Model);
+        Assert.NotNull(LiveryEngine.ExistingSheetPng(await Entry(response, "testcar.ytd"), "testcar.ytd", "testcar", [], 256));
+
+        // A plan that picks no paint material is refused.
+        var none = await host.Client.PostAsync($"/api/livery/{id}/build", new MultipartFormDataContent { { new StringContent("{\"materials\":[]}"), "plan" } });
+        Assert.Equal(HttpStatusCode.BadRequest, none.StatusCode);
+    }
     // Quads of a model built in the test, each face cut into a grid of 0.2 cells and named as a panel.
     sealed class Mesh
     {

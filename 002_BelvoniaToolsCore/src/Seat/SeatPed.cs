@@ -367,8 +367,8 @@ public static class SeatPed
         // Weights and indices are read as raw bytes, four at each component's offset, only when
         // both semantics are present.
         bool hasWeights = LiveryEngine.Has(info, VertexSemantics.BlendWeights) && LiveryEngine.Has(info, VertexSemantics.BlendIndices);
-        int weightsOff = hasWeights ? info.GetComponentOffset(VertexSemantics.BlendWeights) : 0;
-        int indicesOff = hasWeights ? info.GetComponentOffset(VertexSemantics.BlendIndices) : 0;
+        int weightsOff = hasWeights ? info.GetComponentOffset((int)VertexSemantics.BlendWeights) : 0;
+        int indicesOff = hasWeights ? info.GetComponentOffset((int)VertexSemantics.BlendIndices) : 0;
         int stride = vd.VertexStride;
         var raw = vd.VertexBytes;
         var bids = geom.BoneIds;

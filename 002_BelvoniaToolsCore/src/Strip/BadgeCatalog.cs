@@ -44,8 +44,8 @@ public static class BadgeCatalog
     /// <summary>
     /// Reads every badge or logo drawable in the game's archives into Folder and answers how many
     /// were written. Which entries count is kept simple: a .ydd whose file name holds "badge" or
-    /// "logo". Each drawable in it gives one logo, from the first geometry of its first high
-    /// model and the texture that geometry's diffuse sampler names.
+    /// "logo" (single .ydr models are not read). Each drawable in it gives one logo, from the first
+    /// geometry of its first high model and the texture that geometry's diffuse sampler names.
     /// </summary>
     public static int Refresh(string? gameFolder, int size, Action<string> log)
     {
@@ -85,7 +85,7 @@ public static class BadgeCatalog
                     var id = drawables.Length == 1 ? stem : $"{stem}_{i}";
                     // A name met again in a later archive is the same logo.
                     if (drawables[i] is null || written.Contains(id)) continue;
-                    var mesh = Mesh(drawables[i], id, name => ytds.TryGetValue(stem, out var ytd) ? rpf.GetFile<YtdFile>(ytd) : null);
+                    var mesh = Mesh(drawables[i], id, () => ytds.TryGetValue(stem, out var ytd) ? rpf.GetFile<YtdFile>(ytd) : null);
                     if (mesh is null)
                     {
                         log($"{entry.Name}: drawable {i} has no textured mesh, skipped.");
@@ -96,7 +96,8 @@ public static class BadgeCatalog
                     written.Add(id);
                 }
             }
-            catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or IndexOutOfRangeException or NullReferenceException or NotSupportedException)
+            catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or IOException or ArgumentException
+                                       or IndexOutOfRangeException or NullReferenceException or NotSupportedException or NotImplementedException)
             {
                 // A file that won't read is skipped; the rest still go in.
                 log($"{entry.Name} skipped ({ex.Message}).");
@@ -112,7 +113,7 @@ public static class BadgeCatalog
     /// The first geometry of the first high model, centred on its box, with the diffuse texture as
     /// PNG. Null when there is no triangle or no texture to show.
     /// </summary>
-    private static BadgeMesh? Mesh(Drawable drawable, string id, Func<string, YtdFile?> ytd)
+    private static BadgeMesh? Mesh(Drawable drawable, string id, Func<YtdFile?> ytd)
     {
         var geometry = drawable.DrawableModels?.High?.FirstOrDefault()?.Geometries?.FirstOrDefault();
         var vd = geometry is null ? null : LiveryEngine.VertexDataOf(geometry);
@@ -123,7 +124,7 @@ public static class BadgeCatalog
         if (name.Length == 0) return null;
         var texture = Embedded(geometry.Shader, name)
                       ?? drawable.ShaderGroup?.TextureDictionary?.Textures?.data_items?.FirstOrDefault(t => Same(t, name))
-                      ?? ytd(name)?.TextureDict?.Textures?.data_items?.FirstOrDefault(t => Same(t, name));
+                      ?? ytd()?.TextureDict?.Textures?.data_items?.FirstOrDefault(t => Same(t, name));
         if (texture?.Data?.FullData is null) return null;
 
         var count = vd.VertexCount;

@@ -122,7 +122,7 @@ namespace CodeWalker.GameFiles
             if (Encryption is not (RpfEncryption.OPEN or RpfEncryption.NONE))
             {
                 string kind = Enum.IsDefined(typeof(RpfEncryption), encryption) ? Encryption.ToString() : "0x" + encryption.ToString("X8");
-                throw new InvalidDataException("The archive is encrypted (" + kind + ") and can't be read without the game's keys, which this build can't load.");
+                throw new InvalidDataException("The archive is encrypted (" + kind + ") and can't be read without the game.");
             }
             if (count == 0 || 16 + (long)count * 16 + namesLength > br.BaseStream.Length - StartPos)
                 throw new InvalidDataException("The entry table runs past the end of the archive.");

@@ -102,6 +102,7 @@ namespace CodeWalker.GameFiles
         internal static int StrideOf(VertexDeclaration d) => OffsetOf(d, 16);
 
         private readonly string folder;
+        private ShaderFX[] bodyShaders;
         private bool Payload => folder == null;
 
         /// <summary>Bytes of pixels, vertices and indices written, for the graphics page flags.</summary>
@@ -248,6 +249,14 @@ namespace CodeWalker.GameFiles
             return Convert.ChangeType(s, t, Inv);
         }
 
+        /// <summary>Links back into the object graph, which the typed writers own; the generic one skips them.</summary>
+        private static bool Graph(Type t)
+        {
+            var e = t.IsArray ? t.GetElementType() : t;
+            return typeof(Bounds).IsAssignableFrom(e) || typeof(BoundPolygon).IsAssignableFrom(e) || typeof(DrawableBase).IsAssignableFrom(e)
+                || typeof(ShaderFX).IsAssignableFrom(e) || typeof(Skeleton).IsAssignableFrom(e) || typeof(Bone).IsAssignableFrom(e);
+        }
+
         private static IEnumerable<(string Name, Type Type, Func<object, object> Get, Action<object, object> Set)> Members(Type t)
         {
             foreach (var p in t.GetProperties(BindingFlags.Public | BindingFlags.Instance))
@@ -262,7 +271,8 @@ namespace CodeWalker.GameFiles
         internal static XElement Generic(string name, Type declared, object value, int depth = 0)
         {
             var e = new XElement(name);
-            if (value == null || depth > 12) return e;
+            if (value == null) return e.Also(x => x.Add(new XAttribute("null", 1)));
+            if (depth > 12) return e;
             var t = value.GetType();
             if (t != declared && !Simple(t)) e.Add(new XAttribute("class", t.FullName));
             if (Simple(t)) e.Add(new XAttribute("value", Format(value)));
@@ -283,6 +293,7 @@ namespace CodeWalker.GameFiles
             {
                 foreach (var (n, mt, get, _) in Members(t))
                 {
+                    if (Graph(mt)) continue;
                     var v = get(value);
                     if (v != null) e.Add(Generic(n, mt, v, depth + 1));
                 }
@@ -292,7 +303,7 @@ namespace CodeWalker.GameFiles
 
         internal static object ReadGeneric(XElement e, Type declared)
         {
-            if (e == null) return null;
+            if (e == null || Attr(e, "null") != null) return null;
             var cls = Attr(e, "class");
             var t = cls != null ? typeof(ResourceXml).Assembly.GetType(cls) ?? declared : declared;
             if (Simple(t)) return Attr(e, "value") is { } s ? Parse(s, t) : null;
@@ -343,7 +354,7 @@ namespace CodeWalker.GameFiles
             var extra = new XElement("Extra");
             foreach (var (n, mt, get, _) in Members(o.GetType()))
             {
-                if (skip.Contains(n)) continue;
+                if (skip.Contains(n) || Graph(mt)) continue;
                 var v = get(o);
                 if (v != null) extra.Add(Generic(n, mt, v));
             }
@@ -444,8 +455,9 @@ namespace CodeWalker.GameFiles
                 catch (Exception) { return null; }
                 if (t == null) return null;
             }
-            else return null;
-            bool fromFile = e.Element("Data") == null;
+            else if (e.Element("FileName") != null) return null;
+            else t = new Texture();
+            bool fromFile = e.Element("Data") == null && e.Element("FileName") != null;
             t.Name = name;
             t.NameHash = e.Element("NameHash") != null ? U(e, "NameHash") : JenkHash.GenHash(name.ToLowerInvariant());
             JenkIndex.Ensure(name);
@@ -513,6 +525,8 @@ namespace CodeWalker.GameFiles
                 BoundingSphereRadius = Fl(e, "BoundingSphereRadius"),
             };
             if (e.Element("Drawable") is { } d) f.Drawable = ReadDrawable<FragDrawable>(d);
+            // Child drawables without a shader group of their own draw with the body's shaders.
+            bodyShaders = f.Drawable?.ShaderGroup?.Shaders?.data_items;
             if (e.Element("BoneTransforms") is { } bt)
             {
                 var items = bt.Elements("Item").Select(i =>
@@ -674,7 +688,7 @@ namespace CodeWalker.GameFiles
             var vlow = e.Element("DrawableModelsVeryLow");
             if (high != null || med != null || low != null || vlow != null)
             {
-                var shaders = d.ShaderGroup?.Shaders?.data_items;
+                var shaders = d.ShaderGroup?.Shaders?.data_items ?? bodyShaders;
                 d.DrawableModels = new DrawableModelsBlock
                 {
                     High = high == null ? null : ReadModels(high, shaders),
@@ -1079,11 +1093,14 @@ namespace CodeWalker.GameFiles
                 V4("BoundingBoxMin", g.AABB.Min), V4("BoundingBoxMax", g.AABB.Max));
             if (g.BoneIds != null) e.Add(new XElement("BoneIDs", string.Join(", ", g.BoneIds)));
             var vb = g.VertexBuffer;
-            var d1 = vb != null ? vb.Data1 : g.VertexData;
+            var d1 = vb != null ? vb.Data1 ?? (vb.Data2 == null && !Payload ? g.VertexData : null) : g.VertexData;
             var d2 = vb?.Data2;
-            var info = vb?.Info ?? d1?.Info ?? d2?.Info;
+            // The layout is the one the vertex rows follow.
+            var info = d1?.Info ?? vb?.Info ?? d2?.Info;
             var x = new XElement("VertexBuffer", Val("Flags", 0));
             if (info != null) x.Add(Layout(info));
+            if (Payload && vb != null && !ReferenceEquals(vb.Info, info))
+                x.Add(vb.Info == null ? new XElement("BufferLayout", new XAttribute("null", 1)) : Layout(vb.Info).Also(l => l.Name = "BufferLayout"));
             if (d1 != null) x.Add(VertexRows("Data", d1, info));
             if (d2 != null)
             {
@@ -1159,6 +1176,8 @@ namespace CodeWalker.GameFiles
             var d = new VertexDeclaration { Flags = flags, Types = (VertexDeclarationTypes)types };
             if (Attr(e, "unknown6") is { } u) d.Unknown_6h = byte.Parse(u, Inv);
             d.Stride = (ushort)StrideOf(d);
+            try { d.UpdateCountAndStride(); }
+            catch (NotImplementedException) { }
             return d;
         }
 
@@ -1166,16 +1185,17 @@ namespace CodeWalker.GameFiles
         {
             var bytes = vd.VertexBytes ?? Array.Empty<byte>();
             GraphicsBytes += bytes.Length;
-            info = vd.Info ?? info;
             if (Payload)
             {
                 var x = new XElement(name, new XAttribute("encoding", "base64"), new XAttribute("count", vd.VertexCount),
                     new XAttribute("stride", vd.VertexStride), new XAttribute("vertexType", (uint)vd.VertexType),
                     Convert.ToBase64String(bytes));
-                if (!ReferenceEquals(vd.Info, info) || vd.Info == null) x.Add(new XAttribute("info", vd.Info == null ? "none" : "own"));
-                if (vd.Info != null && !ReferenceEquals(vd.Info, info)) x.Add(Layout(vd.Info));
+                // A block whose declaration isn't the buffer's layout keeps its own.
+                if (vd.Info == null) x.Add(new XAttribute("info", "none"));
+                else if (!ReferenceEquals(vd.Info, info)) x.Add(new XAttribute("info", "own"), Layout(vd.Info));
                 return x;
             }
+            info = vd.Info ?? info;
             var text = new StringBuilder("\n");
             int stride = vd.VertexStride > 0 ? vd.VertexStride : info != null ? StrideOf(info) : 0;
             for (int v = 0; v < vd.VertexCount && info != null && (v + 1) * stride <= bytes.Length; v++)
@@ -1287,11 +1307,12 @@ namespace CodeWalker.GameFiles
             bool buffer = x != null && Attr(x, "buffer") != "0";
             if (buffer)
             {
+                var bufferInfo = x.Element("BufferLayout") is { } bl ? (Attr(bl, "null") != null ? null : ReadLayout(bl)) : info;
                 g.VertexBuffer = new VertexBuffer
                 {
                     Data1 = d1,
                     Data2 = d2,
-                    Info = info,
+                    Info = bufferInfo,
                     VertexCount = Attr(x, "vertexCount") is { } vc ? uint.Parse(vc, Inv) : (uint)(main?.VertexCount ?? 0),
                     VertexStride = Attr(x, "vertexStride") is { } vs ? ushort.Parse(vs, Inv) : (ushort)(info != null ? StrideOf(info) : 0),
                 };
@@ -1349,7 +1370,7 @@ namespace CodeWalker.GameFiles
             nameof(Bounds.SphereRadius), nameof(Bounds.Margin), nameof(Bounds.Volume), nameof(Bounds.MaterialIndex),
             nameof(Bounds.Transform), nameof(BoundComposite.Children), nameof(BoundGeometry.CenterGeom),
             nameof(BoundGeometry.Vertices), nameof(BoundGeometry.Polygons), nameof(BoundGeometry.Materials),
-            nameof(BoundGeometry.PolygonMaterialIndices), nameof(BoundShape.Kind),
+            nameof(BoundGeometry.PolygonMaterialIndices), nameof(BoundShape.Kind), nameof(Bounds.Position),
         };
 
         private static string KindOf(Bounds b) => b switch
