@@ -33,10 +33,12 @@ internal static class Program
         if (RuntimeGuard.DebuggerAttached())
         {
             // Under --server there is no window, so the warning goes to standard error.
-            if (args.Contains("--server") || !OperatingSystem.IsWindows())
+            if (args.Contains("--server"))
                 Console.Error.WriteLine("Close the debugger, then open Belvonia Tools.");
-#if WINDOWS
             else
+#if !WINDOWS
+                Console.Error.WriteLine("Close the debugger, then open Belvonia Tools.");
+#else
                 System.Windows.Forms.MessageBox.Show("Close the debugger, then open Belvonia Tools.",
                     "Belvonia Tools",
                     System.Windows.Forms.MessageBoxButtons.OK,

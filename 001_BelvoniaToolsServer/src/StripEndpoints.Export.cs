@@ -22,8 +22,11 @@ public static partial class StripEndpoints
         lock (session.Gate) (yft, hi) = (session.Yft, session.Hi);
         try
         {
-            var result = StripEngine.Apply(new StripInput(yft.Name, yft.Data, hi?.Name, hi?.Data,
-                body.Cuts ?? [], body.Fill, body.Bridges));
+            // Logos alone leave the model uncut, so the session's files go to the logos as they are.
+            var cut = (body.Cuts ?? []).Length > 0 || (body.Emblems ?? []).Length == 0;
+            var result = cut
+                ? StripEngine.Apply(new StripInput(yft.Name, yft.Data, hi?.Name, hi?.Data, body.Cuts ?? [], body.Fill, body.Bridges))
+                : new StripResult(new[] { yft, hi }.OfType<LiveryUpload>().Select(f => new LiveryFile(f.Name, f.Data)).ToList(), 0, 0, []);
             var files = result.Files.ToList();
             var notes = result.Notes.ToList();
 

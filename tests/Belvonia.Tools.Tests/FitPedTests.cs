@@ -25,7 +25,7 @@ public sealed class FitPedGame : IAsyncLifetime
     private bool rootWasEmpty, modelExisted;
     private readonly (bool, string?) keys = (GameKeys.Loaded, GameKeys.Folder);
 
-    private static void Keys(bool loaded, string? at)
+    internal static void Keys(bool loaded, string? at)
     {
         typeof(GameKeys).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, loaded);
         typeof(GameKeys).GetProperty(nameof(GameKeys.Folder))!.SetValue(null, at);
@@ -34,7 +34,7 @@ public sealed class FitPedGame : IAsyncLifetime
     /// <summary>A rigid drawable baked by the fit tools, its height spread over the given span.</summary>
     private static byte[] Ydd(string name, float height)
     {
-        var rnd = new Random(name.GetHashCode(StringComparison.Ordinal) & 0xFFFF);
+        var rnd = new Random(name.Length);
         const int n = 300;
         float[] pos = Enumerable.Range(0, n * 3).Select(i => i % 3 == 2 ? height * (i / 3) / (n - 1) : (float)rnd.NextDouble()).ToArray();
         float[] normals = Enumerable.Repeat(new[] { 0f, 0f, 1f }, n).SelectMany(v => v).ToArray();
@@ -127,5 +127,22 @@ public sealed class FitPedTests(FitPedGame game) : IClassFixture<FitPedGame>
         Assert.True(male.GetProperty("ready").GetBoolean());
         Assert.Equal((4, 2, 1), (male.GetProperty("drawables").GetInt32(), male.GetProperty("textures").GetInt32(), male.GetProperty("anims").GetInt32()));
         Assert.Equal(game.Extracted.GetProperty("folder").GetString(), male.GetProperty("folder").GetString());
+    }
+
+    [Fact]
+    public async Task FitPedEnsure_WithoutAGame_Is400()
+    {
+        var keys = (GameKeys.Loaded, GameKeys.Folder);
+        FitPedGame.Keys(false, null);
+        try
+        {
+            var res = await game.Client.PostAsJsonAsync("/api/fit/ped/ensure", new { gender = "female", force = true });
+            Assert.Equal(System.Net.HttpStatusCode.BadRequest, res.StatusCode);
+            Assert.StartsWith("GTA V wasn't found on this PC.", (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        }
+        finally
+        {
+            FitPedGame.Keys(keys.Item1, keys.Item2);
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using Belvonia.Tools.Core;
 using Belvonia.Tools.Core.Importing;
@@ -18,28 +17,11 @@ namespace Belvonia.Tools.Tests;
 // way Layout calls it: the charted geometries and their depth maps.
 public class LiveryTests
 {
-    // A car made by the program's own converter from a .obj: a body box put on body paint and four
-    // wheel boxes, packed as testcar.yft.
+    // ConvertTests' car (a body box and four wheel boxes) made by the program's own converter,
+    // with the body on body paint, packed as testcar.yft.
     internal static readonly Lazy<byte[]> Converted = new(() =>
     {
-        var text = new StringBuilder();
-        var vertices = 0;
-        void Box(string name, float x0, float y0, float z0, float x1, float y1, float z1)
-        {
-            text.Append("o ").Append(name).Append('\n');
-            for (var i = 0; i < 8; i++)
-                text.Append(FormattableString.Invariant($"v {((i & 1) == 0 ? x0 : x1)} {((i & 2) == 0 ? y0 : y1)} {((i & 4) == 0 ? z0 : z1)}\n"));
-            int[][] faces = [[0, 2, 3, 1], [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5]];
-            foreach (var f in faces)
-                text.Append("f ").Append(string.Join(' ', f.Select(v => v + 1 + vertices))).Append('\n');
-            vertices += 8;
-        }
-        Box("body", -0.9f, -2.2f, 0.3f, 0.9f, 2.2f, 1.5f);
-        Box("wheel_lf", -0.95f, 1.2f, 0f, -0.75f, 1.8f, 0.6f);
-        Box("wheel_rf", 0.75f, 1.2f, 0f, 0.95f, 1.8f, 0.6f);
-        Box("wheel_lr", -0.95f, -1.8f, 0f, -0.75f, -1.2f, 0.6f);
-        Box("wheel_rr", 0.75f, -1.8f, 0f, 0.95f, -1.2f, 0.6f);
-        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = Encoding.UTF8.GetBytes(text.ToString()) });
+        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = ConvertTests.CarObj() });
         using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, new ConvertJob("testcar", 1f, [], ["paint"]))));
         using var data = new MemoryStream();
         zip.GetEntry("stream/testcar.yft")!.Open().CopyTo(data);
@@ -118,9 +100,13 @@ public class LiveryTests
         var response = await host.Client.PostAsJsonAsync($"/api/livery/{id}/layout", new { materials = new[] { paint }, overrides = new Dictionary<string, int>() });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var layout = await response.Content.ReadAsByteArrayAsync();
-        // Each geometry starts with a flag; the painted body's flag is 1 and carries its 12 triangles.
+        // The body comes first: flag 1, one view per triangle, then six coordinates per triangle;
+        // the four wheels after it are not painted (flag 0).
         Assert.Equal(1u, BitConverter.ToUInt32(layout, 0));
-        Assert.True(layout.Length > 4 + 12 + 12 * 6 * 4);
+        Assert.Equal(4 + 12 + 12 * 6 * 4 + 4 * 4, layout.Length);
+        var views = layout[4..16];
+        Assert.Equal(2, views.Count(v => v == 5));
+        Assert.Superset(new HashSet<byte> { 0, 1, 2, 3 }, views.ToHashSet());
     }
 
     [Fact]
@@ -135,11 +121,9 @@ public class LiveryTests
         Assert.True(sheet[128, 128].R > 180 && sheet[128, 128].G < 80);
 
         // Without a .ytd there is no sheet to start from.
-        await LiveryEndpointsRemove(host, id, "testcar.ytd");
+        await host.Client.DeleteAsync($"/api/livery/{id}/files?name=testcar.ytd");
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"/api/livery/{id}/base-sheet")).StatusCode);
     }
-
-    static Task LiveryEndpointsRemove(TestHost host, string id, string name) => host.Client.DeleteAsync($"/api/livery/{id}/files?name={name}");
 
     static async Task<byte[]> Entry(HttpResponseMessage response, string name)
     {

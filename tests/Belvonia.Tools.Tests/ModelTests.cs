@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using Belvonia.Tools.Core.Importing;
 using Belvonia.Tools.Core.Livery;
@@ -11,7 +12,7 @@ using Xunit;
 
 namespace Belvonia.Tools.Tests;
 
-// The jobs that edit a car's model (exhaust, doors, seats, pose, remove, rename), over the
+// The jobs that edit a car's model (exhaust, doors, lights, windows, pose, remove, rename), over the
 // converter's test car, each checked in the numbers of the file they send back.
 public class ModelTests
 {
@@ -26,10 +27,36 @@ public class ModelTests
         return data.ToArray();
     });
 
-    static async Task<(TestHost Host, Guid Id)> Session(Action<WebApplication> map)
+    // The same car with a one-sided glass pane on window_lf and a lamp on headlight_l (light ID 255, as the
+    // converter writes every vertex colour white).
+    internal static readonly Lazy<byte[]> LitCar = new(() =>
+    {
+        var text = new StringBuilder(Encoding.UTF8.GetString(ConvertTests.CarObj()));
+        var vertices = 40;
+        void Box(string name, float x0, float y0, float z0, float x1, float y1, float z1, bool pane = false)
+        {
+            text.Append("o ").Append(name).Append('\n');
+            for (var i = 0; i < 8; i++)
+                text.Append(FormattableString.Invariant($"v {((i & 1) == 0 ? x0 : x1)} {((i & 2) == 0 ? y0 : y1)} {((i & 4) == 0 ? z0 : z1)}\n"));
+            // A pane keeps only its outer (x0) face.
+            foreach (var f in pane ? [[0, 4, 6, 2]] : new[] { new[] { 0, 2, 3, 1 }, [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5] })
+                text.Append("f ").Append(string.Join(' ', f.Select(v => v + 1 + vertices))).Append('\n');
+            vertices += 8;
+        }
+        Box("window_lf", -0.92f, 0.2f, 0.9f, -0.9f, 0.9f, 1.3f, pane: true);
+        Box("headlight_l", -0.6f, 2.2f, 0.6f, -0.3f, 2.25f, 0.75f);
+        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = Encoding.UTF8.GetBytes(text.ToString()) });
+        var job = new ConvertJob("testcar", 1f, [], ["paint", "tire", "tire", "tire", "tire", "glass", "light"]);
+        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, job)));
+        using var data = new MemoryStream();
+        zip.Entries.Single(e => e.FullName == "stream/testcar.yft").Open().CopyTo(data);
+        return data.ToArray();
+    });
+
+    static async Task<(TestHost Host, Guid Id)> Session(Action<WebApplication> map, byte[]? car = null)
     {
         var host = await TestHost.Start(map);
-        var session = host.Get<SirenSessionStore>().Open([("testcar.yft", Car.Value)], [], host.Get<SharedTextureStore>().Textures);
+        var session = host.Get<SirenSessionStore>().Open([("testcar.yft", car ?? Car.Value)], [], host.Get<SharedTextureStore>().Textures);
         return (host, session.Id);
     }
 
@@ -98,17 +125,43 @@ public class ModelTests
         Assert.Equal(70f, MathF.Abs(check.GetProperty("degrees").GetSingle()), 1);
     }
 
+    // The fourth byte of each vertex's first colour in the geometries drawn with the shader.
+    static IEnumerable<byte> ColourMarks(byte[] yft, string shader) =>
+        LiveryEngine.Load(yft, "testcar.yft").Fragment.Drawable.DrawableModels.High.SelectMany(m => m.Geometries)
+            .Where(g => g.Shader.Name.ToString() == shader)
+            .SelectMany(g => Enumerable.Range(0, g.VertexData.VertexCount).Select(v => g.VertexData.GetColour(v, (int)VertexSemantics.Colour0).A));
+
     [Fact]
-    public async Task SeatSave_MovesTheSeatBoneByTheOffset()
+    public async Task LightsSave_RepaintsTheLampsIdInItsVertexColours()
     {
-        var (host, id) = await Session(app => app.MapSeat());
+        var (host, id) = await Session(app => app.MapLights(), LitCar.Value);
         await using var _ = host;
-        var response = await host.Client.PostAsJsonAsync($"/api/seat/{id}/save", new { offsets = new Dictionary<string, float[]> { ["seat_dside_f"] = [0f, -0.1f, 0.05f] } });
+        Assert.All(ColourMarks(LitCar.Value, "vehicle_lightsemissive"), b => Assert.Equal(255, b));
+        var response = await host.Client.PostAsJsonAsync($"/api/lights/{id}/save", new
+        {
+            edits = new[] { new { from = 255, to = 1, min = new[] { -1f, -1f, -1f }, max = new[] { 1f, 1f, 1f } } },
+            paths = new Dictionary<string, string>(),
+        });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 
-        var saved = await response.Content.ReadAsByteArrayAsync();
-        Near(At(Car.Value, "seat_dside_f") + new Vector3(0f, -0.1f, 0.05f), At(saved, "seat_dside_f"));
-        Near(At(Car.Value, "seat_pside_f"), At(saved, "seat_pside_f"));
+        var saved = Entry(await response.Content.ReadAsByteArrayAsync(), "testcar.yft");
+        // Every lamp vertex now carries ID 1 (headlight left); the glass keeps its white.
+        Assert.All(ColourMarks(saved, "vehicle_lightsemissive"), b => Assert.Equal(1, b));
+        Assert.All(ColourMarks(saved, "vehicle_vehglass"), b => Assert.Equal(255, b));
+    }
+
+    [Fact]
+    public async Task WindowsSave_WritesTheTintIntoTheGlass()
+    {
+        var (host, id) = await Session(app => app.MapWindows(), LitCar.Value);
+        await using var _ = host;
+        var response = await host.Client.PostAsJsonAsync($"/api/windows/{id}/save", new { tint = new Dictionary<string, float> { ["WINDOW_LF"] = 0.4f } });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+
+        var saved = Entry(await response.Content.ReadAsByteArrayAsync(), "testcar.yft");
+        // 0.4 of 255, in the fourth colour byte of the pane's four vertices; the lamp is untouched.
+        Assert.Equal(Enumerable.Repeat((byte)102, 4), ColourMarks(saved, "vehicle_vehglass"));
+        Assert.All(ColourMarks(saved, "vehicle_lightsemissive"), b => Assert.Equal(255, b));
     }
 
     static MultipartFormDataContent Form(object edits)
@@ -125,12 +178,13 @@ public class ModelTests
     {
         await using var host = await TestHost.Start(app => app.MapModel());
         // Every bone keeps its pose but three: wheel_lf is lifted 10 cm, the bonnet tilts 0.4 rad
-        // about X, and window_lf moves under door_dside_f, 10 cm out and 20 cm up from it.
+        // about X, and window_lf moves under door_dside_f to (-0.8, 0.5, 1) in the car (ModelEdit
+        // places each bone at its pose position in model space).
         var tilt = Quaternion.RotationAxis(Vector3.UnitX, 0.4f);
         var poses = Bones(Car.Value).Select(b => new
         {
             index = (int)b.Index, name = b.Name, parent = b.Name == "window_lf" ? 1 : (int)b.ParentIndex,
-            position = b.Name == "window_lf" ? [0.1f, 0f, 0.2f] : new[] { b.Translation.X, b.Translation.Y, b.Translation.Z + (b.Name == "wheel_lf" ? 0.1f : 0f) },
+            position = b.Name == "window_lf" ? [-0.8f, 0.5f, 1f] : new[] { b.Translation.X, b.Translation.Y, b.Translation.Z + (b.Name == "wheel_lf" ? 0.1f : 0f) },
             rotation = b.Name == "bonnet" ? [tilt.X, tilt.Y, tilt.Z, tilt.W] : new[] { 0f, 0f, 0f, 1f }, scale = new[] { 1f, 1f, 1f },
         }).ToArray();
         var response = await host.Client.PostAsync("/api/model/pose", Form(new { shown = "testcar.yft", bones = poses }));
@@ -139,8 +193,10 @@ public class ModelTests
         var saved = Entry(await response.Content.ReadAsByteArrayAsync(), "testcar.yft");
         Near(new Vector3(-0.85f, 1.5f, 0.4f), At(saved, "wheel_lf"));
         Near(At(Car.Value, "wheel_rf"), At(saved, "wheel_rf"));
-        Near(At(Car.Value, "door_dside_f") + new Vector3(0.1f, 0f, 0.2f), At(saved, "window_lf"));
-        Assert.Equal("door_dside_f", Bones(saved).Single(b => b.Name == "window_lf").Parent.Name);
+        var window = Bones(saved).Single(b => b.Name == "window_lf");
+        Near(new Vector3(-0.8f, 0.5f, 1f), window.AbsTransform.TranslationVector);
+        Assert.Equal("door_dside_f", window.Parent.Name);
+        Near(new Vector3(-0.8f, 0.5f, 1f) - At(Car.Value, "door_dside_f"), window.Translation);
         var bonnet = Bones(saved).Single(b => b.Name == "bonnet");
         Near(At(Car.Value, "bonnet"), bonnet.AbsTransform.TranslationVector);
         Near(Vector3.Transform(Vector3.UnitY, tilt), Vector3.TransformNormal(Vector3.UnitY, bonnet.AbsTransform));

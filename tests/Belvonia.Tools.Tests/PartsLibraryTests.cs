@@ -159,4 +159,38 @@ public class PartsLibraryTests
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.DeleteAsync($"/api/parts/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync($"/api/parts/{id}/mesh")).StatusCode);
     }
+    // parts-kit-save: the wing placed on the car opened in the car session comes back built into
+    // the car's yft and ytd, beside the request's meta, in one zip.
+    [Fact]
+    public async Task KitSaveBuildsThePlacedPartIntoTheCar()
+    {
+        await using var host = await TestHost.Start(app => { app.MapParts(); app.MapSiren(); });
+        var id = await AddWing(host.Client);
+        var opened = await host.Client.PostAsync("/api/siren", StripJobsTests.Form(("car.yft", StripJobsTests.Car.Yft), ("car.ytd", StripJobsTests.Car.Ytd)));
+        var session = Json(await opened.Content.ReadAsStringAsync()).GetProperty("id").GetString();
+
+        object Body(string part) => new
+        {
+            placements = new[] { new { part, position = new[] { 0f, -2f, 1.6f }, rotation = new[] { 0f, 0f, 0f, 1f }, scale = 1f, bone = "chassis" } },
+            ytd = "car", paths = new Dictionary<string, string> { ["car.yft"] = "stream/car/car.yft" },
+            metas = new[] { new { path = "data/carcols.meta", text = "<CVehicleModelInfoVarGlobal />" } },
+        };
+        var saved = await host.Client.PostAsJsonAsync($"/api/parts/{session}/save", Body(id));
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await saved.Content.ReadAsByteArrayAsync()));
+        Assert.Equal(new[] { "data/carcols.meta", "stream/car/car.yft", "stream/car/car.ytd" }, zip.Entries.Select(e => e.FullName).Order());
+        Assert.Equal("wing_wing", Uri.UnescapeDataString(saved.Headers.GetValues("X-Belvonia-Textures").Single()));
+        using var yft = new MemoryStream();
+        zip.GetEntry("stream/car/car.yft")!.Open().CopyTo(yft);
+        var drawable = Belvonia.Tools.Core.Livery.LiveryEngine.Load(yft.ToArray(), "car.yft").Fragment.Drawable;
+        // The car's 60 triangles and the wing's 12.
+        Assert.Equal(72, drawable.DrawableModels.High.SelectMany(m => m.Geometries).Sum(g => g.IndexBuffer.Indices.Length / 3));
+
+        var gone = await host.Client.PostAsJsonAsync($"/api/parts/{session}/save", Body("wing-00000000"));
+        Assert.Equal("wing-00000000 isn't in the parts library any more.", Json(await gone.Content.ReadAsStringAsync()).GetProperty("error").GetString());
+        // A placement without a whole position is dropped, which leaves nothing to build.
+        var unplaced = await host.Client.PostAsJsonAsync($"/api/parts/{session}/save", new { placements = new[] { new { part = id, position = new[] { 0f, 0f }, rotation = new[] { 0f, 0f, 0f, 1f }, scale = 1f } }, ytd = "car" });
+        Assert.Equal("Place a part on the car first.", Json(await unplaced.Content.ReadAsStringAsync()).GetProperty("error").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await host.Client.PostAsJsonAsync($"/api/parts/{Guid.NewGuid()}/save", Body(id))).StatusCode);
+    }
 }

@@ -59,7 +59,7 @@ public class ReduceTests
         return (host, session, body);
     }
 
-    // Picks the first so many triangles of one geometry, keeping a quarter of them.
+    // Picks the first so many triangles of one geometry; by default a quarter of them is kept.
     static object Request(int geometry, int triangles, float keep = 0.25f, float error = 0.003f) =>
         new { picks = new[] { new { geometry, triangles = Enumerable.Range(0, triangles).ToArray() } }, keep, error };
 

@@ -3,16 +3,18 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Belvonia.Tools.Core.Wheels;
 using Belvonia.Tools.Server;
+using SharpDX;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
 
-// The wheel jobs on a car session (/api/wheels and the widebody arches), over the converter's test car.
+// The wheel jobs on a car session (/api/wheels, and the collision the widebody arches route reads),
+// over the converter's test car.
 public class WheelTests
 {
-    static async Task<(TestHost Host, Guid Id)> Open(Action<WebApplication> map)
+    static async Task<(TestHost Host, Guid Id)> Open()
     {
-        var host = await TestHost.Start(map);
+        var host = await TestHost.Start(app => app.MapWheels());
         var session = host.Get<SirenSessionStore>().Open([("testcar.yft", LiveryTests.Converted.Value)], [], host.Get<SharedTextureStore>().Textures);
         return (host, session.Id);
     }
@@ -22,7 +24,7 @@ public class WheelTests
     [Fact]
     public async Task InspectAndSave_MoveTheEditedWheelOutAndTurnIt()
     {
-        var (host, id) = await Open(app => app.MapWheels());
+        var (host, id) = await Open();
         await using var _ = host;
         var inspected = JsonDocument.Parse(await host.Client.GetStringAsync($"/api/wheels/{id}")).RootElement;
         Assert.Equal(4, inspected.GetProperty("wheels").GetArrayLength());
@@ -39,7 +41,9 @@ public class WheelTests
         var after = WheelEngine.Inspect(await response.Content.ReadAsByteArrayAsync(), "testcar.yft");
         // The left front wheel goes 5 cm further out to the left and tilts; the others stay put.
         Assert.Equal(Wheel(before, "wheel_lf").Position[0] - 0.05f, Wheel(after, "wheel_lf").Position[0], 3);
-        Assert.NotEqual(Wheel(before, "wheel_lf").Rotation, Wheel(after, "wheel_lf").Rotation);
+        // Negative camber tips the wheel's top in, towards +X on the left.
+        var r = Wheel(after, "wheel_lf").Rotation;
+        Assert.True(Vector3.Transform(Vector3.UnitZ, new Quaternion(r[0], r[1], r[2], r[3])).X > 0.05f);
         Assert.Equal(Wheel(before, "wheel_rf").Position, Wheel(after, "wheel_rf").Position);
         // Every collider now takes its tyre's radius, and the body's collision was pushed clear of the wheels.
         Assert.All(after.Wheels, w => Assert.Equal(w.VisualRadius, w.CollisionRadius, 2));
@@ -49,7 +53,7 @@ public class WheelTests
     [Fact]
     public async Task Save_WithNothingToChange_IsRefused()
     {
-        var (host, id) = await Open(app => app.MapWheels());
+        var (host, id) = await Open();
         await using var _ = host;
         var response = await host.Client.PostAsJsonAsync($"/api/wheels/{id}/save", new { wheels = new { }, matchRadius = false, clearCollision = false, clearance = 0f });
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
@@ -57,17 +61,14 @@ public class WheelTests
     }
 
     [Fact]
-    public async Task Arches_ReportTheBodyCollisionWithoutTheWheels()
+    public void Collision_IsTheBodyWithoutTheWheels()
     {
-        var (host, id) = await Open(app => app.MapWidebody());
-        await using var _ = host;
-        var response = await host.Client.GetAsync($"/api/widebody/{id}/arches");
-        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
-        var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("body");
-        // The body box of the test car: 1.8 wide, from Z 0.3 up, with the wheels (down to Z 0) left out.
-        var box = body.EnumerateArray().Select(e => e.GetSingle()).ToArray();
-        Assert.Equal(6, box.Length);
-        Assert.True(box[2] > 0.2f, "body starts at " + box[2]);
-        Assert.Equal(1.8f, box[3] - box[0], 1);
+        // As the widebody arches route reads it: the body's box and its edges, the wheels left out.
+        var (chassis, shell) = WheelEngine.Collision(LiveryTests.Converted.Value, "testcar.yft");
+        // The test car's body box runs from Z 0.3 up, 1.8 wide; the wheels reach down to Z 0.
+        Assert.Equal([-0.9f, -2.2f, 0.3f, 0.9f, 2.2f, 1.5f], chassis.Select(v => MathF.Round(v, 2)));
+        Assert.NotEmpty(shell);
+        Assert.Equal(0, shell.Length % 6);
+        Assert.True(shell.Where((_, i) => i % 3 == 2).Min() >= 0.29f);
     }
 }

@@ -1,8 +1,9 @@
 /*
  * The segmentation step of the livery layout: one side label per surface triangle, and the
  * triangles drawn whole. Small loose parts are taken first and drawn whole, forced panels are set
- * aside, every other triangle is seated on the side it faces, the labelling is then evened out by
- * cost, and a surface the size of a car is finally labelled by its rules.
+ * aside, every other triangle is seated on the side it faces, strips are folded away and regions
+ * moved where that lowers the cost, and a surface the size of a car is finally labelled by its
+ * rules.
  */
 using SharpDX;
 
@@ -70,10 +71,10 @@ public static partial class LiveryEngine
             cost[t * Labels + Views] = s.Areas[t] * (s.Seen[t] != 0 ? HiddenCost : HiddenSeam);
         }
 
-        // Regions move while that lowers the cost, for at most Labels rounds, and the small and
-        // thin strips that are left are then folded into their neighbours.
-        for (int round = 0; round < Labels && MoveRegions(s, cost, labels, locked); round++) { }
+        // The small and thin strips the seating leaves are folded into their neighbours, and whole
+        // regions then move while that lowers the cost, for at most Labels rounds.
         MergeStrips(s, cost, labels, locked);
+        for (int round = 0; round < Labels && MoveRegions(s, cost, labels, locked); round++) { }
 
         // A car-sized surface is labelled again by position and facing, which also splits the
         // bonnet and the boot off the top; a smaller one keeps the labels from the cost.

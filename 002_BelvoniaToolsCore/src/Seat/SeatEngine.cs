@@ -183,7 +183,7 @@ public static class SeatEngine
             }
 
             var moved = new Dictionary<int, Vector3>();   // عظام اللعبة: تبقى بأرقامها، بس نزيح موقعها
-            // Seat offsets are kept apart because the rotation pass adds them back, and they never
+            // Seat offsets are kept apart because they never
             // shift the skinned mesh.
             var movedSeat = new Dictionary<int, Vector3>();
             foreach (var (name, val) in offsets)
@@ -223,7 +223,6 @@ public static class SeatEngine
                 quat.Normalize();
                 // الميل محسوب على موضع المقعد (بعد الأوفست).
                 var p = bone.AbsTransform.TranslationVector;
-                if (movedSeat.TryGetValue(bone.Index, out var extra)) p += extra;
                 SkeletonEdit.Place(bone, p, quat);
             }
 
