@@ -161,9 +161,12 @@ public class LiveryTests
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("1", response.Headers.GetValues("X-Belvonia-Liveries").Single());
 
-        // The rebuilt model opens again, and the dictionary now holds the sign.
-        Assert.Equal("testcar", LiveryEngine.Open(await Entry(response, "testcar.yft"), "testcar.yft").Model);
-        Assert.NotNull(LiveryEngine.ExistingSheetPng(await Entry(response, "testcar.ytd"), "testcar.ytd", "testcar", [], 256));
+        // The body now wears the livery shader with the sign, and the dictionary's old red sheet
+        // gave way to the green sign.
+        var body = LiveryEngine.Open(await Entry(response, "testcar.yft"), "testcar.yft").Materials[paint];
+        Assert.Equal(("vehicle_paint3", "bind"), (body.Shader, body.Mode));
+        using var sheet = Image.Load<Rgba32>(LiveryEngine.ExistingSheetPng(await Entry(response, "testcar.ytd"), "testcar.ytd", "testcar", [], 256)!);
+        Assert.True(sheet[128, 128].G > 150 && sheet[128, 128].R < 80);
 
         // A plan that picks no paint material is refused.
         var none = await host.Client.PostAsync($"/api/livery/{id}/build", new MultipartFormDataContent { { new StringContent("{\"materials\":[]}"), "plan" } });
@@ -286,5 +289,21 @@ public class LiveryTests
         Assert.Equal((byte)LiveryView.Left, sides["p0"]);
         Assert.Equal((byte)LiveryView.Top, sides["p6"]);
         Assert.Equal((byte)LiveryView.Right, sides["p11"]);
+    }
+
+    [Fact]
+    public void Segment_FoldsAThinStripIntoTheSideItBorders()
+    {
+        // A 2 m tall plate facing the left, its front edge bent 50 degrees towards the front as a
+        // strip 4 cm wide. The strip faces the front more (0.77 against 0.64), but it is too thin
+        // for a side of its own.
+        var bend = new Vector3(MathF.Sin(0.87f), MathF.Cos(0.87f), 0);
+        var geom = new Mesh()
+            .Patch("plate", new(0, -0.15f, 0), new(0, 0.3f, 0), new(0, 0, 2), -Vector3.UnitX)
+            .Patch("strip", new(0, 0.15f, 0), bend * 0.04f, new(0, 0, 2), new(-bend.Y, bend.X, 0)).Geom();
+        var sides = Sides(geom, Chart(geom, new()).Views!);
+
+        Assert.Equal((byte)LiveryView.Left, sides["plate"]);
+        Assert.Equal((byte)LiveryView.Left, sides["strip"]);
     }
 }

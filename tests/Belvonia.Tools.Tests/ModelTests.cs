@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Belvonia.Tools.Core.Doors;
 using Belvonia.Tools.Core.Importing;
 using Belvonia.Tools.Core.Livery;
 using Belvonia.Tools.Server;
@@ -16,20 +17,23 @@ namespace Belvonia.Tools.Tests;
 // converter's test car, each checked in the numbers of the file they send back.
 public class ModelTests
 {
-    // testcar.yft built by the converter from ConvertTests.CarObj with its default dummies: a
-    // chassis root at the origin and 37 bones under it (doors, windows, exhaust, seats, wheels...).
-    internal static readonly Lazy<byte[]> Car = new(() =>
+    // testcar.yft built by the converter from a .obj with its default dummies: a chassis root at
+    // the origin and 37 bones under it (doors, windows, exhaust, seats, wheels...).
+    static byte[] Convert(string obj, string[] finishes)
     {
-        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = ConvertTests.CarObj() });
-        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, new ConvertJob("testcar", 1f, [], []))));
+        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = Encoding.UTF8.GetBytes(obj) });
+        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, new ConvertJob("testcar", 1f, [], finishes))));
         using var data = new MemoryStream();
         zip.Entries.Single(e => e.FullName == "stream/testcar.yft").Open().CopyTo(data);
         return data.ToArray();
-    });
+    }
 
-    // The same car with a one-sided glass pane on window_lf and a lamp on headlight_l (light ID 255, as the
-    // converter writes every vertex colour white).
-    internal static readonly Lazy<byte[]> LitCar = new(() =>
+    // ConvertTests.CarObj: a body box and four wheel boxes.
+    static readonly Lazy<byte[]> Car = new(() => Convert(Encoding.UTF8.GetString(ConvertTests.CarObj()), []));
+
+    // The same car with a one-sided glass pane on window_lf and a lamp box on headlight_l (light
+    // ID 255, as the converter writes every vertex colour white).
+    static readonly Lazy<byte[]> LitCar = new(() =>
     {
         var text = new StringBuilder(Encoding.UTF8.GetString(ConvertTests.CarObj()));
         var vertices = 40;
@@ -38,19 +42,13 @@ public class ModelTests
             text.Append("o ").Append(name).Append('\n');
             for (var i = 0; i < 8; i++)
                 text.Append(FormattableString.Invariant($"v {((i & 1) == 0 ? x0 : x1)} {((i & 2) == 0 ? y0 : y1)} {((i & 4) == 0 ? z0 : z1)}\n"));
-            // A pane keeps only its outer (x0) face.
             foreach (var f in pane ? [[0, 4, 6, 2]] : new[] { new[] { 0, 2, 3, 1 }, [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5] })
                 text.Append("f ").Append(string.Join(' ', f.Select(v => v + 1 + vertices))).Append('\n');
             vertices += 8;
         }
         Box("window_lf", -0.92f, 0.2f, 0.9f, -0.9f, 0.9f, 1.3f, pane: true);
         Box("headlight_l", -0.6f, 2.2f, 0.6f, -0.3f, 2.25f, 0.75f);
-        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = Encoding.UTF8.GetBytes(text.ToString()) });
-        var job = new ConvertJob("testcar", 1f, [], ["paint", "tire", "tire", "tire", "tire", "glass", "light"]);
-        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, job)));
-        using var data = new MemoryStream();
-        zip.Entries.Single(e => e.FullName == "stream/testcar.yft").Open().CopyTo(data);
-        return data.ToArray();
+        return Convert(text.ToString(), ["paint", "tire", "tire", "tire", "tire", "glass", "light"]);
     });
 
     static async Task<(TestHost Host, Guid Id)> Session(Action<WebApplication> map, byte[]? car = null)
@@ -123,6 +121,23 @@ public class ModelTests
         Assert.True(drawable.Skeleton.Bones.Items[1].Flags.HasFlag(EBoneFlags.LimitRotation));
         var check = JsonDocument.Parse(Header(response, "X-Belvonia-Checks")).RootElement[0];
         Assert.Equal(70f, MathF.Abs(check.GetProperty("degrees").GetSingle()), 1);
+
+        // A second save rewrites that limit in place rather than adding one.
+        var again = DoorEngine.Apply([("testcar.yft", saved)], [new DoorEdit("door_dside_f", 40f)]);
+        var rewritten = Assert.Single(LiveryEngine.Load(again.Files[0].Data, "testcar.yft").Fragment.Drawable.Joints.RotationLimits);
+        Assert.Equal(40f * MathF.PI / 180f, new[] { rewritten.Min.X, rewritten.Min.Y, rewritten.Min.Z, rewritten.Max.X, rewritten.Max.Y, rewritten.Max.Z }.Max(MathF.Abs), 3);
+    }
+
+    [Theory]
+    [InlineData("wheel_lf", 30f, "wheel_lf is not a door, hood or trunk bone.")]
+    [InlineData("bonnet", 170f, "bonnet needs an angle between -160° and 160°.")]
+    public async Task DoorSave_RefusesWhatIsNotAPanelOrAnAngle(string name, float degrees, string error)
+    {
+        var (host, id) = await Session(app => app.MapDoors());
+        await using var _ = host;
+        var response = await host.Client.PostAsJsonAsync($"/api/doors/{id}/save", new { edits = new[] { new { name, degrees } } });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal(error, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
     }
 
     // The fourth byte of each vertex's first colour in the geometries drawn with the shader.
@@ -164,6 +179,43 @@ public class ModelTests
         Assert.All(ColourMarks(saved, "vehicle_lightsemissive"), b => Assert.Equal(255, b));
     }
 
+    // With a physics part on window_lf (a one-triangle stand-in shape), the glass pane becomes
+    // its collision: a weak-glass mesh of the pane's two triangles, linked along their shared edge,
+    // inside the rebuilt composite box.
+    [Fact]
+    public async Task WindowsSave_RebuildsTheWindowsCollisionFromItsGlass()
+    {
+        var yft = LiveryEngine.Load(LitCar.Value, "testcar.yft");
+        var lod = yft.Fragment.PhysicsLODGroup.PhysicsLOD1;
+        lod.Children.data_items = [.. lod.Children.data_items, new FragPhysTypeChild { BoneTag = 5 }];
+        var old = new BoundGeometry
+        {
+            Type = BoundsType.Geometry, Vertices = [new(-0.1f, -0.1f, -0.1f), new(0.1f, 0.1f, 0.1f), new(0.1f, -0.1f, 0.1f)],
+            Polygons = [new BoundPolygonTriangle { vertIndex1 = 0, vertIndex2 = 1, vertIndex3 = 2 }], Materials = [default], PolygonMaterialIndices = [0],
+            Position = new Vector3(-0.91f, 0.55f, 1.1f),
+        };
+        var composite = (BoundComposite)lod.Bound;
+        composite.Children.data_items = [.. composite.Children.data_items, old];
+        var (host, id) = await Session(app => app.MapWindows(), yft.Save());
+        await using var _ = host;
+
+        var response = await host.Client.PostAsJsonAsync($"/api/windows/{id}/save", new { rebuildCollision = true });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var saved = LiveryEngine.Load(Entry(await response.Content.ReadAsByteArrayAsync(), "testcar.yft"), "testcar.yft");
+        var hull = (BoundComposite)saved.Fragment.PhysicsLODGroup.PhysicsLOD1.Bound;
+        var shape = Assert.IsType<BoundGeometry>(hull.Children.data_items[^1]);
+        Assert.Equal((4, 2), (shape.Vertices.Length, shape.Polygons.Length));
+        var material = Assert.Single(shape.Materials);
+        Assert.Equal((120, EBoundMaterialFlags.FLAG_SEE_THROUGH | EBoundMaterialFlags.FLAG_SHOOT_THROUGH_FX), (material.Type.Index, material.Flags));
+        var (a, b) = (Assert.IsType<BoundPolygonTriangle>(shape.Polygons[0]), Assert.IsType<BoundPolygonTriangle>(shape.Polygons[1]));
+        Assert.Equal((1, 0), (new[] { a.edgeIndex1, a.edgeIndex2, a.edgeIndex3 }.Single(e => e != 0xFFFF), new[] { b.edgeIndex1, b.edgeIndex2, b.edgeIndex3 }.Single(e => e != 0xFFFF)));
+        foreach (var corner in new[] { shape.BoxMin, shape.BoxMax })
+        {
+            var placed = Vector3.TransformCoordinate(corner + shape.CenterGeom, shape.Transform);
+            Assert.True(placed == Vector3.Clamp(placed, hull.BoxMin, hull.BoxMax), $"{placed} is outside {hull.BoxMin} {hull.BoxMax}");
+        }
+    }
+
     static MultipartFormDataContent Form(object edits)
     {
         return new MultipartFormDataContent
@@ -174,7 +226,7 @@ public class ModelTests
     }
 
     [Fact]
-    public async Task Pose_MovesTheBoneAndLeavesTheOthers()
+    public async Task Pose_PlacesTheEditedBonesAndLeavesTheOthers()
     {
         await using var host = await TestHost.Start(app => app.MapModel());
         // Every bone keeps its pose but three: wheel_lf is lifted 10 cm, the bonnet tilts 0.4 rad

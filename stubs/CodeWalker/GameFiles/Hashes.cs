@@ -5,8 +5,41 @@ using System.Text;
 
 namespace CodeWalker.GameFiles
 {
+    /// <summary>
+    /// Shader parameter names the code reads back by name; each value is the lower-case name's
+    /// JenkHash, and any other hash prints as its number.
+    /// </summary>
     public enum MetaName : uint
     {
+        DiffuseSampler = 4059966321,
+        BumpSampler = 1186448975,
+        SpecSampler = 1619499462,
+        DirtSampler = 2124031998,
+        DamageSampler = 3579349756,
+        VolumeSampler = 789275230,
+        EnvironmentSampler = 3317411368,
+        ReflectionSampler = 1016567464,
+        NoiseSampler = 2461808165,
+        bumpiness = 4134611841,
+        dirtColor = 1146381126,
+        dirtLevelMod = 3961814809,
+        emissiveMultiplier = 1592520008,
+        envEffScale = 2431974683,
+        envEffTexTileUV = 3670603239,
+        envEffThickness = 2702504809,
+        matDiffuseColor = 408880252,
+        matMaterialColorScale = 2492093682,
+        specMapIntMask = 4279333149,
+        specularFalloffMult = 2272544384,
+        specularIntensityMult = 4095226703,
+        specularFresnel = 666481402,
+        reflectivePower = 1002989215,
+        detailSettings = 3038654095,
+        HardAlphaBlend = 3913511942,
+        DamageMultiplier = 378227101,
+        DamageTextureOffset = 4318529,
+        DamagedWheelOffsets = 1348413520,
+        BoundRadius = 2230834649,
     }
 
     /// <summary>A 32-bit name hash; prints as the name when JenkIndex knows it.</summary>

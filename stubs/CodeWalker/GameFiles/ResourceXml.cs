@@ -988,6 +988,9 @@ namespace CodeWalker.GameFiles
                 for (var p = b.Parent; p != null && guard < bones.Length; p = p.Parent, guard++) m *= p.AnimTransform;
                 b.AbsTransform = m;
             }
+            // A skeleton read from the fragment XML carries no transforms: both come out model-space,
+            // as Skeleton.BuildTransformations makes them.
+            if (items.All(x => x.Element("AnimTransform") == null && x.Element("AbsTransform") == null)) sk.BuildTransformations();
             if (e.Element("BoneTags") is { } tags)
             {
                 var array = new SkeletonBoneTag[int.Parse(Attr(tags, "count") ?? "0", Inv)];
