@@ -60,46 +60,17 @@ namespace CodeWalker.GameFiles
             _ => VertexComponentType.Float2,
         };
 
-        /// <summary>Whether the declaration helpers' own size table is there to ask.</summary>
-        private static readonly Lazy<bool> SharedSizes = new(() =>
-        {
-            try { VertexComponentTypes.GetSizeInBytes(VertexComponentType.Float3); return true; }
-            catch (NotImplementedException) { return false; }
-        });
-
-        internal static int SizeOf(VertexComponentType t)
-        {
-            if (SharedSizes.Value) return VertexComponentTypes.GetSizeInBytes(t);
-            switch (t)
-            {
-                case VertexComponentType.Half2: return 4;
-                case VertexComponentType.Float2: return 8;
-                case VertexComponentType.Half4: return 8;
-                case VertexComponentType.Float3: return 12;
-                case VertexComponentType.Float4: return 16;
-                case VertexComponentType.UByte4:
-                case VertexComponentType.Colour:
-                case VertexComponentType.RGBA8SNorm: return 4;
-            }
-            return t.ToString() == "Nothing" ? 0 : 4;
-        }
+        internal static int SizeOf(VertexComponentType t) => VertexComponentTypes.GetSizeInBytes(t);
 
         private static bool IsFloat(VertexComponentType t) => t.ToString().StartsWith("Float", StringComparison.Ordinal);
 
         private static bool IsHalf(VertexComponentType t) => t.ToString().StartsWith("Half", StringComparison.Ordinal);
 
-        internal static VertexComponentType TypeOf(VertexDeclaration d, int c) =>
-            (VertexComponentType)(((ulong)d.Types >> (c * 4)) & 0xF);
+        internal static VertexComponentType TypeOf(VertexDeclaration d, int c) => d.GetComponentType(c);
 
-        internal static int OffsetOf(VertexDeclaration d, int c)
-        {
-            int offset = 0;
-            for (int i = 0; i < c; i++)
-                if ((d.Flags & (1u << i)) != 0) offset += SizeOf(TypeOf(d, i));
-            return offset;
-        }
+        internal static int OffsetOf(VertexDeclaration d, int c) => d.GetComponentOffset(c);
 
-        internal static int StrideOf(VertexDeclaration d) => OffsetOf(d, 16);
+        internal static int StrideOf(VertexDeclaration d) => d.GetComponentOffset(16);
 
         private readonly string folder;
         private ShaderFX[] bodyShaders;
@@ -861,12 +832,8 @@ namespace CodeWalker.GameFiles
             }
             else
             {
-                try
-                {
-                    s.ParameterSize = block.ParametersSize;
-                    s.ParameterDataSize = block.ParametersDataSize;
-                }
-                catch (NotImplementedException) { }
+                s.ParameterSize = block.ParametersSize;
+                s.ParameterDataSize = block.ParametersDataSize;
             }
             return s;
         }
@@ -1178,9 +1145,7 @@ namespace CodeWalker.GameFiles
             }
             var d = new VertexDeclaration { Flags = flags, Types = (VertexDeclarationTypes)types };
             if (Attr(e, "unknown6") is { } u) d.Unknown_6h = byte.Parse(u, Inv);
-            d.Stride = (ushort)StrideOf(d);
-            try { d.UpdateCountAndStride(); }
-            catch (NotImplementedException) { }
+            d.UpdateCountAndStride();
             return d;
         }
 
