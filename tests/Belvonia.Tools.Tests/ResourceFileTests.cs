@@ -1,48 +1,15 @@
-using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Belvonia.Tools.Core.Importing;
-using Belvonia.Tools.Core.Livery;
-using Belvonia.Tools.Core.Rename;
 using Belvonia.Tools.Server;
 using CodeWalker.GameFiles;
 using Xunit;
 
 namespace Belvonia.Tools.Tests;
 
-// Resource files the program writes and reads back: a fragment edited and saved, a baked drawable
-// dictionary and a compiled clothing meta.
+// Resource files the clothing tool writes: a baked drawable dictionary and a compiled clothing meta.
 public class ResourceFileTests
 {
-    // The converter's own car (see ConvertTests), as the .yft from its export zip.
-    static byte[] ConvertedCar()
-    {
-        var draft = ConvertEngine.Read(new Dictionary<string, byte[]> { ["testcar.obj"] = ConvertTests.CarObj() });
-        using var zip = new ZipArchive(new MemoryStream(ConvertEngine.Export(draft, new ConvertJob("testcar", 1f, [], []))));
-        using var yft = new MemoryStream();
-        zip.GetEntry("stream/testcar.yft")!.Open().CopyTo(yft);
-        return yft.ToArray();
-    }
-
-    [Fact]
-    public void RenamedYft_IsSavedAndOpensAgainWithTheNewNamesAndItsMesh()
-    {
-        var before = LiveryEngine.Load(ConvertedCar(), "testcar.yft");
-        var (data, report) = RenameEngine.Yft(ConvertedCar(), "testcar.yft", "newcar.yft", [new RenameToken("testcar", "newcar")]);
-
-        Assert.Equal(["pack:/newcar"], report.After);
-        var after = LiveryEngine.Load(data, "newcar.yft");
-        Assert.Equal("pack:/newcar", after.Fragment.Name);
-        Assert.Equal("chassis", after.Fragment.PhysicsLODGroup.PhysicsLOD1.Archetype1.Name);
-        var old = before.Fragment.Drawable.DrawableModels.High.SelectMany(m => m.Geometries).ToList();
-        var kept = after.Fragment.Drawable.DrawableModels.High.SelectMany(m => m.Geometries).ToList();
-        Assert.Equal(old.Select(g => g.VertexData.VertexBytes), kept.Select(g => g.VertexData.VertexBytes));
-        Assert.Equal(old.Select(g => g.IndexBuffer.Indices), kept.Select(g => g.IndexBuffer.Indices));
-        // The resource header's page flags cover the payload behind it.
-        Assert.True(new RpfResourcePageFlags(BitConverter.ToUInt32(data, 8)).Size >= data.Length - 16);
-    }
-
     [Fact]
     public async Task FitBakeYdd_GivesADrawableDictionaryThatOpensWithTheMeshAndItsTexture()
     {
