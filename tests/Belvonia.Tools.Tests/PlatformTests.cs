@@ -13,6 +13,22 @@ public class PlatformTests
     static async Task<JsonElement> Json(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
+    [Theory]
+    [InlineData("--server", "This copy of Belvonia Tools was changed.")]
+    [InlineData("", "The Belvonia Tools window needs Windows. Start it with --server.")]
+    public async Task TheStartStopsAtTheSealOrAsksForTheServer(string args, string said)
+    {
+        // The program itself, as a user starts it: the stamped Guard dll isn't here, so the seal
+        // refuses the headless start, and the window needs Windows.
+        var start = new System.Diagnostics.ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+            $"\"{Path.Combine(AppContext.BaseDirectory, "Belvonia.Tools.dll")}\" {args}") { RedirectStandardError = true, RedirectStandardOutput = true };
+        using var program = System.Diagnostics.Process.Start(start)!;
+        var error = await program.StandardError.ReadToEndAsync();
+        await program.WaitForExitAsync();
+        Assert.Equal(said, error.Trim());
+        Assert.Equal(1, program.ExitCode);
+    }
+
     [Fact]
     public async Task HeadlessStartAnswersHealthBehindTheGateAndRefusesToolsUntilActivated()
     {
