@@ -142,16 +142,7 @@ namespace CodeWalker.GameFiles
         public static ushort CalculateBoneHash(string name)
         {
             if (string.IsNullOrEmpty(name)) return 0;
-            uint h = 0;
-            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name.ToUpperInvariant()))
-            {
-                h += b;
-                h += h << 10;
-                h ^= h >> 6;
-            }
-            h += h << 3;
-            h ^= h >> 11;
-            h += h << 15;
+            uint h = JenkHash.GenHash(name.ToUpperInvariant());
             return (ushort)((h ^ (h >> 16)) & 0xFFFF);
         }
     }
