@@ -48,16 +48,7 @@ public static class WheelEngine
         // serialised with Collision and any other holder of that lock.
         lock (LiveryEngine.Gate)
         {
-            var yft = LiveryEngine.Load(yftData, yftName);
-            var skeleton = yft.Fragment?.Drawable?.Skeleton;
-            var bones = skeleton?.Bones?.Items;
-            if (bones is null || bones.Length == 0)
-                throw new InvalidDataException("الملف ما فيه عظام.");
-            // Describe and Overlap read AbsTransform, so the transforms must be built before any
-            // wheel is measured.
-            skeleton!.BuildTransformations();
-
-            var analysis = LiveryEngine.Analyze(yft);
+            var (yft, _, bones, analysis) = Open(yftData, yftName);
             var wheels = bones.Where(b => b?.Name is not null && WheelName.IsMatch(b.Name)).Select(b => b!).ToList();
             // Only the first physics LOD present is measured, which is PhysicsLOD1 whenever it
             // exists.
@@ -78,14 +69,7 @@ public static class WheelEngine
     {
         lock (LiveryEngine.Gate)
         {
-            var yft = LiveryEngine.Load(yftData, yftName);
-            var skeleton = yft.Fragment?.Drawable?.Skeleton;
-            var bones = skeleton?.Bones?.Items;
-            if (bones is null || bones.Length == 0)
-                throw new InvalidDataException("الملف ما فيه عظام.");
-            skeleton!.BuildTransformations();
-            var analysis = LiveryEngine.Analyze(yft);
-
+            var (yft, skeleton, bones, analysis) = Open(yftData, yftName);
             var pose = new Dictionary<int, (Vector3 offset, Quaternion delta, bool pivot)>();
             foreach (var bone in bones)
             {
@@ -108,6 +92,20 @@ public static class WheelEngine
             if (save.ClearCollision) ClearBody(yft, skeleton, bones, analysis, save.Clearance);
             return yft.Save();
         }
+    }
+
+    // Loads the model with its transforms built and its analysis; call under LiveryEngine.Gate.
+    private static (YftFile Yft, Skeleton Skeleton, Bone[] Bones, LiveryEngine.Analysis Analysis) Open(byte[] yftData, string yftName)
+    {
+        var yft = LiveryEngine.Load(yftData, yftName);
+        var skeleton = yft.Fragment?.Drawable?.Skeleton;
+        var bones = skeleton?.Bones?.Items;
+        if (bones is null || bones.Length == 0)
+            throw new InvalidDataException("الملف ما فيه عظام.");
+        // Describe, Overlap and the save's moves read AbsTransform, so the transforms must be
+        // built before any wheel is measured or moved.
+        skeleton!.BuildTransformations();
+        return (yft, skeleton, bones, LiveryEngine.Analyze(yft));
     }
 
     // The world box of the body's collision, wheels left out.
