@@ -22,12 +22,8 @@ public sealed class SirenSession
         Yfts.Concat(Ytds).Select(f => new { name = f.Name, bytes = (long)f.Data.Length }).ToArray();
 }
 
-// In memory, gone when the process exits. Sessions older than twelve hours are dropped, and at most six are held at once.
-public sealed class SirenSessionStore
+public sealed class SirenSessionStore() : SessionStore<SirenSession>(s => s.Id, s => s.OpenedAt)
 {
-    private readonly Dictionary<Guid, SirenSession> _sessions = new();
-    private readonly object _gate = new();
-
     // The scene is built from the yft without the _hi suffix when there is one, so its model name is the car's.
     public SirenSession Open(IReadOnlyList<(string Name, byte[] Data)> yfts, IReadOnlyList<(string Name, byte[] Data)> ytds, SharedTextures shared)
     {
@@ -36,22 +32,6 @@ public sealed class SirenSessionStore
         // Parsing happens before any lock is taken; if it throws, nothing is stored.
         SirenScene scene = SirenEngine.Open(main.Data, main.Name, ytds, shared);
         var s = new SirenSession { Id = Guid.NewGuid(), Scene = scene, Yfts = yfts, Ytds = ytds, OpenedAt = DateTimeOffset.UtcNow };
-        lock (_gate)
-        {
-            foreach (Guid g in _sessions.Where(p => DateTimeOffset.UtcNow - p.Value.OpenedAt > TimeSpan.FromHours(12)).Select(p => p.Key).ToArray()) _sessions.Remove(g);
-            while (_sessions.Count >= 6) _sessions.Remove(_sessions.OrderBy(p => p.Value.OpenedAt).First().Key);
-            _sessions[s.Id] = s;
-        }
-        return s;
-    }
-
-    public SirenSession? Find(Guid id)
-    {
-        lock (_gate) return _sessions.TryGetValue(id, out var s) ? s : null;
-    }
-
-    public void Close(Guid id)
-    {
-        lock (_gate) _sessions.Remove(id);
+        return Keep(s);
     }
 }

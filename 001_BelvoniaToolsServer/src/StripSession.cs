@@ -34,33 +34,13 @@ public sealed class StripSession
     }
 }
 
-// In memory, gone when the process exits. Sessions older than twelve hours are dropped, and at most six are held at once.
-public sealed class StripSessionStore
+public sealed class StripSessionStore() : SessionStore<StripSession>(s => s.Id, s => s.OpenedAt)
 {
-    private readonly Dictionary<Guid, StripSession> _sessions = new();
-    private readonly object _gate = new();
-
     public StripSession Open(LiveryUpload yft, LiveryUpload? hi, List<(string Name, byte[] Data)> ytds, SharedTextures shared)
     {
         // Parsing happens before any lock is taken; if it throws, nothing is stored.
         StripScene scene = StripEngine.Open(yft.Data, yft.Name, ytds, shared);
         var s = new StripSession { Id = Guid.NewGuid(), Yft = yft, Hi = hi, Scene = scene, Ytds = ytds, OpenedAt = DateTimeOffset.UtcNow };
-        lock (_gate)
-        {
-            foreach (Guid g in _sessions.Where(p => DateTimeOffset.UtcNow - p.Value.OpenedAt > TimeSpan.FromHours(12)).Select(p => p.Key).ToArray()) _sessions.Remove(g);
-            while (_sessions.Count >= 6) _sessions.Remove(_sessions.OrderBy(p => p.Value.OpenedAt).First().Key);
-            _sessions[s.Id] = s;
-        }
-        return s;
-    }
-
-    public StripSession? Find(Guid id)
-    {
-        lock (_gate) return _sessions.TryGetValue(id, out var s) ? s : null;
-    }
-
-    public void Close(Guid id)
-    {
-        lock (_gate) _sessions.Remove(id);
+        return Keep(s);
     }
 }
