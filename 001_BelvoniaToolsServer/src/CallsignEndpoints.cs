@@ -110,7 +110,8 @@ public static class CallsignEndpoints
             // to the next one.
             var metas = (body.Metas ?? [])
                 .Where(m => !string.IsNullOrWhiteSpace(m.Path) && m.Text != null && m.Text.Length < 4_000_000)
-                .ToDictionary(m => m.Path, m => m.Text!, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(m => m.Path, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Last().Text!, StringComparer.OrdinalIgnoreCase);
 
             // where each file sits in the pack
             var paths = new Dictionary<string, string>(body.Paths ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);

@@ -65,6 +65,7 @@ public class CallsignTests
     public async Task CallsignSavePacksThePartTexturesAndKitThenReadsThePartBack()
     {
         await using var host = await TestHost.Start(app => app.MapCallsign());
+        const string variations = "<CVehicleModelInfoVariation><variationData><Item><modelName>belv</modelName><kits><Item>999_belv_modkit</Item></kits></Item></variationData></CVehicleModelInfoVariation>";
         var body = new
         {
             cars = new[]
@@ -87,7 +88,9 @@ public class CallsignTests
             },
             metas = new[]
             {
-                new { path = "belv/carvariations.meta", text = "<CVehicleModelInfoVariation><variationData><Item><modelName>belv</modelName><kits><Item>999_belv_modkit</Item></kits></Item></variationData></CVehicleModelInfoVariation>" },
+                new { path = "belv/carvariations.meta", text = variations },
+                // The same file again under another letter case: the last copy is taken.
+                new { path = "BELV/carvariations.meta", text = variations },
                 new { path = "belv/carcols.meta", text = "<CVehicleModelInfoVarGlobal><Kits><Item><kitName>999_belv_modkit</kitName><id value=\"999\" /><kitType>MKT_SPECIAL</kitType><visibleMods /><linkMods /><statMods /><slotNames /><liveryNames /></Item></Kits></CVehicleModelInfoVarGlobal>" },
             },
         };
