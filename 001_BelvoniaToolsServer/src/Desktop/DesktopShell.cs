@@ -67,6 +67,7 @@ internal static class DesktopShell
                 if (form is null || form.IsDisposed) return;
                 form.BeginInvoke(new Action(() =>
                 {
+                    app.StopAsync().GetAwaiter().GetResult();
                     try { gate.ReleaseMutex(); } catch (ApplicationException) { }
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                         Application.ExecutablePath) { UseShellExecute = true });
