@@ -71,7 +71,7 @@ public static partial class LiveryEndpoints
             // Only a plain YFT adds this notice, and HiYft uploads pass without one.
             if (uploads.Any(u => u.Kind == LiveryFileKind.Yft))
                 skipped.Add("Main YFT is already open. Clear it to start a new car.");
-            foreach (var upload in uploads.Where(u => u.Kind != LiveryFileKind.Unknown))
+            foreach (var upload in uploads.Where(u => u.Kind != LiveryFileKind.Unknown && u.Kind != LiveryFileKind.Yft))
                 LiverySessionStore.Add(session, upload);
 
             // Returns the session's whole file list after the additions, not just the new files.

@@ -75,6 +75,7 @@ public class LiveryTests
             Files(("testcar.ytd", Ytd()), ("other.yft", Converted.Value)))).Content.ReadAsStringAsync()).RootElement;
         Assert.Contains(added.GetProperty("files").EnumerateArray(), f => f.GetProperty("name").GetString() == "testcar.ytd");
         Assert.Contains("already open", added.GetProperty("skipped")[0].GetString());
+        Assert.DoesNotContain(added.GetProperty("files").EnumerateArray(), f => f.GetProperty("name").GetString() == "other.yft");
         var removed = await host.Client.DeleteAsync($"/api/livery/{id}/files?name=testcar.ytd");
         Assert.DoesNotContain("testcar.ytd", await removed.Content.ReadAsStringAsync());
 
