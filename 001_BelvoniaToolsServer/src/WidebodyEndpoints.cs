@@ -31,6 +31,10 @@ public static class WidebodyEndpoints
         app.MapGet("/api/widebody/{sessionId:guid}/arches",
             (Guid sessionId, SirenSessionStore sessions, ILogger<SirenSessionStore> logger) =>
         {
+            // Drop the arches of sessions that have ended.
+            foreach (var id in Found.Keys)
+                if (sessions.Find(id) == null) Found.TryRemove(id, out _);
+
             var session = sessions.Find(sessionId);
             if (session == null) return Results.NotFound(new { error = "The session ended. Open the car again." });
 
