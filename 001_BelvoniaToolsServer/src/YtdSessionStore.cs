@@ -45,17 +45,22 @@ public sealed class YtdSessionStore
 
     public byte[] Preview(YtdSession session, int index, int maxEdge = 192)
     {
+        byte[]? working = null;
         if (maxEdge > 0)
         {
             // Sizes of zero or below are never cached. Rendering runs outside the lock, so
             // concurrent requests for one index may both render, and the last one stored wins.
             lock (session.Gate)
+            {
                 if (session.Previews.TryGetValue(index, out var cached)) return cached;
+                working = session.Working;
+            }
         }
         var png = YtdEngine.PreviewPng(session.File.File, index, maxEdge);
         // Only thumbnails are kept.
         if (maxEdge > 0)
-            lock (session.Gate) session.Previews[index] = png;
+            lock (session.Gate)
+                if (ReferenceEquals(working, session.Working)) session.Previews[index] = png;
         return png;
     }
 
