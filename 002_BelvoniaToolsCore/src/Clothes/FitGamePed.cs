@@ -309,12 +309,12 @@ public static class FitGamePed
         {
             try
             {
-                // The output file keeps the archive entry name, including any "prefix^" part.
-                // Later name matching strips that part with LastIndexOf('^').
+                // The output file takes the archive entry name without any "prefix^" part, so
+                // the slot name patterns used later match it.
                 var ydd = rpf.GetFile<YddFile>(e);
                 var raw = ydd?.Save();
                 if (raw is null || raw.Length == 0) continue;
-                File.WriteAllBytes(Path.Combine(outDir, e.Name), raw);
+                File.WriteAllBytes(Path.Combine(outDir, LodBase(e.Name) + Path.GetExtension(e.Name)), raw);
                 drawables++;
             }
             catch (Exception ex)
