@@ -451,9 +451,9 @@ public static class DlcEngine
     /// <summary>Put every pack file where FiveM loads it, using content.xml where the pack says, and record the decision.</summary>
     private static void Classify(Opened pack, string? sub, List<DlcIssue> issues)
     {
-        // Keys are the normalised content.xml paths; ToDictionary throws if the same path is
-        // listed twice.
-        var types = pack.Content.ToDictionary(c => c.Path, c => c.Type);
+        // Keys are the normalised content.xml paths; when the same path is listed twice, the
+        // first listing's type is kept.
+        var types = pack.Content.GroupBy(c => c.Path).ToDictionary(g => g.Key, g => g.First().Type);
         // Only merged packs get a subfolder, so their stream, data and audio targets can't collide
         // with another pack's.
         string prefix = sub == null ? "" : sub + "/";
