@@ -502,8 +502,8 @@ public static class DoorEngine
                 joints.RotationLimits = kept.ToArray();
                 var bytes = yft.Save();
                 files.Add(new LiveryFile(Path.GetFileName(name), bytes));
-                // The notice is added only while no warning has been recorded yet.
-                if (mixed && warnings.Count == 0)
+                // The notice is added only once, however many files lock extra axes.
+                if (mixed && !warnings.Contains("Extra hinge axes were locked so each panel swings on one axis."))
                     warnings.Add("Extra hinge axes were locked so each panel swings on one axis.");
 
                 // Read it back, so what we report is what was written.
