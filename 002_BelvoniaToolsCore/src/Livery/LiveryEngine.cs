@@ -668,6 +668,7 @@ public static partial class LiveryEngine
     {
         // Up to Labels rounds. Regions are recomputed each round because a merge can join regions,
         // and the loop stops early once a round moves nothing.
+        Span<double> fed = stackalloc double[Labels];
         for (int round = 0; round < Labels; round++)
         {
             bool changed = false;
@@ -684,7 +685,6 @@ public static partial class LiveryEngine
                 // region's outer outline. fed[l] collects the part of that outline shared with
                 // label l.
                 double own = 0;
-                Span<double> fed = stackalloc double[Labels];
                 fed.Clear();
                 foreach (int t in region.Tris)
                 {
@@ -2735,10 +2735,10 @@ public static partial class LiveryEngine
             }
 
             (byte sheet, float u, float v) = vertexSheet[i];
-            // A vertex on a sheet below Views that has a placement gets its coordinates through
-            // that placement; every other vertex gets Reserved for both.
+            // A vertex on a sheet other than Views that has a placement gets its coordinates
+            // through that placement; every other vertex gets Reserved for both.
             float outU = Reserved, outV = Reserved;
-            if (sheet < Views && views[sheet] is { } placement)
+            if (sheet != Views && sheet < views.Length && views[sheet] is { } placement)
             {
                 (outU, outV) = placement.Apply(u, v);
             }
