@@ -185,15 +185,17 @@ public sealed class MetaDoc
         t = Regex.Replace(t, @"<!--(.*?)-->", m => "<!--" + Regex.Replace(m.Groups[1].Value, "-{2,}", "-") + "-->", RegexOptions.Singleline);
 
         // Cuts everything after the last close tag of the root.
-        var rootTag = Regex.Match(t, @"<([A-Za-z_][\w.]*)[\s>]");
+        var rootTag = Regex.Match(t, @"<!--.*?-->|<\?.*?\?>|<([A-Za-z_][\w.]*)[\s>]", RegexOptions.Singleline);
         while (rootTag.Success && (rootTag.Value.StartsWith("<?") || rootTag.Value.StartsWith("<!")))
             rootTag = rootTag.NextMatch();
         if (rootTag.Success)
         {
             var name = rootTag.Groups[1].Value;
             var close = t.LastIndexOf("</" + name + ">", StringComparison.Ordinal);
-            if (close > 0)
-                t = t[..(close + name.Length + 3)] + "\n";
+            var end = close + name.Length + 3;
+            // Only text other than whitespace counts as damage; the cut keeps the file's line ending.
+            if (close > 0 && !string.IsNullOrWhiteSpace(t[end..]))
+                t = t[..end] + (t.Contains("\r\n") ? "\r\n" : "\n");
         }
 
         try { XDocument.Parse(t); }
