@@ -321,6 +321,10 @@ public sealed class MetaTests : IAsyncLifetime
         var problems = Check([.. Car(("vehicles.meta", "LAYOUT_STANDARD", "LAYOUT_BELCAR")), layouts]);
         Assert.DoesNotContain(problems, p => p.Code == "layout");
         Assert.Equal("error", Find(problems, "vehiclelayouts.meta isn't in files {} and has no data_file").Severity);
+
+        // One that doesn't load can't show whether a car uses it, so loading it stays needed.
+        var broken = layouts with { Text = layouts.Text.Replace("</Name>", "") };
+        Assert.Equal("error", Find(Check([.. Car(), broken]), "vehiclelayouts.meta isn't in files {} and has no data_file").Severity);
     }
 
     [Fact]

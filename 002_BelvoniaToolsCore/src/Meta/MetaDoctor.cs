@@ -848,9 +848,9 @@ public static class MetaDoctor
             var why = !covered && !listed ? "isn't in files {} and has no data_file"
                     : !covered ? "has no data_file line"
                     : "isn't in files {}";
-            // Non-layout data files are always needed. A layouts file is needed only when a
-            // vehicle here uses one of its layouts; otherwise the problem is a tip.
-            var needed = doc.Kind != MetaKind.Layouts || LayoutsInUse(set, doc);
+            // Non-layout data files are always needed. A layouts file is needed when it didn't
+            // load or a vehicle here uses one of its layouts; otherwise the problem is a tip.
+            var needed = doc.Kind != MetaKind.Layouts || doc.Doc is null || LayoutsInUse(set, doc);
             add(needed ? "error" : "tip", "manifest", manifest, wrongType?.Line ?? 0, null, $"{doc.Name} {why}",
                 wrongType is not null
                     ? $"It is loaded as {wrongType.Type} but it is a {type}. FiveM reads it as the wrong kind."
