@@ -585,6 +585,18 @@ public static class MetaEditor
             {
                 Xml.Insert(kits, new XElement("Item", name));
             }
+
+            foreach ((MetaDoc varDoc, XElement varItem) in set.VariationItems().ToList())
+            {
+                foreach (XElement other in varItem.Element("kits")?.Elements("Item").ToList() ?? [])
+                {
+                    if (other.Parent != kits && MetaSet.Same(other.Value.Trim(), previous))
+                    {
+                        touched.Add(varDoc);
+                        other.Value = name;
+                    }
+                }
+            }
         }
         else
         {
@@ -1286,8 +1298,9 @@ $@"<Item>
 
         // Only the missing lines are written, followed by a blank line when anything was added; a
         // manifest that already has both lines is left unchanged.
-        string header = (info.HasFxVersion ? "" : "fx_version 'cerulean'\n") + (info.HasGame ? "" : "game 'gta5'\n");
-        doc.Text = header + (header.Length > 0 ? "\n" : "") + doc.Text;
+        string nl = doc.Text.Contains("\r\n") ? "\r\n" : "\n";
+        string header = (info.HasFxVersion ? "" : "fx_version 'cerulean'" + nl) + (info.HasGame ? "" : "game 'gta5'" + nl);
+        doc.Text = header + (header.Length > 0 ? nl : "") + doc.Text;
     }
 
     // ----- manifest ---------------------------------------------------------
