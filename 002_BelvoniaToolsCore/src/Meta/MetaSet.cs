@@ -283,7 +283,7 @@ public sealed class MetaSet
             // Every quoted string on a matching line is taken, so file('a', 'b') yields both a and
             // b.
             if (inFiles || Regex.IsMatch(code, @"^\s*file\s*\(?\s*['""]"))
-                foreach (Match f in Regex.Matches(code.Replace("files", ""), @"['""]([^'""]+)['""]"))
+                foreach (Match f in Regex.Matches(code, @"['""]([^'""]+)['""]"))
                     files.Add(f.Groups[1].Value);
             // The block is closed only after collecting, so entries on the closing line are still
             // kept.
