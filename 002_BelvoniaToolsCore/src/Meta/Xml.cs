@@ -41,7 +41,7 @@ public static class Xml
         // The unit is the child's indent minus the parent's: "  " and "    " give "  ", "\t" and
         // "\t\t" give "\t". Otherwise the indent of the root's second descendant decides: a tab if
         // it starts with one, else two spaces.
-        if (element.Elements().FirstOrDefault() is { } child)
+        if (element.Elements().FirstOrDefault() is { } child && child.PreviousNode is XText lead && lead.Value.Contains('\n'))
         {
             var childIndent = IndentOf(child);
             var parentIndent = IndentOf(element);
