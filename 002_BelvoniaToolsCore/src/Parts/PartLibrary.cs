@@ -28,8 +28,8 @@ public sealed class PartLibrary
     /// </summary>
     private readonly object _gate = new();
     /// <summary>
-    /// Parsed scenes by part id, already scaled; Scene keeps at most six, though Add inserts
-    /// without checking that cap.
+    /// Parsed scenes by part id, already scaled; Scene and Add keep at most six, dropping one
+    /// entry before inserting when the cap is reached.
     /// </summary>
     private readonly Dictionary<string, Z3dScene> _scenes = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
@@ -208,6 +208,7 @@ public sealed class PartLibrary
             // The sidecar is written last; List only shows a part once its model file and sidecar
             // both exist.
             File.WriteAllText(Path.Combine(Folder, id + ".json"), JsonSerializer.Serialize(info, Json));
+            if (_scenes.Count >= 6) _scenes.Remove(_scenes.Keys.First());
             _scenes[id] = scene;
         }
 
