@@ -38,10 +38,10 @@ public class SafetyTests
         indices = new[] { 0, 1, 2, 0, 2, 3 },
     };
 
-    static async Task<(TestHost, Guid)> Open()
+    static async Task<(TestHost, Guid)> Open(byte[]? yft = null)
     {
         var host = await TestHost.Start(app => app.MapSafety());
-        var session = host.Get<StripSessionStore>().Open(new LiveryUpload("car.yft", LiveryFileKind.Yft, StripJobsTests.Car.Yft), null,
+        var session = host.Get<StripSessionStore>().Open(new LiveryUpload("car.yft", LiveryFileKind.Yft, yft ?? StripJobsTests.Car.Yft), null,
             [("car.ytd", StripJobsTests.Car.Ytd)], host.Get<SharedTextureStore>().Textures);
         return (host, session.Id);
     }
@@ -86,6 +86,23 @@ public class SafetyTests
         Assert.Contains(ytd.TextureDict.Textures.data_items, t => t.Name == "belvonia_siren_ff0000");
         Assert.Contains("<sirenSettings value=\"100\"", Encoding.UTF8.GetString(changed["data/carvariations.meta"]));
         Assert.Contains(changed.Keys, k => k.EndsWith("carcols.meta"));
+    }
+
+    // A rigid car has no model on the new siren bone: the lamp goes into a new model that takes
+    // its vertex layout from the car's other models.
+    [Fact]
+    public async Task SavePutsTheLampOfARigidCarInANewModel()
+    {
+        var rigid = LiveryEngine.Load(StripJobsTests.Car.Yft, "car.yft");
+        foreach (var model in rigid.Fragment.Drawable.DrawableModels.High) model.HasSkin = 0;
+        var (host, id) = await Open(rigid.Save());
+        await using var _ = host;
+        var saved = await Save(host, id, JsonSerializer.Serialize(new { lights = new[] { Lamp(1) } }));
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        var file = (await Json(saved)).GetProperty("changed").EnumerateArray().Single(c => c.GetProperty("path").GetString() == "car.yft");
+        var yft = LiveryEngine.Load(Convert.FromBase64String(file.GetProperty("data").GetString()!), "car.yft");
+        var siren = Array.FindIndex(yft.Fragment.Drawable.Skeleton.Bones.Items, b => b.Name == "siren1");
+        Assert.Contains(yft.Fragment.Drawable.DrawableModels.High, m => m.BoneIndex == siren && m.Geometries.Length == 1);
     }
 
     // The save's refusals: an ended session, a broken payload, no lights, and a lamp the engine won't take.

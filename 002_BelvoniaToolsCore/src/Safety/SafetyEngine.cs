@@ -540,15 +540,19 @@ public static class SafetyEngine
         Matrix toModel,
         XElement shaders)
     {
-        // The template comes from the model's own geometries and the shader list, so a model with
-        // none has nothing to copy a layout from.
+        // The template comes from the model's own geometries and the shader list. A model with
+        // none, such as a new copy, takes the layout from the first model beside it that has some.
         var geometries = model.Element("Geometries")!;
-        if (!geometries.Elements("Item").Any())
+        XElement? source = geometries.Elements("Item").Any()
+            ? geometries
+            : model.Parent?.Elements("Item").Select(m => m.Element("Geometries"))
+                .FirstOrDefault(g => g != null && g.Elements("Item").Any());
+        if (source == null)
         {
             throw new InvalidDataException("The car's model has no geometry to copy the vertex layout from.");
         }
 
-        geometries.Add(Geometry(shape, PartsEngine.Template(geometries, shaders, "vehicle_lightsemissive"),
+        geometries.Add(Geometry(shape, PartsEngine.Template(source, shaders, "vehicle_lightsemissive"),
             shader, bone, toModel));
     }
 
