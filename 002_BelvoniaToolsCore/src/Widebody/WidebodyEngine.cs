@@ -294,10 +294,11 @@ public static class WidebodyEngine
         // Where a corner has more than one wheel, combine their traces by angle: the
         // outermost reach and the average position. Sorted by angle, highest first.
         var dict = new SortedDictionary<float, float[]>(Comparer<float>.Create((a, b) => b.CompareTo(a)));
+        var counts = new Dictionary<float, int>();
         foreach (var t in traces)
             foreach (var (ang, p) in t)
-                if (!dict.TryGetValue(ang, out var old)) dict[ang] = p;
-                else dict[ang] = [Math.Max(old[0], p[0]), (old[1] + p[1]) / 2, (old[2] + p[2]) / 2];
+                if (!dict.TryGetValue(ang, out var old)) { dict[ang] = p; counts[ang] = 1; }
+                else { int c = ++counts[ang]; dict[ang] = [Math.Max(old[0], p[0]), old[1] + (p[1] - old[1]) / c, old[2] + (p[2] - old[2]) / c]; }
         return dict.Values.ToList();
     }
 
