@@ -241,8 +241,8 @@ public static class WindowsEngine
         // 1. bones: a stock name in the wrong case first; known aliases of stock names second; and only
         //    then, for glass on a bone no name gives away, a rename taken from where it sits on the car.
         var named = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Priority per bone: case-only correction, then alias table, then position guess. Bones
-        // whose names start with "door_" and bones with no glass triangles are never guessed.
+        // Priority per bone: case-only correction, then alias table, then position guess. Only
+        // bones named window* or windscreen* that carry glass triangles are guessed.
         for (int b = 0; b < bones.Length; b++)
         {
             string? name = bones[b]?.Name;
@@ -253,7 +253,7 @@ public static class WindowsEngine
             // so it is planned as a rename to "window_lf".
             if (StockBones.Contains(want) && !string.Equals(name, want, StringComparison.Ordinal)) to = want;
             else if (BoneAliases.TryGetValue(want, out string? alias)) to = alias;
-            else if (!StockBones.Contains(want) && !want.StartsWith("door_", StringComparison.Ordinal)
+            else if (!StockBones.Contains(want) && (want.StartsWith("window", StringComparison.Ordinal) || want.StartsWith("windscreen", StringComparison.Ordinal))
                      && glassAt is not null && glassAt.TryGetValue(b, out var tris) && tris.Count > 0)
                 to = GuessStockBone(PaneCenter(tris), stock);
             // The rename must change the name and must not reuse a target already planned. Its
@@ -439,6 +439,7 @@ public static class WindowsEngine
             weldPasses++;
         }
         var normals = new Vector3[verts.Count];
+        var paneCenter = Vector3.Zero;
         foreach (var (a, b, c) in tris)
         {
             // Each face adds its normalized normal, so every face weighs the same regardless of
@@ -446,11 +447,14 @@ public static class WindowsEngine
             var n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
             if (n.LengthSquared() < 1e-12f) continue;
             n.Normalize(); normals[a] += n; normals[b] += n; normals[c] += n;
+            paneCenter += Vector3.Dot(n, paneCenter) < 0 ? -n : n;
         }
-        var paneCenter = Vector3.Zero;
-        // The face normals summed and normalized give one average direction for the whole pane,
-        // held in paneCenter. When everything cancels, UnitX is used instead.
-        foreach (var n in normals) paneCenter += n;
+        // The face normals, each turned to agree with the running sum, give one average direction
+        // for the whole pane, held in paneCenter and pointed away from the vehicle origin. When
+        // everything cancels, UnitX is used instead.
+        var paneMid = Vector3.Zero;
+        foreach (var v in verts) paneMid += v;
+        if (Vector3.Dot(paneCenter, paneMid) < 0) paneCenter = -paneCenter;
         if (paneCenter.LengthSquared() > 1e-12f) paneCenter.Normalize(); else paneCenter = Vector3.UnitX;
         var outVerts = new Vector3[verts.Count];
         for (int i = 0; i < verts.Count; i++)
