@@ -117,8 +117,8 @@ public static class YtdEngine
             // duplicates collapse, e.g. [2, 2, -1] removes only slot 2.
             var remove = indices.Where(i => i >= 0).Distinct().ToHashSet();
             if (remove.Count == 0) throw new InvalidOperationException("حدد صور أول.");
-            // Positions are counted after TexturesOf has dropped null slots.
-            var kept = TexturesOf(file).Where((_, i) => !remove.Contains(i)).ToList();
+            // Positions are raw slot indices, counted before null slots are dropped.
+            var kept = (file.TextureDict?.Textures?.data_items ?? Array.Empty<CodeWalker.GameFiles.Texture>()).Where((texture, i) => texture is not null && !remove.Contains(i)).ToList();
             (file.TextureDict ??= new CodeWalker.GameFiles.TextureDictionary()).BuildFromTextureList(kept);
             return Inspect(file);
         }
@@ -166,9 +166,9 @@ public static class YtdEngine
             replacement.Usage = usage;
             // An unnamed original falls back to tex_<index>, the same label InfoAt shows.
             Named(replacement, current.Name ?? $"tex_{index}", usage);
-            var textures = TexturesOf(file);
+            var textures = file.TextureDict!.Textures!.data_items.ToList();
             textures[index] = replacement;
-            file.TextureDict.BuildFromTextureList(textures);
+            file.TextureDict.BuildFromTextureList(textures.Where(texture => texture is not null).ToList());
             return Inspect(file);
         }
     }
