@@ -70,7 +70,8 @@ public static class UnitEndpoints
 
             var metas = (body.Metas ?? [])
                 .Where(m => !string.IsNullOrWhiteSpace(m.Path) && m.Text != null && m.Text.Length < 4_000_000)
-                .ToDictionary(m => m.Path, m => m.Text!, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(m => m.Path, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Last().Text!, StringComparer.OrdinalIgnoreCase);
             var paths = new Dictionary<string, string>(body.Paths ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
             var files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             var notes = new List<string>();
