@@ -103,7 +103,7 @@ public static class FitApparelPack
             notes.Add($"Drawable renumbered {draw:000} → 000 (addon packs must start at 000 with no gaps).");
         draw = 0;
         // Values below 1 become 1 and values above 26 become 26, so 40 yields 26 texture entries.
-        var texN = Math.Clamp(req.TextureCount < 1 ? 1 : req.TextureCount, 1, 26);
+        var textureCount = Math.Clamp(req.TextureCount < 1 ? 1 : req.TextureCount, 1, 26);
         // Any suffix other than "u" or "r" falls back to "u". "r" selects outfit id 17 and texture
         // tag "whi", while "u" selects 1 and "uni".
         var race = (req.RaceSuffix ?? "u").Trim().ToLowerInvariant();
@@ -111,12 +111,12 @@ public static class FitApparelPack
         if (!raceOk)
             race = "u";
         var outfitId = race == "r" ? 17 : 1;
-        var ysw = race == "r" ? "whi" : "uni";
+        var textureTag = race == "r" ? "whi" : "uni";
 
-        string fileB;
-        string fileD;
-        string xmlM;
-        string texLabel;
+        string drawableStem;
+        string textureStem;
+        string streamPrefix;
+        string fullDlcName;
 
         // Clamping to the table picked by Kind keeps the later index lookups in range, for example
         // slot 20 becomes 11 for a component and 10 for a prop.
@@ -124,40 +124,40 @@ public static class FitApparelPack
         if (isProp)
         {
             var anchor = PropKeys[slot];
-            fileB = $"{anchor}_{draw:000}";
-            fileD = $"{anchor}_diff_{draw:000}_a";
-            xmlM = $"{ped}_p_{c}";
-            texLabel = $"{ped}_p_{c}";
+            drawableStem = $"{anchor}_{draw:000}";
+            textureStem = $"{anchor}_diff_{draw:000}_a";
+            streamPrefix = $"{ped}_p_{c}";
+            fullDlcName = $"{ped}_p_{c}";
         }
         else
         {
             var comp = CompKeys[slot];
-            fileB = $"{comp}_{draw:000}_{race}";
-            fileD = $"{comp}_diff_{draw:000}_a_{ysw}";
-            xmlM = $"{ped}_{c}";
-            texLabel = $"{ped}_{c}";
+            drawableStem = $"{comp}_{draw:000}_{race}";
+            textureStem = $"{comp}_diff_{draw:000}_a_{textureTag}";
+            streamPrefix = $"{ped}_{c}";
+            fullDlcName = $"{ped}_{c}";
         }
 
         // For a male "coat" pack in component slot 3 with race "u", this gives
         // mp_m_freemode_01_coat^uppr_000_u.ydd and mp_m_freemode_01_coat^uppr_diff_000_a_uni.ytd.
         // Props add "_p_" after the ped name.
-        var ydd = $"{xmlM}^{fileB}.ydd";
-        var ytd = $"{xmlM}^{fileD}.ytd";
-        var metaFull = $"{texLabel}.meta";
-        var ymtName = $"{texLabel}.ymt";
+        var ydd = $"{streamPrefix}^{drawableStem}.ydd";
+        var ytd = $"{streamPrefix}^{textureStem}.ytd";
+        var shopMetaName = $"{fullDlcName}.meta";
+        var ymtName = $"{fullDlcName}.ymt";
 
-        var metaXml = BuildShopMeta(ped, c, texLabel, female);
+        var metaXml = BuildShopMeta(ped, c, fullDlcName, female);
         // The component path passes outfitId as the propMask argument, and the prop path passes
         // the slot as the anchor id.
         var ymtXml = isProp
-            ? BuildPropYmtXml(c, slot, draw, texN)
-            : BuildComponentYmtXml(c, slot, draw, texN, outfitId);
+            ? BuildPropYmtXml(c, slot, draw, textureCount)
+            : BuildComponentYmtXml(c, slot, draw, textureCount, outfitId);
 
         // Compilation runs before the notes and result are built, so an invalid compile throws and
         // no PackFiles is returned.
         var binary = CompileYmt(ymtXml);
 
-        var fxManifest = BuildFxManifest(metaFull);
+        var fxManifest = BuildFxManifest(shopMetaName);
 
         notes.Add($"FiveM stream: stream/{ydd}");
         notes.Add($"FiveM texture: stream/{ytd}");
@@ -166,15 +166,15 @@ public static class FitApparelPack
         return new PackFiles(
             c,
             ped,
-            texLabel,
-            xmlM,
-            metaFull,
+            fullDlcName,
+            streamPrefix,
+            shopMetaName,
             metaXml,
             ymtName,
             ymtXml,
             binary,
-            fileB,
-            fileD,
+            drawableStem,
+            textureStem,
             ydd,
             ytd,
             fxManifest,

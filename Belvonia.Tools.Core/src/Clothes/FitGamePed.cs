@@ -330,8 +330,8 @@ public static class FitGamePed
             // Example: "mp_m_freemode_01^lowr_021_r.ydd" gives the stem "lowr_021_r", which adds
             // the key "lowr_021".
             var stem = Path.GetFileNameWithoutExtension(e.Name);
-            var us = stem.LastIndexOf('^');
-            if (us >= 0 && us + 1 < stem.Length) stem = stem[(us + 1)..];
+            var caret = stem.LastIndexOf('^');
+            if (caret >= 0 && caret + 1 < stem.Length) stem = stem[(caret + 1)..];
             var parts = stem.Split('_');
             if (parts.Length >= 2) allowedKeys.Add($"{parts[0]}_{parts[1]}");
         }
@@ -362,8 +362,8 @@ public static class FitGamePed
             // limited by this.
             if (textures >= 48) break;
             var stem = Path.GetFileNameWithoutExtension(e.Name);
-            var us = stem.LastIndexOf('^');
-            if (us >= 0 && us + 1 < stem.Length) stem = stem[(us + 1)..];
+            var caret = stem.LastIndexOf('^');
+            if (caret >= 0 && caret + 1 < stem.Length) stem = stem[(caret + 1)..];
             if (!MatchesPickedSlot(stem)) continue;
 
             var fileName = Path.GetFileName(stem) + ".ytd";
@@ -478,14 +478,14 @@ public static class FitGamePed
             .Take(80)
             .ToList();
 
-        // maxZ holds the smallest height found so far, not a maximum. It starts at float.MaxValue
+        // bestHeight holds the smallest height found so far. It starts at float.MaxValue
         // so that any measurable candidate beats a missing or unreadable current pick.
         RpfFileEntry? best = current;
-        var maxZ = float.MaxValue;
+        var bestHeight = float.MaxValue;
         if (current is not null)
         {
-            try { maxZ = BodyHeight(rpf.GetFile<YddFile>(current)); }
-            catch { maxZ = float.MaxValue; }
+            try { bestHeight = BodyHeight(rpf.GetFile<YddFile>(current)); }
+            catch { bestHeight = float.MaxValue; }
         }
 
         foreach (var e in candidates)
@@ -493,15 +493,15 @@ public static class FitGamePed
             try
             {
                 var z = BodyHeight(rpf.GetFile<YddFile>(e));
-                if (z < maxZ)
+                if (z < bestHeight)
                 {
-                    maxZ = z;
+                    bestHeight = z;
                     best = e;
                 }
 
                 // Stops scanning once a height of 0.55 or less has been found. Candidates after
                 // that point are never loaded.
-                if (maxZ <= 0.55f) break; // full leg component — stop hunting
+                if (bestHeight <= 0.55f) break; // full leg component — stop hunting
             }
             catch
             {
@@ -516,10 +516,9 @@ public static class FitGamePed
             return nonLowr;
         }
 
-        notes.Add($"lowr full-leg pick {LodBase(best.Name)} h={maxZ:0.00}m (_r only; _u cuts shins)");
+        notes.Add($"lowr full-leg pick {LodBase(best.Name)} h={bestHeight:0.00}m (_r only; _u cuts shins)");
         // The chosen lowr is always appended last, after the non-lowr picks.
-        var result = new List<RpfFileEntry>(nonLowr) { best };
-        return result;
+        return new List<RpfFileEntry>(nonLowr) { best };
     }
 
     /// <summary>
@@ -682,8 +681,7 @@ public static class FitGamePed
         {
             try
             {
-                var yt = new FileInfo(path);
-                if (yt.Length < 64) continue;
+                if (new FileInfo(path).Length < 64) continue;
                 var ytd = RpfFile.GetResourceFile<YtdFile>(File.ReadAllBytes(path));
                 foreach (var t in ytd?.TextureDict?.Textures?.data_items ?? [])
                 {

@@ -44,8 +44,7 @@ public static class FitYtdBake
 
         // The committed bytes are returned unchanged, with no reload check like the one the
         // drawable bake does.
-        var ytd = YtdEngine.Commit(file);
-        return ytd;
+        return YtdEngine.Commit(file);
     }
 
     /// <summary>

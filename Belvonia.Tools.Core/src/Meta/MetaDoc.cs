@@ -145,9 +145,8 @@ public sealed class MetaDoc
         if (!header.ToString().EndsWith('\n'))
             header.Append('\n');
 
-        var rootText = rootTag;
         // A trailing newline is kept if the text had one, and always added for created files.
-        var result = header + rootText + (Text.EndsWith('\n') || Created ? "\n" : "");
+        var result = header + rootTag + (Text.EndsWith('\n') || Created ? "\n" : "");
         // Unifying to LF first stops the CRLF conversion below from turning an existing CRLF into
         // CR CR LF.
         result = result.Replace("\r\n", "\n");

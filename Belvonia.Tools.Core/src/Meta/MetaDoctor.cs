@@ -602,13 +602,13 @@ public static class MetaDoctor
             // Models using this kit. The first one becomes the problem's model and the target of
             // model-based fixes.
             var users = usedBy.GetValueOrDefault(name) ?? [];
-            var first2 = users.FirstOrDefault();
+            var firstUser = users.FirstOrDefault();
 
             // The later kit sharing an id gets the error. Its fix moves the first user's kit to
             // that model's suggested id; a kit with no user gets no fix.
             if (seenIds.TryGetValue(id, out var other))
-                add("error", "kitid", doc, lineOf, first2, $"Kit id {id} used twice", $"{other} and {name} share it. Only one of them works.",
-                    first2 is null ? null : Fix($"Move {name} to {SuggestKitId(set, first2)}", new MetaOp { Op = "kit", Model = first2, Id = SuggestKitId(set, first2) }), name);
+                add("error", "kitid", doc, lineOf, firstUser, $"Kit id {id} used twice", $"{other} and {name} share it. Only one of them works.",
+                    firstUser is null ? null : Fix($"Move {name} to {SuggestKitId(set, firstUser)}", new MetaOp { Op = "kit", Model = firstUser, Id = SuggestKitId(set, firstUser) }), name);
             else seenIds[id] = name;
 
             // The range check keeps the cast to int from wrapping before the game id lookup. A kit
@@ -616,15 +616,15 @@ public static class MetaDoctor
             if (id <= int.MaxValue && Kb.GameKitIds.TryGetValue((int)id, out var gameOwner) && !MetaSet.Same(gameOwner, name))
             {
                 // Seeded from the first user, or from the kit name when no model uses the kit.
-                var suggested = SuggestKitId(set, first2 ?? name);
+                var suggested = SuggestKitId(set, firstUser ?? name);
                 // Without a user, the id attribute is edited in place. With a user, the kit is
                 // recreated for that model and renamed only if its name carries the old id:
                 // "1234_car_modkit" moved to 5678 becomes "5678_car_modkit".
-                add("warning", "kitid", doc, lineOf, first2, $"Kit id {id} belongs to a game car",
+                add("warning", "kitid", doc, lineOf, firstUser, $"Kit id {id} belongs to a game car",
                     $"The game's {gameOwner} uses {id}. The two cars fight over the same tuning parts.",
-                    first2 is null
+                    firstUser is null
                         ? Fix($"Change id to {suggested}", new MetaOp { Op = "attr", File = doc.Path, Line = lineOf, Field = "id", Value = suggested.ToString() })
-                        : Fix($"Change to {suggested}", new MetaOp { Op = "kit", Model = first2, Id = suggested, Name = RenameKit(name, id, suggested) }), name + "game");
+                        : Fix($"Change to {suggested}", new MetaOp { Op = "kit", Model = firstUser, Id = suggested, Name = RenameKit(name, id, suggested) }), name + "game");
             }
 
             // Whether a kit is unused is judged only when some variations file is open.
@@ -634,7 +634,7 @@ public static class MetaDoctor
             var type = Xml.Text(kit, "kitType");
             // An empty kitType passes; any value outside these four is a warning.
             if (type.Length > 0 && type is not ("MKT_STANDARD" or "MKT_SPECIAL" or "MKT_SPORT" or "MKT_SUPERMOD"))
-                add("warning", "kit", doc, Xml.Line(kit.Element("kitType")!), first2, $"Unknown kit type {type}", "Use MKT_SPECIAL like most add-on cars.", null, name + "type");
+                add("warning", "kit", doc, Xml.Line(kit.Element("kitType")!), firstUser, $"Unknown kit type {type}", "Use MKT_SPECIAL like most add-on cars.", null, name + "type");
 
             if (CanCheckAssets(set))
             {
@@ -642,7 +642,7 @@ public static class MetaDoctor
                 // once.
                 var missing = (kit.Element("visibleMods")?.Elements("Item") ?? []).Select(p => Xml.Text(p, "modelName")).Where(p => p.Length > 0 && !set.HasAsset(p + ".yft")).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 if (missing.Count > 0)
-                    add("warning", "parts", doc, Xml.Line(kit.Element("visibleMods")!), first2,
+                    add("warning", "parts", doc, Xml.Line(kit.Element("visibleMods")!), firstUser,
                         missing.Count == 1 ? $"Tuning part {missing[0]}.yft is missing" : $"{missing.Count} tuning parts are missing",
                         $"{name} lists parts that aren't in the resource: {string.Join(", ", missing.Take(8))}{(missing.Count > 8 ? ", …" : "")}. They show as empty options in the shop.",
                         Fix("Remove missing parts from the kit", new MetaOp { Op = "kitPrune", File = doc.Path, Name = name, Values = missing.ToArray() }), name);
@@ -860,18 +860,18 @@ public static class MetaDoctor
         }
 
         // Data file lines whose file isn't among the opened ones.
-        foreach (var data2 in info.DataFiles)
+        foreach (var dataFile in info.DataFiles)
         {
             // Wildcard patterns and types this tool doesn't know are not checked.
-            if (data2.Pattern.Contains('*') || !MetaSet.DataFileType.Values.Contains(data2.Type)) continue;
+            if (dataFile.Pattern.Contains('*') || !MetaSet.DataFileType.Values.Contains(dataFile.Type)) continue;
             // Counts as found when an opened doc matches the pattern, or when an asset path ends
             // with it after leading dots and slashes are removed.
-            if (set.Docs.Any(d => MetaSet.Glob(data2.Pattern, set.ResourcePath(d))) || set.Assets.Any(a => a.EndsWith(data2.Pattern.TrimStart('.', '/'), StringComparison.OrdinalIgnoreCase))) continue;
+            if (set.Docs.Any(d => MetaSet.Glob(dataFile.Pattern, set.ResourcePath(d))) || set.Assets.Any(a => a.EndsWith(dataFile.Pattern.TrimStart('.', '/'), StringComparison.OrdinalIgnoreCase))) continue;
             // A single loose file can't show what else the resource holds, so nothing is reported
             // then.
             if (set.Assets.Length == 0 && set.Docs.Count <= 1) continue;
-            add("tip", "manifest", manifest, data2.Line, null, $"{data2.Pattern} isn't here",
-                $"The {data2.Type} line points to a file that wasn't opened.", null, data2.Pattern);
+            add("tip", "manifest", manifest, dataFile.Line, null, $"{dataFile.Pattern} isn't here",
+                $"The {dataFile.Type} line points to a file that wasn't opened.", null, dataFile.Pattern);
         }
     }
 

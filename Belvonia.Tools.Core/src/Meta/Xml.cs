@@ -113,10 +113,10 @@ public static class Xml
         }
         // A parent without elements: the child goes one unit in from the parent's indent,
         // and the close tag back on the parent's.
-        var indent2 = IndentOf(parent);
+        var parentIndent = IndentOf(parent);
         // With indent "  " and unit "  ", the child sits at four spaces and the close tag returns
         // to two.
-        var childIndent = indent2 + unit;
+        var childIndent = parentIndent + unit;
         Reindent(child, childIndent, unit);
         // Comments in the parent are kept, each after a space; everything else goes.
         var comments = parent.Nodes().Where(n => n is XComment).ToList();
@@ -124,7 +124,7 @@ public static class Xml
         parent.RemoveNodes();
         foreach (var comment in comments)
             parent.Add(new XText(" "), comment);
-        parent.Add(new XText("\n" + childIndent), child, new XText("\n" + indent2));
+        parent.Add(new XText("\n" + childIndent), child, new XText("\n" + parentIndent));
     }
 
     /// <summary>

@@ -35,8 +35,8 @@ public static ReduceStats Measure(byte[] data,string fileName)
  lock(LiveryEngine.Gate)
  {
   var(tris,verts)=Count(LiveryEngine.Analyze(LiveryEngine.Load(data,fileName)));
-  (long lodB,long lodV)=Memory(data);
-  return new ReduceStats(System.IO.Path.GetFileName(fileName),data.Length,lodB,lodV,tris,verts);
+  (long graphics,long system)=Memory(data);
+  return new ReduceStats(System.IO.Path.GetFileName(fileName),data.Length,graphics,system,tris,verts);
  }
 }
 public static ReduceResult Apply(ReduceInput input)
@@ -114,8 +114,8 @@ static ushort[] Simplify(LiveryEngine.Slot slot,LiveryEngine.GeomData geom,bool[
  var info=vd.Info;var channels=new List<Channel>();
  // Normals go in as 3 floats at weight 0.5; channels 6–13 as 2 floats at weight 1; channels 4 and
  // 5 as 4 floats at ColourWeight.
- if(LiveryEngine.Has(info,VertexSemantics.Normal)&&Readable(info,3))channels.Add(new Channel(3,3,0.5f));
- for(int c=6;c<=13;c++)if(LiveryEngine.Has(info,(VertexSemantics)c)&&Readable(info,c))channels.Add(new Channel(c,2,1f));
+ if(LiveryEngine.Has(info,VertexSemantics.Normal)&&Readable(info,3))channels.Add(new Channel(3,3,NormalWeight));
+ for(int c=6;c<=13;c++)if(LiveryEngine.Has(info,(VertexSemantics)c)&&Readable(info,c))channels.Add(new Channel(c,2,UvWeight));
  foreach(int c in new[]{4,5})if(LiveryEngine.Has(info,(VertexSemantics)c)&&Readable(info,c))channels.Add(new Channel(c,4,ColourWeight));
  // A channel equal on every vertex can't steer the simplifier, so it is dropped before the stride
  // is fixed.
@@ -195,16 +195,16 @@ static bool Colourish(int c)=>c is>=4 and<=5;
 //A vertex buffer other geometry shares with this one is left whole, so the other mesh is never disturbed; only the indices change.
 static void Write(LiveryEngine.Slot slot,ushort[] indices,HashSet<VertexData> shared)
 {
- // indices2 stays the input list when the buffer is shared; otherwise it is rewritten to the
+ // written stays the input list when the buffer is shared; otherwise it is rewritten to the
  // compacted buffer.
- var geom=slot.Geometry;var vd=LiveryEngine.VertexDataOf(geom);var indices2=indices;
+ var geom=slot.Geometry;var vd=LiveryEngine.VertexDataOf(geom);var written=indices;
  if(!shared.Contains(vd))
  {
   int[] remap=new int[vd.VertexCount];Array.Fill(remap,-1);var kept=new List<int>();
-  indices2=new ushort[indices.Length];
+  written=new ushort[indices.Length];
   // Vertices are renumbered in first-use order. Example: indices 5,2,5,7 keep vertices 5,2,7 and
   // become 0,1,0,2.
-  for(int i=0;i<indices.Length;i++){int v=indices[i];if(remap[v]<0){remap[v]=kept.Count;kept.Add(v);}indices2[i]=(ushort)remap[v];}
+  for(int i=0;i<indices.Length;i++){int v=indices[i];if(remap[v]<0){remap[v]=kept.Count;kept.Add(v);}written[i]=(ushort)remap[v];}
   int size=vd.VertexStride;var data=new byte[kept.Count*size];
   for(int i=0;i<kept.Count;i++)Buffer.BlockCopy(vd.VertexBytes,kept[i]*size,data,i*size,size);
   vd.VertexBytes=data;vd.VertexCount=kept.Count;
@@ -213,8 +213,8 @@ static void Write(LiveryEngine.Slot slot,ushort[] indices,HashSet<VertexData> sh
   var vb=geom.VertexBuffer;if(vb!=null){vb.VertexCount=(uint)kept.Count;if(vb.Data2!=null&&vb.Data2!=vb.Data1)vb.Data2=vd;vb.Data1=vd;}
   geom.VertexData=vd;geom.VerticesCount=(ushort)kept.Count;
  }
- var ib=geom.IndexBuffer;ib.Indices=indices2;ib.IndicesCount=(uint)indices2.Length;
- geom.IndicesCount=(uint)indices2.Length;geom.TrianglesCount=(uint)(indices2.Length/3);
+ var ib=geom.IndexBuffer;ib.Indices=written;ib.IndicesCount=(uint)written.Length;
+ geom.IndicesCount=(uint)written.Length;geom.TrianglesCount=(uint)(written.Length/3);
 }
 //Used to match the close-up model's meshes against the display ones: exact equality on indices and positions.
 static bool Same(LiveryEngine.GeomData a,LiveryEngine.GeomData b)=>a.Indices.AsSpan().SequenceEqual(b.Indices)&&a.Positions.AsSpan().SequenceEqual(b.Positions);
@@ -239,7 +239,7 @@ static HashSet<VertexData> Shared(YftFile yft)
  return shared;
 }
 static ReduceStats Stats(string name,byte[] bytes,(int[],int[]) counts)
-{var(t,v)=counts;(long lodB,long lodV)=Memory(bytes);return new ReduceStats(name,bytes.Length,lodB,lodV,t,v);}
+{var(t,v)=counts;(long graphics,long system)=Memory(bytes);return new ReduceStats(name,bytes.Length,graphics,system,t,v);}
 static(int[] triangles,int[] vertices)Count(LiveryEngine.Analysis analysis)
 {
  // One slot per band, so slot.Band must fall in 0–3.
@@ -255,15 +255,15 @@ static byte[] Repack(byte[] data){if(data.Length<16)return data;
  using var inflated=new MemoryStream();
  using(var deflate=new DeflateStream(new MemoryStream(data,16,data.Length-16),CompressionMode.Decompress))deflate.CopyTo(inflated);
  //Deflate kept only when it actually wins.
- var x=new MemoryStream();
+ var packed=new MemoryStream();
  try{
-  x.Write(data,0,16);
-  using(var deflate=new DeflateStream(x,CompressionLevel.SmallestSize,leaveOpen:true))inflated.WriteTo(deflate);
+  packed.Write(data,0,16);
+  using(var deflate=new DeflateStream(packed,CompressionLevel.SmallestSize,leaveOpen:true))inflated.WriteTo(deflate);
   // The recompressed copy is kept only if smaller than the input; otherwise the input bytes are
   // returned.
-  return x.Length<data.Length?x.ToArray():data;}
- finally {x?.Dispose();}}
-static(long lodBytes,long lodVram)Memory(byte[] data)
+  return packed.Length<data.Length?packed.ToArray():data;}
+ finally {packed?.Dispose();}}
+static(long graphics,long system)Memory(byte[] data)
 {
  if(data.Length<16)return(0,0);
  // Page flags are read from the header words at offsets 8 and 12; files under 16 bytes report

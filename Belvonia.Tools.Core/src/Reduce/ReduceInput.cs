@@ -5,8 +5,8 @@ namespace Belvonia.Tools.Core.Reduce;
 /// <summary>Everything reduce needs: the files' bytes, and the cuts.</summary>
 /// <param name="YftName">The .yft's name.</param>
 /// <param name="Yft">The .yft's bytes.</param>
-/// <param name="HiName">The .yft.hi's name.</param>
-/// <param name="Hi">The .yft.hi's bytes.</param>
+/// <param name="HiName">The _hi.yft's name.</param>
+/// <param name="Hi">The _hi.yft's bytes.</param>
 /// <param name="Picks">The cuts.</param>
 /// <param name="Keep">How much to keep.</param>
 /// <param name="Error">The error allowed.</param>
