@@ -476,8 +476,8 @@ public static partial class LiveryEngine
                 while (j < edges.Count && edges[j].Key == edges[i].Key) j++;
                 // A run of one is a border edge and links nothing; a run longer than four is
                 // dropped entirely, and a pair with the same triangle twice is skipped.
-                int count2 = j - i;
-                if (count2 >= 2 && count2 <= 4)
+                int runLength = j - i;
+                if (runLength >= 2 && runLength <= 4)
                 {
                     long key = edges[i].Key;
                     // key >> 32 and key & 0xFFFFFFFF recover the two welded point indices so the
@@ -512,12 +512,12 @@ public static partial class LiveryEngine
             for (int i = 0; i < count; i++) start[i + 1] += start[i];
             var fill = (int[])start.Clone();
             var neighbor = new int[pairs.Count * 2];
-            var weight2 = new float[pairs.Count * 2];
-            var length2 = new float[pairs.Count * 2];
+            var weights = new float[pairs.Count * 2];
+            var lengths = new float[pairs.Count * 2];
             foreach (var p in pairs)
             {
-                neighbor[fill[p.A]] = p.B; length2[fill[p.A]] = p.Length; weight2[fill[p.A]++] = p.Weight;
-                neighbor[fill[p.B]] = p.A; length2[fill[p.B]] = p.Length; weight2[fill[p.B]++] = p.Weight;
+                neighbor[fill[p.A]] = p.B; lengths[fill[p.A]] = p.Length; weights[fill[p.A]++] = p.Weight;
+                neighbor[fill[p.B]] = p.A; lengths[fill[p.B]] = p.Length; weights[fill[p.B]++] = p.Weight;
             }
 
             // Perimeters use the welded positions; MergeStrips subtracts shared edge lengths from
@@ -533,7 +533,7 @@ public static partial class LiveryEngine
             {
                 Count = count, Geom = geomOf, Corners = corners, Points = pointsArr, Normals = normals,
                 Areas = areas, Panels = panels, PanelNames = panelNames.ToArray(), Seen = seen,
-                Start = start, Neighbor = neighbor, Weight = weight2, Length = length2, Perimeter = perimeter
+                Start = start, Neighbor = neighbor, Weight = weights, Length = lengths, Perimeter = perimeter
             };
         }
     }
@@ -911,9 +911,9 @@ public static partial class LiveryEngine
             areas[g] += s.Areas[t];
             for (int i = 0; i < 3; i++)
             {
-                var p2 = s.Points[s.Corners[t * 3 + i]];
-                lows[g] = Vector3.Min(lows[g], p2);
-                highs[g] = Vector3.Max(highs[g], p2);
+                var corner = s.Points[s.Corners[t * 3 + i]];
+                lows[g] = Vector3.Min(lows[g], corner);
+                highs[g] = Vector3.Max(highs[g], corner);
             }
         }
 
@@ -1177,9 +1177,9 @@ public static partial class LiveryEngine
         var rigidity = new double[count];
         // The bonnet, boot and bottom use the top's handedness, and any view past the end of
         // Handed uses entry 4.
-        var view2 = view is LiveryView.Hood or LiveryView.Trunk ? LiveryView.Top :
+        var handedView = view is LiveryView.Hood or LiveryView.Trunk ? LiveryView.Top :
             (view == LiveryView.Bottom ? LiveryView.Top : view);
-        float handed = Handed[(byte)view2 < Handed.Length ? (byte)view2 : 4];
+        float handed = Handed[(byte)handedView < Handed.Length ? (byte)handedView : 4];
 
         for (int t = 0; t < m; t++)
         {
@@ -1500,32 +1500,32 @@ public static partial class LiveryEngine
 
             var n = s.Normals[t];
             var centre = (s.Points[s.Corners[t * 3]] + s.Points[s.Corners[t * 3 + 1]] + s.Points[s.Corners[t * 3 + 2]]) * (1f / 3f);
-            float backwards = Vector3.Dot(n, -Vector3.UnitX);
-            float forwards = Vector3.Dot(n, Vector3.UnitX);
-            float up = Vector3.Dot(n, Vector3.UnitY);
-            float down = Vector3.Dot(n, -Vector3.UnitY);
+            float left = Vector3.Dot(n, -Vector3.UnitX);
+            float right = Vector3.Dot(n, Vector3.UnitX);
+            float front = Vector3.Dot(n, Vector3.UnitY);
+            float back = Vector3.Dot(n, -Vector3.UnitY);
             float level = Vector3.Dot(n, Vector3.UnitZ);
-            float across = MathF.Max(backwards, forwards);
+            float across = MathF.Max(left, right);
             // Left or right is whichever of -X and +X the normal leans toward.
-            var side = backwards >= forwards ? LiveryView.Left : LiveryView.Right;
+            var side = left >= right ? LiveryView.Left : LiveryView.Right;
 
             // The order settles ties. High, mostly level triangles go to the top first, then the
             // front and back ends, then the sides at a facing above 0.28, then any remaining
             // fairly level triangle to the top; the rest are left unpainted.
-            if (level > 0.55f && centre.Z > geomUpper && level >= across && level >= up && level >= down && Shows(LiveryView.Top, level))
+            if (level > 0.55f && centre.Z > geomUpper && level >= across && level >= front && level >= back && Shows(LiveryView.Top, level))
             {
-                labels[t] = 4;
+                labels[t] = (byte)LiveryView.Top;
                 top.Add(t);
             }
-            else if (up > 0.68f && centre.Y > geomFrontY && up > across && Shows(LiveryView.Front, up))
-                labels[t] = 2;
-            else if (down > 0.68f && centre.Y < geomRearY && down > across && Shows(LiveryView.Back, down))
-                labels[t] = 3;
+            else if (front > 0.68f && centre.Y > geomFrontY && front > across && Shows(LiveryView.Front, front))
+                labels[t] = (byte)LiveryView.Front;
+            else if (back > 0.68f && centre.Y < geomRearY && back > across && Shows(LiveryView.Back, back))
+                labels[t] = (byte)LiveryView.Back;
             else if (across > 0.28f && Shows(side, across))
                 labels[t] = (byte)side;
             else if (level > 0.45f && Shows(LiveryView.Top, level))
             {
-                labels[t] = 4;
+                labels[t] = (byte)LiveryView.Top;
                 top.Add(t);
             }
             else
@@ -1622,9 +1622,9 @@ public static partial class LiveryEngine
             // Triangles beyond the front gap go to label 6 and those behind the back gap to label
             // 7. With no gap the defaults lie outside the top's range, so nothing changes.
             if (height[t] >= glassEarliest)
-                labels[t] = 6;
+                labels[t] = (byte)LiveryView.Hood;
             else if (height[t] <= glassLatest)
-                labels[t] = 7;
+                labels[t] = (byte)LiveryView.Trunk;
         }
     }
 

@@ -501,17 +501,17 @@ public static class SirenEngine
         // Vertex data is taken from the geometry first, then from the buffer's two data sets. The
         // declaration comes from the data, or else from the buffer.
         VertexData vd = geometry.VertexData ?? geometry.VertexBuffer?.Data1 ?? geometry.VertexBuffer?.Data2;
-        VertexDeclaration a = vd?.Info ?? geometry.VertexBuffer?.Info;
+        VertexDeclaration info = vd?.Info ?? geometry.VertexBuffer?.Info;
         // Missing bytes, no declaration, or bit 6 of the declaration flags clear means no
         // coordinates are read, and every vertex gets (0, 0).
-        if (vd?.VertexBytes == null || a == null || ((a.Flags >> 6) & 1) == 0)
+        if (vd?.VertexBytes == null || info == null || ((info.Flags >> texCoord0) & 1) == 0)
         {
             for (int i = 0; i < count; i++) { yield return (0, 0); }
             yield break;
         }
 
-        VertexComponentType type = a.GetComponentType(texCoord0);
-        int offset = a.GetComponentOffset(texCoord0);
+        VertexComponentType type = info.GetComponentType(texCoord0);
+        int offset = info.GetComponentOffset(texCoord0);
         int stride = vd.VertexStride;
         byte[] bytes = vd.VertexBytes;
 

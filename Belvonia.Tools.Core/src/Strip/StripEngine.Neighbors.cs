@@ -44,12 +44,12 @@ public static partial class StripEngine
         }
 
         /// <summary>A position rounded to the same <see cref="WeldStep"/> cells <c>Patch</c> welds by.</summary>
-        private static (int, int, int) Q(Vector3 p) =>
+        private static (int, int, int) Quantize(Vector3 p) =>
             ((int)MathF.Round(p.X / WeldStep), (int)MathF.Round(p.Y / WeldStep), (int)MathF.Round(p.Z / WeldStep));
 
         private static ((int, int, int), (int, int, int)) Edge(Vector3 a, Vector3 b)
         {
-            (int, int, int) p = Q(a), q = Q(b);
+            (int, int, int) p = Quantize(a), q = Quantize(b);
             // Ordering by tuple comparison makes Edge(a, b) equal to Edge(b, a).
             return p.CompareTo(q) <= 0 ? (p, q) : (q, p);
         }

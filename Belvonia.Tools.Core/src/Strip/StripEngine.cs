@@ -234,9 +234,9 @@ public static partial class StripEngine
             {
                 string hiName = input.HiYftName ?? LiveryEngine.ModelName(input.YftName) + "_hi.yft";
                 var hi = LiveryEngine.Load(hiData, hiName);
-                (int n, int f) = Cut(LiveryEngine.Analyze(hi), null, index, input.Fill);
-                if (n == 0) notes.Add($"{hiName}: nothing matched the removed parts, saved unchanged.");
-                cut += n; filled += f;
+                (int hiCut, int hiFilled) = Cut(LiveryEngine.Analyze(hi), null, index, input.Fill);
+                if (hiCut == 0) notes.Add($"{hiName}: nothing matched the removed parts, saved unchanged.");
+                cut += hiCut; filled += hiFilled;
                 saved.Add(new(Path.GetFileName(hiName), hi.Save()));
             }
             else if (!input.YftName.EndsWith("_hi.yft", StringComparison.OrdinalIgnoreCase))
