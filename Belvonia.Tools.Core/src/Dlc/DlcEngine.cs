@@ -318,7 +318,7 @@ public static class DlcEngine
         }
         // A value RpfEncryption doesn't define is treated as NG, so it still goes through the key
         // check.
-        string encryption = Enum.IsDefined(typeof(RpfEncryption), raw) ? ((RpfEncryption)(int)raw).ToString() : "NG";
+        string encryption = Enum.IsDefined(typeof(RpfEncryption), raw) ? ((RpfEncryption)raw).ToString() : "NG";
         // OPEN and NONE need no keys; any other encryption stops here when GameKeys.Ensure can't
         // load keys from the game folder.
         if (encryption is not ("OPEN" or "NONE") && !GameKeys.Ensure(gameFolder))
@@ -370,16 +370,16 @@ public static class DlcEngine
             foreach (Match it in Regex.Matches(content, @"<Item>\s*<filename>\s*([^<]+?)\s*</filename>\s*<fileType>\s*([^<]+?)\s*</fileType>", RegexOptions.IgnoreCase))
             {
                 // Some packs record the .i form or a %PLATFORM% path; what's extracted is the .y form on the actual platform.
-                string ct = it.Groups[1].Value.Replace('\\', '/');
+                string path = it.Groups[1].Value.Replace('\\', '/');
                 // Example: dlc_pack:/%PLATFORM%/data/a.ityp loses everything up to ':/', turns
                 // into x64/data/a.ityp, and the .i to .y rewrite makes it x64/data/a.ytyp. That
                 // matches the lower-cased Relative form of the entry, so Classify's lookup finds
                 // it.
-                int x64 = ct.IndexOf(":/", StringComparison.Ordinal);
-                if (x64 >= 0) ct = ct[(x64 + 2)..];
-                ct = ct.Replace("%PLATFORM%", "x64", StringComparison.OrdinalIgnoreCase).Trim('/').ToLowerInvariant();
-                ct = Regex.Replace(ct, @"\.i(typ|ft|td|dr|dd|map|bn|cd|pt|nv|nd)$", ".y$1");
-                pack.Content.Add((it.Groups[2].Value.Trim(), ct));
+                int colon = path.IndexOf(":/", StringComparison.Ordinal);
+                if (colon >= 0) path = path[(colon + 2)..];
+                path = path.Replace("%PLATFORM%", "x64", StringComparison.OrdinalIgnoreCase).Trim('/').ToLowerInvariant();
+                path = Regex.Replace(path, @"\.i(typ|ft|td|dr|dd|map|bn|cd|pt|nv|nd)$", ".y$1");
+                pack.Content.Add((it.Groups[2].Value.Trim(), path));
             }
         }
         return pack;
@@ -698,8 +698,8 @@ public static class DlcEngine
                 // keyed by gameName for the car and by make: plus the make for the maker.
                 string? label = Label(pack, game);
                 string? makeLabel = make.Length > 0 ? Label(pack, make) : null;
-                if (options.Texts != null && options.Texts.TryGetValue(game, out string? nm)) label = nm;
-                if (options.Texts != null && make.Length > 0 && options.Texts.TryGetValue("make:" + make, out string? nm2)) makeLabel = nm2;
+                if (options.Texts != null && options.Texts.TryGetValue(game, out string? customLabel)) label = customLabel;
+                if (options.Texts != null && make.Length > 0 && options.Texts.TryGetValue("make:" + make, out string? customMakeLabel)) makeLabel = customMakeLabel;
                 // Example: a car whose kit 123_foo_modkit lists foo_spoiler and foo_bumper in
                 // carcols gets the tuning parts foo_spoiler and foo_bumper. Kits not defined in
                 // carcols add nothing, and a part repeated across kits is kept once.

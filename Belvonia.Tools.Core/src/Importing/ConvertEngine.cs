@@ -382,12 +382,12 @@ public static class ConvertEngine
         var dummies = ApplyDummies(draft.Dummies, job.Dummies);
 
         // The finish the job asks for when it names one in the list; otherwise the draft's.
-        var source = new string[draft.Finish.Length];
-        for (var i = 0; i < source.Length; i++)
+        var finishes = new string[draft.Finish.Length];
+        for (var i = 0; i < finishes.Length; i++)
         {
             // An id that FinishList doesn't hold, a null list, or a list shorter than the meshes
             // falls back to the draft's finish for that mesh.
-            source[i] = job.Finishes != null && i < job.Finishes.Length &&
+            finishes[i] = job.Finishes != null && i < job.Finishes.Length &&
                         FinishList.Any(f => f.Id == job.Finishes[i])
                 ? job.Finishes[i]
                 : draft.Finish[i];
@@ -402,7 +402,7 @@ public static class ConvertEngine
         }
 
         // One shader per distinct material, finish and texture, shared by every mesh that has all three.
-        var hooks = new List<string>();
+        var notes = new List<string>();
         var shaders = new List<Z3dMaterial>();
         var shaderOf = new Dictionary<(int, string, string), int>();
         for (var i = 0; i < draft.Scene.Meshes.Count; i++)
@@ -411,7 +411,7 @@ public static class ConvertEngine
             // four meshes on material 2, two on paint and two on chrome, all with body.png, give
             // two shaders. The value stored in shaderOf is the shader's position in the list, and
             // FragmentXml relies on that.
-            var key = (draft.Scene.Meshes[i].Material, source[i], textures[i]);
+            var key = (draft.Scene.Meshes[i].Material, finishes[i], textures[i]);
             if (shaderOf.ContainsKey(key))
             {
                 continue;
@@ -419,11 +419,11 @@ public static class ConvertEngine
 
             // A mesh without a valid material gets a default material named part on vehicle_mesh,
             // with empty textures and params. Painted then fills it like any other.
-            var source0 = key.Material >= 0 && key.Material < draft.Scene.Materials.Count
+            var material = key.Material >= 0 && key.Material < draft.Scene.Materials.Count
                 ? draft.Scene.Materials[key.Material]
                 : new Z3dMaterial("part", "vehicle_mesh", new Dictionary<string, string>(), new Dictionary<string, float[]>());
             shaderOf[key] = shaders.Count;
-            shaders.Add(Painted(source0, key.Item2, key.Item3));
+            shaders.Add(Painted(material, key.Item2, key.Item3));
         }
 
         byte[] yft;
@@ -435,8 +435,8 @@ public static class ConvertEngine
             RpfManager.IsGen9 = false;
             // PackTextures works from the scene and the shader list. When it returns null, no .ytd
             // goes into the zip.
-            ytd = PartsEngine.PackTextures(model, draft.Scene, shaders, hooks);
-            var xml = FragmentXml(model, draft, dummies, source, textures, shaders, shaderOf, scale);
+            ytd = PartsEngine.PackTextures(model, draft.Scene, shaders, notes);
+            var xml = FragmentXml(model, draft, dummies, finishes, textures, shaders, shaderOf, scale);
             try
             {
                 // XmlYft.GetYft reads the fragment XML into a CodeWalker fragment, and Save gives
@@ -1394,13 +1394,13 @@ public static class ConvertEngine
         // Vec writes the first three entries of c as x, y and z attributes, formatted by F.
         string Vec(string tag, float[] c) => $"<{tag} x=\"{F(c[0])}\" y=\"{F(c[1])}\" z=\"{F(c[2])}\" />";
 
-        var textures = new List<string>();
+        var notes = new List<string>();
         var shadersXml = new StringBuilder();
         // Shaders are written in list order, so the index that shaderOf holds is the ShaderIndex
         // each geometry points at.
         foreach (var material in shaders)
         {
-            shadersXml.Append("    ").Append(PartsEngine.ShaderXml(material, textures).ToString()).Append('\n');
+            shadersXml.Append("    ").Append(PartsEngine.ShaderXml(material, notes).ToString()).Append('\n');
         }
 
         var bones = new StringBuilder();
@@ -1481,9 +1481,9 @@ public static class ConvertEngine
 
         // The drawable's box covers the whole scene, scaled and in model space, not relative to
         // any bone.
-        MeasureRaw(draft.Scene, out var b0, out var b1, out var b2, out var b5, out var b6, out var b7);
-        var boxMin = new[] { b0 * scale, b1 * scale, b2 * scale };
-        var boxMax = new[] { b5 * scale, b6 * scale, b7 * scale };
+        MeasureRaw(draft.Scene, out var minX, out var minY, out var minZ, out var maxX, out var maxY, out var maxZ);
+        var boxMin = new[] { minX * scale, minY * scale, minZ * scale };
+        var boxMax = new[] { maxX * scale, maxY * scale, maxZ * scale };
         var center = new[] { (boxMin[0] + boxMax[0]) / 2f, (boxMin[1] + boxMax[1]) / 2f, (boxMin[2] + boxMax[2]) / 2f };
         // The radius is half the box diagonal, with a floor of 0.05. Example: 1.8 by 4.6 by 1.4
         // gives sqrt(3.24 + 21.16 + 1.96) = 5.13, so the radius is 2.57.

@@ -269,27 +269,27 @@ public static class ObjReader
             int                                                                      n   = Made.Count;
             float[]                positions = new float[n * 3], normals = new float[n * 3], uvs = new float[n * 2];
             bool            NormalsGiven = true;
-            foreach ((var to, int n3) in Made)
+            foreach ((var to, int vertex) in Made)
             {
                 (int v, int t, int n) idx = to;
                 // An index out of range, including -1 from a missing or zero slot, leaves the
                 // attribute at zero. Position (x, y, z) is stored as (x, -z, y).
                 if (idx.v >= 0 && idx.v * 3 + 2 < P.Count)
                 {
-                    positions[n3 * 3] = P[idx.v*3]; positions[n3 *3 +1]  = -P[idx.v*3 +2]; positions[n3   *3 +2] = P[idx.v* 3 + 1];
+                    positions[vertex * 3] = P[idx.v*3]; positions[vertex *3 +1]  = -P[idx.v*3 +2]; positions[vertex   *3 +2] = P[idx.v* 3 + 1];
                 }
 
                 // OBJ puts the UV origin at the bottom left, so v is flipped
                 if (idx.t >= 0 && idx.t * 2 + 1 < T.Count)
                 {
-                    uvs[n3  * 2] = T[idx.t*2]; uvs[n3 * 2 +1]  = 1 - T[idx.t* 2 + 1];
+                    uvs[vertex  * 2] = T[idx.t*2]; uvs[vertex * 2 +1]  = 1 - T[idx.t* 2 + 1];
                 }
 
                 // Normals get the same axis swap as positions; continue skips the flag below only
                 // for a vertex that has one.
                 if (idx.n >= 0 && idx.n * 3 + 2 < N.Count)
                 {
-                    normals[n3  * 3] = N[idx.n*3]; normals[n3 * 3+ 1]  = -N[idx.n* 3 + 2]; normals[n3   *3+ 2] = N[idx.n* 3 + 1];
+                    normals[vertex  * 3] = N[idx.n*3]; normals[vertex * 3+ 1]  = -N[idx.n* 3 + 2]; normals[vertex   *3+ 2] = N[idx.n* 3 + 1];
                     continue;
                 }
 

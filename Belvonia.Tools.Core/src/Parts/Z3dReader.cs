@@ -152,10 +152,10 @@ public static class Z3dReader
         var names = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var emitted = new HashSet<string>();
         
-        foreach (var (path1, matrix, geometry) in nodes)
+        foreach (var (path, matrix, geometry) in nodes)
         {
-            var node = path1;
-            var m = Lod.Match(path1);
+            var node = path;
+            var m = Lod.Match(path);
             if (m.Success && levelBases.Contains(m.Groups[1].Value))
             {
                 if (m.Groups[2].Value != "0") continue;
@@ -359,8 +359,8 @@ public static class Z3dReader
         if (nv <= 0 || count <= 0) yield break;
         
         var tangents = (fmt & 0x10000) != 0;
-        var texcurd = tangents ? 44 : 28;
-        var stride   = texcurd + 8;
+        var uvOffset = tangents ? 44 : 28;
+        var stride   = uvOffset + 8;
         if (nv > Math.Max(0, end - c.Body - 16) / stride) throw new InvalidDataException($"{node}: {nv} vertices don't fit in the mesh.");
         var pos = new float[nv * 3];
         var nrm = new float[nv * 3];
@@ -387,7 +387,7 @@ public static class Z3dReader
                 tan[idx * 4 + 1] = tx * m[2] + ty * m[6] + tz * m[10]; 
                 tan[idx * 4 + 3] = F(u, v + 40) < 0 ? 1 : -1; 
             }
-            uv[idx * 2] = F(u, v + texcurd); uv[idx * 2 + 1] = F(u, v + texcurd + 4);
+            uv[idx * 2] = F(u, v + uvOffset); uv[idx * 2 + 1] = F(u, v + uvOffset + 4);
             v = idx + 1 < nv ? NextTag(u, v + stride, end, fmt) : v + stride;
         }
 
@@ -428,11 +428,11 @@ public static class Z3dReader
                 indices[i] = alias;
             }
             
-            var count2 = part.Count;
-            var positions = new float[count2 * 3];
-            var normals = new float[count2 * 3];
-            var tangents3 = new float[count2 * 4];
-            var uvs = new float[count2 * 2];
+            var vertexCount = part.Count;
+            var positions = new float[vertexCount * 3];
+            var normals = new float[vertexCount * 3];
+            var tangents3 = new float[vertexCount * 4];
+            var uvs = new float[vertexCount * 2];
             foreach (var (src, alias) in part)
             {
                 Array.Copy(pos, src * 3, positions, alias * 3, 3);
