@@ -19,7 +19,6 @@ using CodeWalker.GameFiles;
 using SharpDX;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using CWVector3 = SharpDX.Vector3;
 
 namespace Belvonia.Tools.Core.Safety;
 
@@ -97,7 +96,7 @@ public static class SafetyEngine
         files.Add(Textures(input.YtdName, input.Ytd, lights));
         // Only lamps that don't join a siren touch the metas, and the id returned is the car's
         // siren settings id, or 0 when nothing was written.
-        var (metas, lit) = Carcols(input.Model, input.Metas, lights, notes);
+        var (metas, settingsId) = Carcols(input.Model, input.Metas, lights, notes);
         files.AddRange(metas);
         // The check only looks at the file name's ending, case-insensitively; the lamps are still
         // written to whatever yfts were opened.
@@ -107,7 +106,7 @@ public static class SafetyEngine
                       "Add it and create them again.");
         }
 
-        return new SafetyResult(files, notes, lit);
+        return new SafetyResult(files, notes, settingsId);
     }
 
     /// <summary>
@@ -263,40 +262,40 @@ public static class SafetyEngine
     /// Positions and Normals are per vertex, Indices are the lamp's own, and Centre is the point
     /// the mesh was shrunk toward.
     /// </summary>
-    private sealed record Shape(CWVector3[] Positions, CWVector3[] Normals, int[] Indices, CWVector3 Centre);
+    private sealed record Shape(Vector3[] Positions, Vector3[] Normals, int[] Indices, Vector3 Centre);
 
     /// <summary>
     /// Without a pivot, the mesh shrinks toward its own inset centre, which is where Bones puts a
     /// new bone. Inject passes the bone's absolute position, so the mesh shrinks toward the bone
     /// that carries it.
     /// </summary>
-    private static Shape ShapeOf(SafetyLight l, CWVector3? pivot = null)
+    private static Shape ShapeOf(SafetyLight l, Vector3? pivot = null)
     {
         var count = l.Positions.Length / 3;
-        var positions = new CWVector3[count];
-        var normals = new CWVector3[count];
-        var min = new CWVector3(float.MaxValue);
-        var max = new CWVector3(float.MinValue);
+        var positions = new Vector3[count];
+        var normals = new Vector3[count];
+        var min = new Vector3(float.MaxValue);
+        var max = new Vector3(float.MinValue);
         for (var i = 0; i < count; i++)
         {
-            positions[i] = new CWVector3(l.Positions[i * 3], l.Positions[i * 3 + 1], l.Positions[i * 3 + 2]);
-            normals[i] = CWVector3.Normalize(
-                new CWVector3(l.Normals[i * 3], l.Normals[i * 3 + 1], l.Normals[i * 3 + 2]));
-            min = CWVector3.Min(min, positions[i]);
-            max = CWVector3.Max(max, positions[i]);
+            positions[i] = new Vector3(l.Positions[i * 3], l.Positions[i * 3 + 1], l.Positions[i * 3 + 2]);
+            normals[i] = Vector3.Normalize(
+                new Vector3(l.Normals[i * 3], l.Normals[i * 3 + 1], l.Normals[i * 3 + 2]));
+            min = Vector3.Min(min, positions[i]);
+            max = Vector3.Max(max, positions[i]);
         }
 
         // The sum of every triangle's cross product points the way the lamp faces on the whole,
         // weighted by area. If it is too small to normalise, the inset is dropped.
-        var winding = CWVector3.Zero;
+        var winding = Vector3.Zero;
         for (var t = 0; t < l.Indices.Length; t += 3)
         {
-            winding += CWVector3.Cross(
+            winding += Vector3.Cross(
                 positions[l.Indices[t + 1]] - positions[l.Indices[t]],
                 positions[l.Indices[t + 2]] - positions[l.Indices[t]]);
         }
 
-        winding = winding.LengthSquared() > 1e-12f ? CWVector3.Normalize(winding) : CWVector3.Zero;
+        winding = winding.LengthSquared() > 1e-12f ? Vector3.Normalize(winding) : Vector3.Zero;
         // The centre is the middle of the bounding box, not the average of the vertices.
         var centre = (min + max) / 2;
         // Size may only shrink the mesh, to no less than 30%, and the inset pushes it back against
@@ -304,13 +303,13 @@ public static class SafetyEngine
         var size = Math.Clamp(l.Size, 0.3f, 1f);
         var inset = winding * -Math.Clamp(l.Inset, 0f, 0.05f);
         var anchor = pivot ?? (centre + inset);
-        var through = Math.Max(1f, l.Grow);
+        var grow = Math.Max(1f, l.Grow);
         for (var i = 0; i < count; i++)
         {
             // Each vertex is first scaled about the centre by size and shifted by the inset, then
             // pulled toward the anchor by Grow. For example, with centre (0,0,1), size 1, no inset
             // and Grow 10, the vertex (0.1,0,1) becomes (0.01,0,1).
-            positions[i] = anchor + ((centre + ((positions[i] - centre) * size) + inset) - anchor) / through;
+            positions[i] = anchor + ((centre + ((positions[i] - centre) * size) + inset) - anchor) / grow;
         }
 
         // Indices are passed through unchanged, so the vertex order must stay as it came in.
@@ -320,8 +319,8 @@ public static class SafetyEngine
     /// <summary>Turns the bone a quarter up or down about its X; other directions keep it as it is.</summary>
     private static Quaternion Facing(string direction) => direction switch
     {
-        "up" => Quaternion.RotationAxis(CWVector3.UnitX, (float)(Math.PI / 2)),
-        "down" => Quaternion.RotationAxis(CWVector3.UnitX, -(float)(Math.PI / 2)),
+        "up" => Quaternion.RotationAxis(Vector3.UnitX, (float)(Math.PI / 2)),
+        "down" => Quaternion.RotationAxis(Vector3.UnitX, -(float)(Math.PI / 2)),
         _ => Quaternion.Identity,
     };
 
@@ -423,8 +422,8 @@ public static class SafetyEngine
                     shaders.Add(Shader(TextureName(colour)));
                 }
 
-                var min = new CWVector3(float.MaxValue);
-                var max = new CWVector3(float.MinValue);
+                var min = new Vector3(float.MaxValue);
+                var max = new Vector3(float.MinValue);
                 foreach (var light in lights)
                 {
                     var boneIndex = Array.FindIndex(
@@ -441,18 +440,18 @@ public static class SafetyEngine
                     // every lamp for PartsEngine.Grow.
                     foreach (var p in shape.Positions)
                     {
-                        min = CWVector3.Min(min, p);
-                        max = CWVector3.Max(max, p);
+                        min = Vector3.Min(min, p);
+                        max = Vector3.Max(max, p);
                     }
 
                     var shader = indexes[Hex(light.Colour)];
                     // In a skinned model the lamp is tied to its bone by BoneIDs and keeps
                     // car-space positions. In a rigid model it is moved into bone space by the
                     // inverse of the bone's absolute transform.
-                    var hasSkin = models.FirstOrDefault(m => PartsEngine.Int(m, "HasSkin") == 1);
-                    if (hasSkin != null)
+                    var skinnedModel = models.FirstOrDefault(m => PartsEngine.Int(m, "HasSkin") == 1);
+                    if (skinnedModel != null)
                     {
-                        Add(hasSkin, shape, shader, boneIndex, Matrix.Identity, shaders);
+                        Add(skinnedModel, shape, shader, boneIndex, Matrix.Identity, shaders);
                         var mediumSkin = medium.FirstOrDefault(m => PartsEngine.Int(m, "HasSkin") == 1);
                         if (mediumSkin != null)
                         {
@@ -478,8 +477,8 @@ public static class SafetyEngine
 
                 // The edited document is rebuilt from XML text, with the same temp folder that
                 // GetXml used.
-                var stream = new StringBuilder();
-                using (var writer = System.Xml.XmlWriter.Create(stream, new XmlWriterSettings { Indent = true }))
+                var text = new StringBuilder();
+                using (var writer = System.Xml.XmlWriter.Create(text, new XmlWriterSettings { Indent = true }))
                 {
                     xml.Save(writer);
                 }
@@ -487,7 +486,7 @@ public static class SafetyEngine
                 // IsGen9 is a static setting, so it is set inside the lock right before the yft is
                 // rebuilt from XML.
                 RpfManager.IsGen9 = false;
-                return CodeWalker.GameFiles.XmlYft.GetYft(stream.ToString(), dir.FullName).Save();
+                return CodeWalker.GameFiles.XmlYft.GetYft(text.ToString(), dir.FullName).Save();
             }
             finally
             {
@@ -571,24 +570,24 @@ public static class SafetyEngine
 
         // Every vertex takes the template's first Colour1 value, or the fallback when the template
         // has none.
-        var details = PartsEngine.FirstGroup(template, names, sizes, "Colour1") ?? "0 0 0 255";
+        var colour1 = PartsEngine.FirstGroup(template, names, sizes, "Colour1") ?? "0 0 0 255";
         var data = new StringBuilder();
-        var min = new CWVector3(float.MaxValue);
-        var max = new CWVector3(float.MinValue);
+        var min = new Vector3(float.MaxValue);
+        var max = new Vector3(float.MinValue);
         for (var i = 0; i < shape.Positions.Length; i++)
         {
             // For a skinned model toModel is the identity; for a rigid model it moves car space
             // into the bone's space.
-            var position = CWVector3.TransformCoordinate(shape.Positions[i], toModel);
-            var normal = CWVector3.Normalize(CWVector3.TransformNormal(shape.Normals[i], toModel));
+            var position = Vector3.TransformCoordinate(shape.Positions[i], toModel);
+            var normal = Vector3.Normalize(Vector3.TransformNormal(shape.Normals[i], toModel));
             // The tangent is a cross product with the normal, so the axis is switched to X when
             // the normal lies near Z. For example, normal (0,0,1) takes X, and the cross product
             // gives (0,-1,0).
-            var axis = MathF.Abs(normal.Z) < 0.9f ? CWVector3.UnitZ : CWVector3.UnitX;
-            var tangent = CWVector3.Cross(axis, normal);
-            tangent = tangent.LengthSquared() > 1e-8f ? CWVector3.Normalize(tangent) : CWVector3.UnitX;
-            min = CWVector3.Min(min, position);
-            max = CWVector3.Max(max, position);
+            var axis = MathF.Abs(normal.Z) < 0.9f ? Vector3.UnitZ : Vector3.UnitX;
+            var tangent = Vector3.Cross(axis, normal);
+            tangent = tangent.LengthSquared() > 1e-8f ? Vector3.Normalize(tangent) : Vector3.UnitX;
+            min = Vector3.Min(min, position);
+            max = Vector3.Max(max, position);
 
             var row = new List<string>(names.Count);
             for (var k = 0; k < names.Count; k++)
@@ -600,7 +599,7 @@ public static class SafetyEngine
                     "BlendIndices" => "0 0 0 0",
                     "Normal" => $"{PartsEngine.F(normal.X)} {PartsEngine.F(normal.Y)} {PartsEngine.F(normal.Z)}",
                     "Colour0" => "255 255 255 0",
-                    "Colour1" => details,
+                    "Colour1" => colour1,
                     "Tangent" => sizes[k] == 3
                         ? $"{PartsEngine.F(tangent.X)} {PartsEngine.F(tangent.Y)} {PartsEngine.F(tangent.Z)}"
                         : $"{PartsEngine.F(tangent.X)} {PartsEngine.F(tangent.Y)} {PartsEngine.F(tangent.Z)} 1",
@@ -657,8 +656,8 @@ public static class SafetyEngine
             foreach (var colour in lights.Select(l => l.Colour).DistinctBy(Hex))
             {
                 var rgb = Rgb(colour)!.Value;
-                using var rows = new Image<Rgba32>(8, 8, new Rgba32(rgb.r, rgb.g, rgb.b)); // opaque
-                var texture = TextureCodec.Encode(rows, CodeWalker.GameFiles.TextureFormat.D3DFMT_DXT1, true, false);
+                using var image = new Image<Rgba32>(8, 8, new Rgba32(rgb.r, rgb.g, rgb.b)); // opaque
+                var texture = TextureCodec.Encode(image, CodeWalker.GameFiles.TextureFormat.D3DFMT_DXT1, true, false);
                 var textureName = TextureName(colour);
                 // The name is registered with CodeWalker's name index as well as hashed, so the
                 // texture's hash can be resolved back to its name.
@@ -732,11 +731,11 @@ public static class SafetyEngine
             : SirenItems(set).FirstOrDefault(s => IdOf(s.Item2) == id);
         // Counts the cars whose sirenSettings text matches exactly, this car included. For
         // example, 3 means two other cars share the settings.
-        var lit = id > 0
+        var sharing = id > 0
             ? set.VariationItems()
                 .Count(v => v.Item2.Element("sirenSettings")?.Attribute("value")?.Value?.Trim() == idText)
             : 0;
-        if (found.Item2 == null || lit > 1)
+        if (found.Item2 == null || sharing > 1)
         {
             // New ids start at 100 and skip every id in the opened carcols files and the game's
             // own. For example, with 100, 101 and 105 taken, the new id is 102.
@@ -764,7 +763,7 @@ public static class SafetyEngine
             }]);
             notes.Add(found.Item2 == null
                 ? (has ? $"Made siren settings {next} for {model}." : $"Made carcols.meta with siren settings {next} for {model}.")
-                : $"Siren settings {id} are shared with {lit - 1} other car{(lit > 2 ? "s" : "")}, so {model} got its own copy ({next}). The others keep theirs.");
+                : $"Siren settings {id} are shared with {sharing - 1} other car{(sharing > 2 ? "s" : "")}, so {model} got its own copy ({next}). The others keep theirs.");
             id = next;
             // The settings are looked up again by the new id, so found now points at the copy and
             // the document that holds it.
