@@ -2,13 +2,13 @@ using System.Collections.Generic;
 
 namespace Belvonia.Tools.Core;
 
-// Kết quả export 1 archive (RPF / YTD / YDD)
+// The shrunk copy of a texture dictionary that YtdEngine.Export gives back.
 public sealed record ExportResult(
     byte[] Data,
     string FileName,
     long Before,
     long After,
-    int Resized,             // số texture bị ép size (TryReduceOne)
-    int Kept,                // số texture giữ nguyên lớn
-    IReadOnlyList<string> FailedNames // texture không đạt target dù ép tối đa
+    int Resized,             // textures shrunk to the target
+    int Kept,                // chosen textures already within the target, left as they were
+    IReadOnlyList<string> FailedNames // textures whose shrinking threw, left as they were
 );

@@ -242,7 +242,7 @@ public static class YtdEngine
                     using Image<Rgba32> image = TextureCodec.Decode(texture);
                     // The original texture is passed along with the target size, giving Resize
                     // access to its source properties.
-                    TextureCodec.Resize(image, size.Value.Item1, size.Value.Item2, texture);
+                    TextureCodec.Resize(image, size.Value.Width, size.Value.Height, texture);
                     var encoded = TextureCodec.Encode(image, texture.Format, highQuality, mipmaps);
                     TextureCodec.CopyIdentity(texture, encoded);
                     textures[index] = encoded;
@@ -342,7 +342,7 @@ public static class YtdEngine
         (file.TextureDict?.Textures?.data_items ?? Array.Empty<CodeWalker.GameFiles.Texture>()).Where(texture => texture is not null).ToList();
 
     /// <summary>
-    /// Unnamed textures are labelled tex_&lt;index&gt;, and ByteSize is 0 when a texture has no
+    /// Unnamed textures are labelled tex_&lt;index&gt;, and Bytes is 0 when a texture has no
     /// pixel data.
     /// </summary>
     static TextureInfo InfoAt(int index, CodeWalker.GameFiles.Texture texture) => new(

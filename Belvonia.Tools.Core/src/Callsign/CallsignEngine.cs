@@ -36,10 +36,10 @@ public static class CallsignEngine
         var mods = new List<(string, string, string, string)>();
         // Together with u these are the eight letters of the units atlas labels, so every letter
         // mod has a glyph to cut.
-        var filters = "acmfpst";
-        for (var i = 0; i < filters.Length; i++)
+        var letters = "acmfpst";
+        for (var i = 0; i < letters.Length; i++)
         {
-            mods.Add(("m", filters[i].ToString(), "TUNUM_R_1", "VMT_ICE"));
+            mods.Add(("m", letters[i].ToString(), "TUNUM_R_1", "VMT_ICE"));
         }
         // u is the only letter with its own shop label.
         mods.Add(("m", "u", "TUNUM_R_7", "VMT_ICE"));
@@ -139,7 +139,7 @@ public static class CallsignEngine
                         }
                         // UVs come from the slot's raw vertex data, read at the same vertex number
                         // v as the position and normal.
-                        var u = LiveryEngine.VertexDataOf(slot.Geometry);
+                        var vd = LiveryEngine.VertexDataOf(slot.Geometry);
                         // The slot's vertex offset is taken before its vertices are added. If the
                         // first slot had 4 vertices, index 0 of the second slot becomes 4.
                         var first = positions.Count / 3;
@@ -149,7 +149,7 @@ public static class CallsignEngine
                             var n = geom.Normals[v];
                             positions.AddRange([p.X, p.Y, p.Z]);
                             normals.AddRange([n.X, n.Y, n.Z]);
-                            var (x, y) = Uv(u, v);
+                            var (x, y) = Uv(vd, v);
                             uvs.AddRange([x, y]);
                         }
                         indices.AddRange(geom.Indices.Select(i => first + i));
@@ -420,12 +420,12 @@ public static class CallsignEngine
             if (len < 1e-6f) { nx = 0; ny = 0; nz = 1; len = 1; }
             nx /= len; ny /= len; nz /= len;
             // The x axis made perpendicular to the normal; the y axis where they coincide.
-            var ax = 1 - nx * nx;
-            var bx = -nx * ny; var bitx = -nx * nz;
-            var blen = MathF.Sqrt(ax * ax + bx * bx + bitx * bitx);
-            // The normal (0, 0, 1) gives the tangent (1, 0, 0). The normal (1, 0, 0) gives ax = bx
-            // = bitx = 0, so the fallback applies.
-            if (blen < 1e-6f) { ax = 0; bx = 1; bitx = 0; blen = 1; }
+            var tx = 1 - nx * nx;
+            var ty = -nx * ny; var tz = -nx * nz;
+            var tlen = MathF.Sqrt(tx * tx + ty * ty + tz * tz);
+            // The normal (0, 0, 1) gives the tangent (1, 0, 0). The normal (1, 0, 0) gives tx = ty
+            // = tz = 0, so the fallback applies.
+            if (tlen < 1e-6f) { tx = 0; ty = 1; tz = 0; tlen = 1; }
             var u = part.Uvs[i * 2]; var v = part.Uvs[i * 2 + 1];
             // With U from 0.25 to 0.75, u = 0.5 gives uu = 0.5. If every vertex has the same U,
             // the second set is 0 there.
@@ -434,7 +434,7 @@ public static class CallsignEngine
             // Columns follow the Layout order below, ending with the tangent and w = 1. Blend
             // weights, blend indices and colour are the same for every vertex.
             vertices.Append($"        {F(px)} {F(py)} {F(pz)}   0 0 255 0   0 0 0 0   {F(nx)} {F(ny)} {F(nz)}   255 100 250 255   " +
-                $"{F(u)} {F(v)}   {F(uu)} {F(vv)}   {F(ax / blen)} {F(bx / blen)} {F(bitx / blen)} 1\n");
+                $"{F(u)} {F(v)}   {F(uu)} {F(vv)}   {F(tx / tlen)} {F(ty / tlen)} {F(tz / tlen)} 1\n");
         }
         var indexText = new System.Text.StringBuilder();
         for (var i = 0; i < part.Indices.Length; i++)

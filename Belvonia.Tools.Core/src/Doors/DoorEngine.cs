@@ -258,7 +258,7 @@ public static class DoorEngine
             bool byTag = limits.Length > 0 && ByTag(limits, bones);
 
             // A bone can carry two limits; the first one wins and the bone is noted.
-            var mine = new Dictionary<int, JointRotationLimit_s>();
+            var limitByBone = new Dictionary<int, JointRotationLimit_s>();
             var twins = new HashSet<int>();
             foreach (var lim in limits)
             {
@@ -266,7 +266,7 @@ public static class DoorEngine
                 if (i < 0) continue;
                 // The first limit that resolves to a bone is kept. Any later one only marks that
                 // bone as a twin.
-                if (!mine.TryAdd(i, lim)) twins.Add(i);
+                if (!limitByBone.TryAdd(i, lim)) twins.Add(i);
             }
 
             var points = PointsOf(yft);
@@ -279,8 +279,8 @@ public static class DoorEngine
                 string lower = bone!.Name.ToLowerInvariant();
                 // lim is default when the bone has no limit, so every use of it below is guarded
                 // by has.
-                mine.TryGetValue(bone.Index, out var lim);
-                bool has = mine.ContainsKey(bone.Index);
+                limitByBone.TryGetValue(bone.Index, out var lim);
+                bool has = limitByBone.ContainsKey(bone.Index);
 
                 int axis = DefaultAxis(lower);
                 if (has)
@@ -337,9 +337,9 @@ public static class DoorEngine
                 {
                     // This is the distance from the pivot to the nearest skinned point. The panel
                     // is flagged only when even its closest point is more than 45 cm away.
-                    var far = group.Min(p => Vector3.Distance(p, pivot));
-                    if (far > 0.45f)
-                        issues.Add(new DoorIssue("bad", $"The hinge sits {far * 100f:0} cm off the panel, so it swings out on a big arc."));
+                    var nearest = group.Min(p => Vector3.Distance(p, pivot));
+                    if (nearest > 0.45f)
+                        issues.Add(new DoorIssue("bad", $"The hinge sits {nearest * 100f:0} cm off the panel, so it swings out on a big arc."));
 
                     // Only angles above 5° are tested, because a smaller swing moves the centroid
                     // too little to judge direction.

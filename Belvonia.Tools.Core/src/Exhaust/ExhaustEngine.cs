@@ -65,7 +65,7 @@ public static class ExhaustEngine
 
                 // A slot bound to one bone puts every vertex on it, so a slot on bone 7 with 120
                 // vertices adds 120 to riders[7]. Otherwise each vertex's own bone is used.
-                var bs = s.Bone >= 0 ? Enumerable.Repeat(s.Bone, (int)vd.VertexCount) : LiveryEngine.VertexBones(s, vd);
+                var bs = s.Bone >= 0 ? Enumerable.Repeat(s.Bone, vd.VertexCount) : LiveryEngine.VertexBones(s, vd);
                 foreach (var b in bs)
                 {
                     // Bones outside the skeleton, or not named as exhausts, are skipped; the uint

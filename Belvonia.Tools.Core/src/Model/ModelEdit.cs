@@ -163,7 +163,7 @@ namespace Belvonia.Tools.Core.Model
                 // Only shown entries with a negative Source take moves; the others are ignored.
                 if (s.Source >= 0) continue;
                 // A move that is near the identity is no change at all.
-                Matrix extraM = FromThree(el.Matrix);
+                Matrix extraM = FromRows(el.Matrix);
                 if (NearIdentity(extraM)) continue;
                 // Moves are keyed by slot and then by vertex index. A vertex shared by two moved
                 // groups keeps the matrix of the group that comes last.
@@ -329,7 +329,7 @@ namespace Belvonia.Tools.Core.Model
         }
 
         // 16 floats, row by row, with the translation last.
-        private static Matrix FromThree(float[] e)
+        private static Matrix FromRows(float[] e)
         {
             // The caller has already checked for null; here the length must be exactly 16 and
             // every value finite. Elements 12 to 14 become the translation row M41 to M43.

@@ -125,9 +125,9 @@ namespace Belvonia.Tools.Core.Model
                     && !string.Equals(n, part, StringComparison.OrdinalIgnoreCase))
         .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
-      var existing2 = visible.Elements("Item").FirstOrDefault(
+      var entry = visible.Elements("Item").FirstOrDefault(
         i => MetaSet.Same(Xml.Text(i, "modelName"), part));
-      if (existing2 is null)
+      if (entry is null)
       {
         Xml.Insert(visible, Item(part, label, type, bone, links, hide));
         lines.Add("Added " + part + ".");
@@ -136,13 +136,13 @@ namespace Belvonia.Tools.Core.Model
       {
         // The update path rewrites only these fields; weight, cameraPos and the other defaults of
         // a new Item keep their current values.
-        SetText(existing2, "modShopLabel", label);
-        SetText(existing2, "type", type);
-        SetText(existing2, "bone", bone);
-        SetText(existing2, "collisionBone", bone);
-        PutItems(existing2, "linkedModels", links);
+        SetText(entry, "modShopLabel", label);
+        SetText(entry, "type", type);
+        SetText(entry, "bone", bone);
+        SetText(entry, "collisionBone", bone);
+        PutItems(entry, "linkedModels", links);
         // Passing an empty list clears turnOffBones when hide fell back to null.
-        PutItems(existing2, "turnOffBones", hide is null ? System.Array.Empty<string>() : [hide]);
+        PutItems(entry, "turnOffBones", hide is null ? System.Array.Empty<string>() : [hide]);
         lines.Add("Updated " + part + ".");
       }
 

@@ -88,10 +88,10 @@ public static class SeatEngine
             if (!BoneDonors.Value.TryGetValue(b, out var donor) ||
                 !Layouts.Value.TryGetValue(donor.Layout, out var donorLayout))
                 throw new InvalidOperationException($"{b} مو عظمة مقعد معروفة.");
-            var seat0 = donorLayout.Element("Seats")?.Elements("Item").ToList() ?? [];
-            if (donor.Index < 0 || donor.Index >= seat0.Count)
+            var donorSeats = donorLayout.Element("Seats")?.Elements("Item").ToList() ?? [];
+            if (donor.Index < 0 || donor.Index >= donorSeats.Count)
                 throw new InvalidOperationException($"{b} ما له مقعد في {donor.Layout}.");
-            var seat = new XElement(seat0[donor.Index]);
+            var seat = new XElement(donorSeats[donor.Index]);
             var info = seat.Element("SeatInfo")?.Attribute("ref")?.Value;
             // A seat whose SeatInfo ref already exists is skipped together with its entry point,
             // so repeated or overlapping bones add nothing; a seat with no ref is always added.
@@ -101,10 +101,10 @@ public static class SeatEngine
             // Entry is ignored silently below.
             if (donor.Entry >= 0 && entries != null)
             {
-                var dEnt = donorLayout.Element("EntryPoints")?.Elements("Item").ToList() ?? [];
-                if (donor.Entry < dEnt.Count)
+                var donorEntries = donorLayout.Element("EntryPoints")?.Elements("Item").ToList() ?? [];
+                if (donor.Entry < donorEntries.Count)
                 {
-                    var entry = new XElement(dEnt[donor.Entry]);
+                    var entry = new XElement(donorEntries[donor.Entry]);
                     var entryRef = entry.Element("EntryPointInfo")?.Attribute("ref")?.Value;
                     // An entry with no ref is always appended; one with a ref is appended only if
                     // no existing entry uses it.
@@ -222,8 +222,7 @@ public static class SeatEngine
                 if (quat.LengthSquared() < 1e-8f) { skippedList.Add(name); continue; }
                 quat.Normalize();
                 // الميل محسوب على موضع المقعد (بعد الأوفست).
-                var p = bone.AbsTransform.TranslationVector;
-                SkeletonEdit.Place(bone, p, quat);
+                SkeletonEdit.Place(bone, bone.AbsTransform.TranslationVector, quat);
             }
 
             // Rebuilt again so the saved skeleton reflects the rotations placed above.
@@ -265,13 +264,13 @@ public static class SeatEngine
 
             // Weight bytes are read at the offset of component 1, and only when the position
             // component is Float3 or Float4; other layouts skip the geometry.
-            int widx = info.GetComponentType(0) switch
+            int weightsOffset = info.GetComponentType(0) switch
             {
                 VertexComponentType.Float3 or VertexComponentType.Float4 => info.GetComponentOffset(1),
                 _ => -1,
             };
-            if (widx < 0) continue;
-            int bidx = info.GetComponentOffset(2);
+            if (weightsOffset < 0) continue;
+            int indicesOffset = info.GetComponentOffset(2);
             // BoneIds maps the geometry's local bone numbers to skeleton indices; without it the
             // local number is used as the skeleton index.
             var ids = slot.Geometry.BoneIds;
@@ -286,9 +285,9 @@ public static class SeatEngine
                 // skipped.
                 for (int k = 0; k < 4; k++)
                 {
-                    byte w = bytes[o + widx + k];
+                    byte w = bytes[o + weightsOffset + k];
                     if (w == 0) continue;
-                    int local = bytes[o + bidx + k];
+                    int local = bytes[o + indicesOffset + k];
                     int boneIdx = (ids != null && local < ids.Length) ? ids[local] : local;
                     // Weights are scaled from 0–255 to 0–1. A weight of 128 on a bone moved
                     // (0,0.1,0) adds about (0,0.050,0); indices past the bone array are ignored.

@@ -200,7 +200,7 @@ public static class SeatPed
             {
                 // For example, a 4096x2048 texture gives scale 0.25 and becomes 1024x512;
                 // Math.Max(1, ...) keeps a very thin image from shrinking to zero width or height.
-                var scale = 1024.0 / Math.Max(img.Width, img.Height);
+                var scale = (double)MaxEdge / Math.Max(img.Width, img.Height);
                 img.Mutate(c => c.Resize(Math.Max(1, (int)(img.Width * scale)), Math.Max(1, (int)(img.Height * scale))));
             }
             using var ms = new MemoryStream();

@@ -220,11 +220,11 @@ public static class UnitEngine
             // Right and bottom are one past the last inked column or row, so the width is right -
             // left. Ink in columns 30 to 129 gives left 30 and right 130.
             int right = Enumerable.Range(0, w).Last(ColumnInk) + 1;
-            int bt = Enumerable.Range(top, bottom - top).First(RowInk);
-            int bb = Enumerable.Range(top, bottom - top).Last(RowInk) + 1;
+            int inkTop = Enumerable.Range(top, bottom - top).First(RowInk);
+            int inkBottom = Enumerable.Range(top, bottom - top).Last(RowInk) + 1;
             // Each box is stored as left, top, right, bottom, in the same order as the bands were
             // found from the top of the image.
-            result.Add([left, bt, right, bb]);
+            result.Add([left, inkTop, right, inkBottom]);
         }
         return result;
     }
@@ -441,9 +441,9 @@ public static class UnitEngine
             verts.Append($"        {F(x)} {F(y)} {F(z)}   0 0 255 0   0 0 0 0   {F(nx)} {F(ny)} {F(nz)}   255 100 250 255   ")
                 .Append($"{F(u)} {F(uv)}   {F(gu)} {F(gv)}   {F(tx / tl)} {F(ty / tl)} {F(tz / tl)} 1\n");
         }
-        var gidx = new StringBuilder();
+        var indexText = new StringBuilder();
         // 24 indices per line, each line starting with a line break and an indent.
-        for (int n = 0; n < part.Indices.Length; n++) gidx.Append(n % 24 == 0 ? "\n        " : " ").Append(part.Indices[n]);
+        for (int n = 0; n < part.Indices.Length; n++) indexText.Append(n % 24 == 0 ? "\n        " : " ").Append(part.Indices[n]);
         // In this $$ raw string, holes use double braces and single braces are literal. The
         // skeleton has one bone, named after the model, and the single model is skinned to bone 0.
         return $$"""
@@ -565,7 +565,7 @@ public static class UnitEngine
             {{verts}}       </Data>
                   </VertexBuffer>
                   <IndexBuffer>
-                   <Data>{{gidx}}
+                   <Data>{{indexText}}
                    </Data>
                   </IndexBuffer>
                  </Item>
@@ -718,13 +718,13 @@ public static class UnitEngine
         var ours = new Regex($"^{Regex.Escape(prefix)}_unit_", RegexOptions.IgnoreCase);
         // Kit names listed in this model's variation entry, or none when the model has no
         // variation.
-        List<string> Bought()
+        List<string> KitNames()
         {
             var v = set.Variation(model);
             if (v == null) return [];
             return v.Value.Item.Element("kits")?.Elements("Item").Select(i => i.Value.Trim()).ToList() ?? [];
         }
-        (MetaDoc Doc, XElement Kit) Find() => set.KitItems().FirstOrDefault(k => Bought().Any(n => MetaSet.Same(n, Xml.Text(k.Item, "kitName"))));
+        (MetaDoc Doc, XElement Kit) Find() => set.KitItems().FirstOrDefault(k => KitNames().Any(n => MetaSet.Same(n, Xml.Text(k.Item, "kitName"))));
         var kit = Find();
         if (kit.Kit == null)
         {

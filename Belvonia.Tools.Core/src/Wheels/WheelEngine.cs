@@ -329,14 +329,13 @@ public static class WheelEngine
             if (b.Parent is not null && pose.ContainsKey(b.Parent.Index)) continue;   // the roots move it
 
             // The offset is in world space; the bone stores it relative to its parent.
-            var chain = b;
             // TransformNormal uses the inverse of the parent's world matrix, so only the direction
             // and scale are converted and the parent's translation is ignored.
-            var local = (chain.Parent is not null)
-                ? Vector3.TransformNormal(p.offset, Matrix.Invert(chain.Parent.AbsTransform))
+            var local = (b.Parent is not null)
+                ? Vector3.TransformNormal(p.offset, Matrix.Invert(b.Parent.AbsTransform))
                 : p.offset;
-            chain.Translation += local;
-            chain.AnimTranslation = chain.Translation;
+            b.Translation += local;
+            b.AnimTranslation = b.Translation;
         }
         // The rebuild must come before the turning pass, which reads each pivot's new world
         // position.

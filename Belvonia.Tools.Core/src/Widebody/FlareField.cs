@@ -32,7 +32,7 @@ public sealed class FlareField
 	public bool Empty => _flares.Length == 0;
 	public float Offset(float a, float y, float z)
 	{
-		float sum = 0;
+		float strongest = 0;
 		foreach (var (line, outer, width, spread, box) in _flares)
 		{
 			if (y < box.X || y > box.Z || z < box.Y || z > box.W) continue;
@@ -44,9 +44,9 @@ public sealed class FlareField
 			if (distance >= spread) continue;
 			float value = width * Profile(1 - distance / spread) * gate;
 			// Only the largest-magnitude value is kept, so overlapping flares never stack.
-			if (Math.Abs(value) > Math.Abs(sum)) sum = value;
+			if (Math.Abs(value) > Math.Abs(strongest)) strongest = value;
 		}
-		return sum;
+		return strongest;
 	}
 
 	private float Profile(float t) => _shape switch

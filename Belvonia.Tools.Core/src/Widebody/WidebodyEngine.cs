@@ -340,13 +340,13 @@ public static class WidebodyEngine
                 var analysis = LiveryEngine.Analyze(yft);
 
                 int moved = field.Empty ? 0 : Flare(yft, analysis, field);
-                int centred = pushes.Count > 0 ? PushWheels(yft, analysis, pushes) : 0;
+                int pushed = pushes.Count > 0 ? PushWheels(yft, analysis, pushes) : 0;
 
                 // A file that moved nothing gets only the unchanged message. A file that flared
                 // but found no wheel bones while pushes were asked for gets the wheel message.
-                if (moved == 0 && centred == 0)
+                if (moved == 0 && pushed == 0)
                     reports.Add(fileName + ": nothing near the arches, saved unchanged.");
-                else if (pushes.Count > 0 && centred == 0)
+                else if (pushes.Count > 0 && pushed == 0)
                     reports.Add(fileName + ": no wheel bones found, the wheels stay where they are.");
                 // The returned vertex count covers flared vertices only; pushed bones are not
                 // added to it.

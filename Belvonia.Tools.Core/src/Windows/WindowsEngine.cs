@@ -439,7 +439,7 @@ public static class WindowsEngine
             weldPasses++;
         }
         var normals = new Vector3[verts.Count];
-        var paneCenter = Vector3.Zero;
+        var paneNormal = Vector3.Zero;
         foreach (var (a, b, c) in tris)
         {
             // Each face adds its normalized normal, so every face weighs the same regardless of
@@ -447,15 +447,15 @@ public static class WindowsEngine
             var n = Vector3.Cross(verts[b] - verts[a], verts[c] - verts[a]);
             if (n.LengthSquared() < 1e-12f) continue;
             n.Normalize(); normals[a] += n; normals[b] += n; normals[c] += n;
-            paneCenter += Vector3.Dot(n, paneCenter) < 0 ? -n : n;
+            paneNormal += Vector3.Dot(n, paneNormal) < 0 ? -n : n;
         }
         // The face normals, each turned to agree with the running sum, give one average direction
-        // for the whole pane, held in paneCenter and pointed away from the vehicle origin. When
+        // for the whole pane, held in paneNormal and pointed away from the vehicle origin. When
         // everything cancels, UnitX is used instead.
         var paneMid = Vector3.Zero;
         foreach (var v in verts) paneMid += v;
-        if (Vector3.Dot(paneCenter, paneMid) < 0) paneCenter = -paneCenter;
-        if (paneCenter.LengthSquared() > 1e-12f) paneCenter.Normalize(); else paneCenter = Vector3.UnitX;
+        if (Vector3.Dot(paneNormal, paneMid) < 0) paneNormal = -paneNormal;
+        if (paneNormal.LengthSquared() > 1e-12f) paneNormal.Normalize(); else paneNormal = Vector3.UnitX;
         var outVerts = new Vector3[verts.Count];
         for (int i = 0; i < verts.Count; i++)
         {
@@ -463,13 +463,13 @@ public static class WindowsEngine
             // On welded two-sided glass, the front and back faces share vertices and their normals
             // cancel. Those vertices fall back to the pane's average direction.
             if (n.LengthSquared() < 1e-12f)
-                n = paneCenter;                                    // sliver / pole
+                n = paneNormal;                                    // sliver / pole
             else
             {
                 n.Normalize();
                 // A vertex normal pointing against the pane average is flipped, so every vertex is
                 // pushed to the same side of the pane.
-                if (Vector3.Dot(n, paneCenter) < 0) n = -n;        // u-turn protection
+                if (Vector3.Dot(n, paneNormal) < 0) n = -n;        // u-turn protection
             }
             // Example: with an inflation of 0.012, each vertex moves 1.2 cm along its chosen
             // normal.
@@ -870,15 +870,15 @@ public static class WindowsEngine
             var analysis = LiveryEngine.Analyze(yft);
             var frag = yft.Fragment;
             var bones = frag.Drawable.Skeleton?.Bones?.Items ?? [];
-            var counts = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            // Despite its name, this maps each bone name, case-insensitively, to its first index.
+            var boneIndexByName = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            // Maps each bone name, case-insensitively, to its first index.
             // A later bone with the same name is ignored.
             for (int i = 0; i < bones.Length; i++)
-                if (bones[i]?.Name is { } name) counts.TryAdd(name, i);
+                if (bones[i]?.Name is { } name) boneIndexByName.TryAdd(name, i);
 
             // Vertex counts keyed by bone, shader name and diffuse texture. Each glass part in the
             // report is one key.
-            var counts2 = new System.Collections.Generic.Dictionary<(int Bone, string Shader, string Texture), int>();
+            var vertexCounts = new System.Collections.Generic.Dictionary<(int Bone, string Shader, string Texture), int>();
             var pane = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<Vector3[]>>();
             var tintAt = new System.Collections.Generic.Dictionary<int, (long Sum, int Count)>();
             var innerTintAt = new System.Collections.Generic.Dictionary<int, (long Sum, int Count)>();
@@ -896,7 +896,7 @@ public static class WindowsEngine
                 var vertexBones = LiveryEngine.VertexBones(s, vd);
                 // Every vertex of every slot is counted, not only glass. That lets Report list
                 // non-glass parts that share a window bone.
-                foreach (int id in vertexBones) { var k = (id, shader, texture); counts2[k] = counts2.GetValueOrDefault(k) + 1; }
+                foreach (int id in vertexBones) { var k = (id, shader, texture); vertexCounts[k] = vertexCounts.GetValueOrDefault(k) + 1; }
                 // Misnamed glass is measured as glass here, so a pane under a made-up shader still
                 // shows its tint and triangles.
                 if (IsGlass(shader) || LooksLikeWrongGlass(shader))
@@ -936,7 +936,7 @@ public static class WindowsEngine
 
             // Glass on bones that are not named like windows, one row per bone and shader.
             var loose = new System.Collections.Generic.List<LooseGlass>();
-            foreach (var ((bone, shader, _), vertices) in counts2)
+            foreach (var ((bone, shader, _), vertices) in vertexCounts)
             {
                 // Only glass on bones named neither window* nor windscreen* is listed as loose.
                 // Window-named bones get their own report.
@@ -963,15 +963,15 @@ public static class WindowsEngine
             foreach (var (bone, label, door) in Known.Concat(ExtraWindows(bones)))
             {
                 if (!taken.Add(bone)) continue;                          // two entries sharing one bone name
-                bool boneExists = counts.TryGetValue(bone, out int i);
+                bool boneExists = boneIndexByName.TryGetValue(bone, out int i);
                 // A door only counts as present when its bone exists and at least one vertex of
                 // some slot is drawn by it.
-                bool doorThere = door is not null && counts.TryGetValue(door, out int di) && counts2.Keys.Any(k => k.Bone == di);
+                bool doorThere = door is not null && boneIndexByName.TryGetValue(door, out int di) && vertexCounts.Keys.Any(k => k.Bone == di);
                 if (!boneExists && !doorThere) continue;
                 // Triangles drawn by the door bone, which InPane tests against this window's pane.
-                System.Collections.Generic.List<Vector3[]> doorGlass = doorThere ? pane.GetValueOrDefault(counts[door!]) ?? [] : [];   // glass bound on the door bone instead
+                System.Collections.Generic.List<Vector3[]> doorGlass = doorThere ? pane.GetValueOrDefault(boneIndexByName[door!]) ?? [] : [];   // glass bound on the door bone instead
                 var report = boneExists
-                    ? Report(bone, label, door, doorThere, i, bones, counts2, physChildren, composite, shatter, pane.GetValueOrDefault(i) ?? [], doorGlass, Fraction(tintAt, i), Fraction(innerTintAt, i))
+                    ? Report(bone, label, door, doorThere, i, bones, vertexCounts, physChildren, composite, shatter, pane.GetValueOrDefault(i) ?? [], doorGlass, Fraction(tintAt, i), Fraction(innerTintAt, i))
                     : Missing(bone, label, door, doorThere, doorGlass.Count);
                 // A planned rename comes first in the issue list. Otherwise a name that differs
                 // from the stock one only in case gets the same kind of warning.
@@ -1344,8 +1344,8 @@ public static class WindowsEngine
                 var yft = LiveryEngine.Load(original, name);
                 // The requests are copied into case-insensitive dictionaries for each file, so
                 // renames can rekey them without touching the caller's or another file's maps.
-                var scan = new System.Collections.Generic.Dictionary<string, float>(edit.Tint ?? [], StringComparer.OrdinalIgnoreCase);
-                var armorScan = new System.Collections.Generic.Dictionary<string, string>(edit.Armor ?? [], StringComparer.OrdinalIgnoreCase);
+                var tintByBone = new System.Collections.Generic.Dictionary<string, float>(edit.Tint ?? [], StringComparer.OrdinalIgnoreCase);
+                var armorByBone = new System.Collections.Generic.Dictionary<string, string>(edit.Armor ?? [], StringComparer.OrdinalIgnoreCase);
 
                 // Names first, so the tint and armour asked for under the old bone names still land.
                 if (edit.FixNames)
@@ -1353,18 +1353,18 @@ public static class WindowsEngine
                     // Misnamed glass is included, so a bone whose glass uses a made-up shader can
                     // still be guessed from its position. Shader renames are applied afterwards
                     // with the bones.
-                    var fixedLong = PlanNameFixes(yft, GlassLikeTris(yft, false));
-                    if (fixedLong.Count > 0)
+                    var namePlan = PlanNameFixes(yft, GlassLikeTris(yft, false));
+                    if (namePlan.Count > 0)
                     {
-                        ApplyNameFixes(yft, fixedLong);
-                        notes.Add($"{name}: fixed {fixedLong.Bones.Count} bone name{(fixedLong.Bones.Count == 1 ? "" : "s")} and {fixedLong.Shaders.Count} glass shader{(fixedLong.Shaders.Count == 1 ? "" : "s")}.");
-                        if (scan.Count > 0 || armorScan.Count > 0)
+                        ApplyNameFixes(yft, namePlan);
+                        notes.Add($"{name}: fixed {namePlan.Bones.Count} bone name{(namePlan.Bones.Count == 1 ? "" : "s")} and {namePlan.Shaders.Count} glass shader{(namePlan.Shaders.Count == 1 ? "" : "s")}.");
+                        if (tintByBone.Count > 0 || armorByBone.Count > 0)
                         {
                             // Maps each old bone name to its new one. Tint or armour requested as
                             // "win_lf" then applies to the bone now called window_lf.
-                            var fix = fixedLong.Bones.ToDictionary(b => b.From, b => b.To, StringComparer.OrdinalIgnoreCase);
-                            scan = RemapKeys(scan, fix);
-                            armorScan = RemapKeys(armorScan, fix);
+                            var fix = namePlan.Bones.ToDictionary(b => b.From, b => b.To, StringComparer.OrdinalIgnoreCase);
+                            tintByBone = RemapKeys(tintByBone, fix);
+                            armorByBone = RemapKeys(armorByBone, fix);
                         }
                     }
                 }
@@ -1376,8 +1376,8 @@ public static class WindowsEngine
                 var targets = new System.Collections.Generic.Dictionary<int, byte>();   // bone -> byte to write
                 for (int i = 0; i < bones.Length; i++)
                 {
-                    string? name2 = bones[i]?.Name;
-                    if (name2 is not null && scan.TryGetValue(name2, out float f))
+                    string? boneName = bones[i]?.Name;
+                    if (boneName is not null && tintByBone.TryGetValue(boneName, out float f))
                         targets[i] = (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255);
                 }
                 // The outer layer gets the bone's tint; the inner layer is cleared wherever the bone is
@@ -1460,7 +1460,7 @@ public static class WindowsEngine
                         var oldShape = bounds[pi];
                         // An explicit armour request wins. Otherwise the old shape's glass class
                         // is kept only if it is bulletproof, and everything else becomes "glass".
-                        string mode = armorScan.TryGetValue(bn, out string? ms) ? ms : ArmorOf(MaterialsOf(oldShape).FirstOrDefault(m => m is >= GlassWeak and <= GlassOpaque)) == "bulletproof" ? "bulletproof" : "glass";
+                        string mode = armorByBone.TryGetValue(bn, out string? ms) ? ms : ArmorOf(MaterialsOf(oldShape).FirstOrDefault(m => m is >= GlassWeak and <= GlassOpaque)) == "bulletproof" ? "bulletproof" : "glass";
                         bool bullet = mode == "bulletproof";
                         // For ordinary glass the old weak, medium or strong class is kept. Opaque
                         // and non-glass shapes fall back to StockGlass by bone name.
@@ -1492,7 +1492,7 @@ public static class WindowsEngine
                 }
 
                 // Armour for the bones whose collision was not rebuilt above.
-                foreach (var (bone, mode) in armorScan)
+                foreach (var (bone, mode) in armorByBone)
                 {
                     if (replaced.Contains(bone)) continue;   // armour already in the rebuilt shape
                     // Matched case-insensitively after any renames. An armour request for a bone
