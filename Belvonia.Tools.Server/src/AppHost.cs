@@ -372,8 +372,8 @@ internal static partial class AppHost
 
             try
             {
-                var name = (format ?? "png").Trim().ToLowerInvariant();
-                if (name == "dds")
+                var requestedFormat = (format ?? "png").Trim().ToLowerInvariant();
+                if (requestedFormat == "dds")
                 {
                     // DDS bytes come straight from the session's loaded file through YtdEngine,
                     // without going through the store's preview path.
@@ -491,14 +491,13 @@ internal static partial class AppHost
                 await file.CopyToAsync(stream);
                 // name, format and usage are read as plain strings, and a missing field arrives as
                 // an empty string. YtdEngine.Add decides what empty means.
-                var usage = form["usage"].ToString();
                 var updated = YtdEngine.Add(
                     session.File.File,
                     stream.ToArray(),
                     file.FileName,
                     form["name"].ToString(),
                     form["format"].ToString(),
-                    usage,
+                    form["usage"].ToString(),
                     mipmaps: !string.Equals(form["mipmaps"].ToString(), "false", StringComparison.OrdinalIgnoreCase),
                     highQuality: !string.Equals(form["highQuality"].ToString(), "false", StringComparison.OrdinalIgnoreCase));
                 store.Apply(session, updated);

@@ -34,7 +34,7 @@ public static class CallsignEndpoints
         app.MapGet("/api/callsign/atlases", () => Results.Ok(new
         {
             atlases = CallsignEngine.Atlases,
-            mods = CallsignEngine.Mods.Select(m => new { slot = m.Item1, glyph = m.Item2, label = m.Item3, type = m.Item4 }),
+            mods = CallsignEngine.Mods.Select(m => new { slot = m.Slot, glyph = m.Glyph, label = m.Label, type = m.Type }),
         }));
 
         app.MapGet("/api/callsign/atlas/{name}", (string name) =>

@@ -205,12 +205,12 @@ public static class ClothesMeshEndpoints
     {
         // "uploads/jacket" becomes "jacket.ydd", while "shirt.YDD" is kept as it is. Invalid
         // file-name characters become '_', and an empty name falls back to the default.
-        var b = Path.GetFileName(name ?? "");
-        if (string.IsNullOrWhiteSpace(b))
+        var fileName = Path.GetFileName(name ?? "");
+        if (string.IsNullOrWhiteSpace(fileName))
             return fallback;
         foreach (var c in Path.GetInvalidFileNameChars())
-            b = b.Replace(c, '_');
-        return b.EndsWith(".ydd", StringComparison.OrdinalIgnoreCase) ? b : b + ".ydd";
+            fileName = fileName.Replace(c, '_');
+        return fileName.EndsWith(".ydd", StringComparison.OrdinalIgnoreCase) ? fileName : fileName + ".ydd";
     }
 
     private static string? FindNode()

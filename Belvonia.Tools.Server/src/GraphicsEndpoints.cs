@@ -8,12 +8,12 @@ using Microsoft.AspNetCore.Builder;
 namespace Belvonia.Tools.Server;
 
 /// <summary>
-/// the user's display-mode preference (follow the system / always light / always dark), read and
-/// set by the page over the web API.
+/// the embedded browser's render mode (gpu or cpu, kept by GraphicsChoice), read and set by the
+/// page over the web API.
 /// </summary>
 public static class GraphicsEndpoints
 {
-    /// <summary>map the display-mode routes onto the web app.</summary>
+    /// <summary>map the render-mode routes onto the web app.</summary>
     public static void MapGraphics(this WebApplication app)
     {
         // current preference.

@@ -222,11 +222,11 @@ public static class ModelEndpoints
                 MemoryStream output = new();
                 using (ZipArchive archive = new(output, ZipArchiveMode.Create, leaveOpen: true))
                 {
-                    foreach (LiveryFile out_ in result.Files)
+                    foreach (LiveryFile file in result.Files)
                     {
-                        ZipArchiveEntry entry = archive.CreateEntry(out_.Name, CompressionLevel.Fastest);
+                        ZipArchiveEntry entry = archive.CreateEntry(file.Name, CompressionLevel.Fastest);
                         using Stream entryStream = entry.Open();
-                        await entryStream.WriteAsync(out_.Data);
+                        await entryStream.WriteAsync(file.Data);
                     }
                 }
                 output.Position = 0;

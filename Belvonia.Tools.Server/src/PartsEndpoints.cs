@@ -51,7 +51,7 @@ public static partial class PartsEndpoints
             // Thumbnail gives a pair of file content and content type, or null, which becomes a
             // 404.
             if (store.Library.Thumbnail(id) is not { } thumb) return Results.NotFound();
-            return Results.File(thumb.Item1, thumb.Item2);
+            return Results.File(thumb.Data, thumb.Type);
         });
 
         app.MapPut("/api/parts/{id}/thumb", async (string id, HttpRequest request, PartLibraryStore store) =>
@@ -155,33 +155,32 @@ public static partial class PartsEndpoints
 
             // Every session yft whose model name equals the session's model, ignoring case, goes
             // into the build, so there can be more than one.
-            List<(string, byte[])> yfts = session.Yfts
-                .Where(y => string.Equals(LiveryEngine.ModelName(y.Item1), session.Scene.Model, StringComparison.OrdinalIgnoreCase))
+            List<(string Name, byte[] Data)> yfts = session.Yfts
+                .Where(y => string.Equals(LiveryEngine.ModelName(y.Name), session.Scene.Model, StringComparison.OrdinalIgnoreCase))
                 .ToList();
             if (yfts.Count == 0)
                 return Results.BadRequest(new { error = "The car's yft isn't in the session." });
 
-            (string, byte[]) ytd = session.Ytds.FirstOrDefault(t =>
-                string.Equals(Path.GetFileNameWithoutExtension(t.Item1), ytdName, StringComparison.OrdinalIgnoreCase));
+            (string Name, byte[] Data) ytd = session.Ytds.FirstOrDefault(t =>
+                string.Equals(Path.GetFileNameWithoutExtension(t.Name), ytdName, StringComparison.OrdinalIgnoreCase));
 
             try
             {
-                SharedTextures shareds = shared.Textures;
                 // When no session ytd has that name, ytd is the default (null, null) pair and
-                // Build receives null data; shareds.Contains is passed as a check Build can call.
+                // Build receives null data; shared.Textures.Contains is passed as a check Build can call.
                 PartsBuildResult result = PartsEngine.Build(new PartsBuildInput(
                     yfts,
                     placed,
                     ytdName,
-                    ytd.Item2,
+                    ytd.Data,
                     body.FullQuality,
-                    shareds.Contains));
+                    shared.Textures.Contains));
 
                 // A file without a path of its own goes next to the car's yft.
                 Dictionary<string, string> paths = new(body.Paths ?? new(), StringComparer.OrdinalIgnoreCase);
                 // The prefix is the path given for the first of the car's yfts that appears in
                 // Paths.
-                string prefix = yfts.Select(y => paths.GetValueOrDefault(y.Item1))
+                string prefix = yfts.Select(y => paths.GetValueOrDefault(y.Name))
                     .FirstOrDefault(p => p is not null) ?? "";
                 // With the prefix "stream/car/car.yft", dir is "stream/car/". It is empty when the
                 // prefix has no slash or when no yft has a path.

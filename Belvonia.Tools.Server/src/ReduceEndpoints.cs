@@ -37,14 +37,14 @@ public static class ReduceEndpoints
             // parts forces a fresh measurement.
             var key = $"{yft.Name}|{yftHi?.Name}|{yftHi?.Data.Length}";
             if (session.Measured is { Key: var cached } && cached == key)
-                return Results.Ok(new { files = session.Measured.Value, oversized = 16777216L });
+                return Results.Ok(new { files = session.Measured.Value, oversized = ReduceEngine.Oversized });
 
             try
             {
                 var files = new List<ReduceStats> { ReduceEngine.Measure(yft.Data, yft.Name) };
                 if (yftHi is not null) files.Add(ReduceEngine.Measure(yftHi.Data, yftHi.Name));
                 session.Measured = new ReduceCache(key, files);
-                return Results.Ok(new { files, oversized = 16777216L });
+                return Results.Ok(new { files, oversized = ReduceEngine.Oversized });
             }
             catch (Exception ex)
             {

@@ -33,8 +33,8 @@ public static class SafetyEndpoints
 
     public static void MapSafety(this WebApplication app)
     {
-        // The limit is only reported here; the save below never checks lights against it.
-        app.MapGet("/api/safety/limits", () => Results.Ok(new { sirens = 20 }));
+        // The same limit the save holds to: SafetyEngine.Apply refuses sirens outside 1..MaxSirens.
+        app.MapGet("/api/safety/limits", () => Results.Ok(new { sirens = SafetyEngine.MaxSirens }));
 
         // ── Save safety lights ──────────────────────────────────────
         app.MapPost("/api/safety/{id:guid}/save", async (Guid id, HttpRequest request, HttpResponse response, StripSessionStore store, ILogger<StripSessionStore> logger) =>
@@ -44,7 +44,7 @@ public static class SafetyEndpoints
 
             var form = await request.ReadFormAsync();
 
-            SafetyLightRequest[]? legacyLights = null;
+            SafetyLightRequest[]? requestedLights = null;
             CallsignMetaRequest[]? metas = null;
             try
             {
@@ -54,17 +54,17 @@ public static class SafetyEndpoints
                 var savePayload = jsonPart is null
                     ? new SafetySaveRequest(null, null)
                     : await JsonSerializer.DeserializeAsync<SafetySaveRequest>(jsonPart.OpenReadStream(), Json);
-                legacyLights = savePayload?.Lights;
+                requestedLights = savePayload?.Lights;
                 metas = savePayload?.Metas;
             }
             catch (JsonException ex) { return Results.BadRequest(new { error = $"Invalid save payload: {ex.Message}" }); }
 
-            if (legacyLights is null || legacyLights.Length == 0)
+            if (requestedLights is null || requestedLights.Length == 0)
                 return Results.BadRequest(new { error = "No safety lights to save." });
 
             // Defaults: colour "", multiples 1, direction "front", size 0.94, inset 0.002, empty
             // geometry arrays and join false; direction is lowercased, so "Rear" becomes "rear".
-            var lights = legacyLights.Select(l => new SafetyLight(
+            var lights = requestedLights.Select(l => new SafetyLight(
                 l.Siren, l.Colour ?? "", l.Sequencer, l.Multiples ?? 1,
                 (l.Direction ?? "front").ToLowerInvariant(),
                 l.Size ?? 0.94f, l.Inset ?? 0.002f, l.Bone,

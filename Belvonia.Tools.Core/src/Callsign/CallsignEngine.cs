@@ -23,7 +23,7 @@ namespace Belvonia.Tools.Core.Callsign;
 public static class CallsignEngine
 {
     /// <summary>Every part a callsign can use: slot (l, m, r), glyph, shop label and mod type.</summary>
-    public static readonly IReadOnlyList<(string Slot, string Glyph, string Owner, string Type)> Mods = Build();
+    public static readonly IReadOnlyList<(string Slot, string Glyph, string Label, string Type)> Mods = Build();
 
     /// <summary>
     /// Builds 38 entries in a fixed order that Apply keeps when it writes kit items. First come
@@ -354,7 +354,7 @@ public static class CallsignEngine
         // Kit items follow the order of Mods, not the order of the input, and only pairs that got
         // a model are listed.
         var mods = Mods.Where(m => made.Contains((m.Slot, m.Glyph))).ToList();
-        var modded = string.Concat(mods.Select(m => ModXml(ModelName(prefix, m.Slot, m.Glyph), m.Owner, m.Type)));
+        var modded = string.Concat(mods.Select(m => ModXml(ModelName(prefix, m.Slot, m.Glyph), m.Label, m.Type)));
         // When no kit can be found or made, Insert returns no files and a null kit name, and the
         // visibleMods text is the only copy of the list.
         var (meta, kit) = Insert(input.Model, prefix, mods, input.Metas, notes);
@@ -702,7 +702,7 @@ public static class CallsignEngine
     /// Puts the parts into the car&apos;s kit, making the kit when there is none; returns the
     /// changed files and the kit&apos;s name.
     /// </summary>
-    private static (IReadOnlyList<LiveryFile>, string?) Insert(string model, string prefix, IReadOnlyList<(string Slot, string Glyph, string Owner, string Type)> mods, IReadOnlyList<MetaFileText> metas, List<string> notes)
+    private static (IReadOnlyList<LiveryFile>, string?) Insert(string model, string prefix, IReadOnlyList<(string Slot, string Glyph, string Label, string Type)> mods, IReadOnlyList<MetaFileText> metas, List<string> notes)
     {
         // original keeps each path's starting text so that only changed documents are returned.
         var set = new MetaSet(metas);
@@ -790,7 +790,7 @@ public static class CallsignEngine
         {
             // Each item is parsed from the same template Apply uses for the visibleMods text, so
             // the kit and that text list the same entries.
-            Xml.Insert(container, Xml.Parse(ModXml(ModelName(prefix, mod.Slot, mod.Glyph), mod.Owner, mod.Type).Trim()
+            Xml.Insert(container, Xml.Parse(ModXml(ModelName(prefix, mod.Slot, mod.Glyph), mod.Label, mod.Type).Trim()
                 // Drop ModXml's own indentation: children two spaces in, the closing tag at the start.
                 .Replace("\n          ", "\n  ").Replace("\n        </Item>", "\n</Item>")));
         }

@@ -55,8 +55,6 @@ internal static class DesktopShell
             if (!File.Exists(icon)) icon = Path.Combine(web, "brand.png");
             var token = app.Services.GetRequiredService<LocalGate>().Token;
 
-            // Release the single-instance mutex before the new process starts so
-            // the relaunched copy is not mistaken for a second instance and dropped.
             SetCurrentProcessExplicitAppUserModelID("Belvonia.Tools");
             GraphicsChoice.Changed += () =>
             {
@@ -68,6 +66,8 @@ internal static class DesktopShell
                 form.BeginInvoke(new Action(() =>
                 {
                     app.StopAsync().GetAwaiter().GetResult();
+                    // Release the single-instance mutex before the new process starts so
+                    // the relaunched copy is not mistaken for a second instance and dropped.
                     try { gate.ReleaseMutex(); } catch (ApplicationException) { }
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                         Application.ExecutablePath) { UseShellExecute = true });
