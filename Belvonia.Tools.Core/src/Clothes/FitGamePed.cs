@@ -329,9 +329,7 @@ public static class FitGamePed
         {
             // Example: "mp_m_freemode_01^lowr_021_r.ydd" gives the stem "lowr_021_r", which adds
             // the key "lowr_021".
-            var stem = Path.GetFileNameWithoutExtension(e.Name);
-            var caret = stem.LastIndexOf('^');
-            if (caret >= 0 && caret + 1 < stem.Length) stem = stem[(caret + 1)..];
+            var stem = LodBase(e.Name);
             var parts = stem.Split('_');
             if (parts.Length >= 2) allowedKeys.Add($"{parts[0]}_{parts[1]}");
         }
@@ -361,9 +359,7 @@ public static class FitGamePed
             // Caps the textures taken from the game at 48. Sit-ped copies made later are not
             // limited by this.
             if (textures >= 48) break;
-            var stem = Path.GetFileNameWithoutExtension(e.Name);
-            var caret = stem.LastIndexOf('^');
-            if (caret >= 0 && caret + 1 < stem.Length) stem = stem[(caret + 1)..];
+            var stem = LodBase(e.Name);
             if (!MatchesPickedSlot(stem)) continue;
 
             var fileName = Path.GetFileName(stem) + ".ytd";
