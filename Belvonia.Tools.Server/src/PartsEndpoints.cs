@@ -167,7 +167,8 @@ public static partial class PartsEndpoints
             try
             {
                 // When no session ytd has that name, ytd is the default (null, null) pair and
-                // Build receives null data; shared.Textures.Contains is passed as a check Build can call.
+                // Build receives null data; shared.Textures.Contains is passed as a check Build can
+                // call.
                 PartsBuildResult result = PartsEngine.Build(new PartsBuildInput(
                     yfts,
                     placed,

@@ -503,8 +503,9 @@ public static class DoorEngine
                 var bytes = yft.Save();
                 files.Add(new LiveryFile(Path.GetFileName(name), bytes));
                 // The notice is added only once, however many files lock extra axes.
-                if (mixed && !warnings.Contains("Extra hinge axes were locked so each panel swings on one axis."))
-                    warnings.Add("Extra hinge axes were locked so each panel swings on one axis.");
+                const string locked = "Extra hinge axes were locked so each panel swings on one axis.";
+                if (mixed && !warnings.Contains(locked))
+                    warnings.Add(locked);
 
                 // Read it back, so what we report is what was written.
                 var back = Inspect(bytes, name);

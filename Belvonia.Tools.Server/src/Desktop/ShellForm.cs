@@ -120,10 +120,9 @@ internal sealed class ShellForm : Form
 			string gateLiteral = System.Text.Json.JsonSerializer.Serialize(_gate);
 			string originLiteral = System.Text.Json.JsonSerializer.Serialize(origin);
 			// Only URLs on the app's origin containing /api/, fetched from a page on that origin,
-			// get a copied init with the gate header and no-store
-			// caching. Their errors are retried only when the message matches the network-drop
-			// pattern, after 300, 600, then 1200 ms, so a fourth failure reaches the caller, and
-			// other errors rethrow at once.
+			// get a copied init with the gate header and no-store caching. Their errors are retried
+			// only when the message matches the network-drop pattern, after 300, 600, then 1200 ms,
+			// so a fourth failure reaches the caller, and other errors rethrow at once.
 			await _view.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync($$"""
 (()=>{const t={{gateLiteral}};const o=new URL({{originLiteral}}).origin;const f=window.fetch;const drop=/Failed to fetch|NetworkError|Load failed|network connection was lost/i;window.fetch=function(i,n){const u=typeof i==='string'?i:(i&&i.url)||'';let api=false;try{api=location.origin===o&&new URL(u,location.href).origin===o&&u.indexOf('/api/')>=0;}catch(x){}const go=(init)=>{if(api){init=Object.assign({},init||{});const h=new Headers(init.headers||{});h.set('X-Belvonia-Gate',t);init.headers=h;init.cache='no-store';}return f.call(this,i,init);};if(!api)return go(n);let p=go(n),d=300;const again=(e)=>{const m=String(e&&e.message||e);if(!drop.test(m))throw e;return new Promise(r=>setTimeout(r,d)).then(()=>{d*=2;return go(n);});};return p.catch(again).catch(again).catch(again);};})();
 """);
