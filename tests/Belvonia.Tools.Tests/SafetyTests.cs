@@ -54,6 +54,10 @@ public class SafetyTests
 
     static async Task<JsonElement> Json(HttpResponseMessage response) => JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
+    // The saved files, by path.
+    static Dictionary<string, byte[]> Changed(JsonElement json) => json.GetProperty("changed").EnumerateArray()
+        .ToDictionary(c => c.GetProperty("path").GetString()!, c => Convert.FromBase64String(c.GetProperty("data").GetString()!));
+
     [Fact]
     public async Task LimitsReportTwentySirens()
     {
@@ -77,8 +81,7 @@ public class SafetyTests
         var json = await Json(saved);
         Assert.Equal(1, json.GetProperty("lights").GetInt32());
         Assert.Contains(json.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.Contains("car_hi.yft"));
-        var changed = json.GetProperty("changed").EnumerateArray()
-            .ToDictionary(c => c.GetProperty("path").GetString()!, c => Convert.FromBase64String(c.GetProperty("data").GetString()!));
+        var changed = Changed(json);
 
         var yft = LiveryEngine.Load(changed["car.yft"], "car.yft");
         Assert.Contains(yft.Fragment.Drawable.Skeleton.Bones.Items, b => b.Name == "siren1");
@@ -99,8 +102,7 @@ public class SafetyTests
         await using var _ = host;
         var saved = await Save(host, id, JsonSerializer.Serialize(new { lights = new[] { Lamp(1) } }));
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
-        var file = (await Json(saved)).GetProperty("changed").EnumerateArray().Single(c => c.GetProperty("path").GetString() == "car.yft");
-        var yft = LiveryEngine.Load(Convert.FromBase64String(file.GetProperty("data").GetString()!), "car.yft");
+        var yft = LiveryEngine.Load(Changed(await Json(saved))["car.yft"], "car.yft");
         var siren = Array.FindIndex(yft.Fragment.Drawable.Skeleton.Bones.Items, b => b.Name == "siren1");
         Assert.Contains(yft.Fragment.Drawable.DrawableModels.High, m => m.BoneIndex == siren && m.Geometries.Length == 1);
     }
