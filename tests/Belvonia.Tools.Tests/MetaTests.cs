@@ -457,4 +457,22 @@ public sealed class MetaTests : IAsyncLifetime
         var wheel = set.Wheels().Single();
         Assert.Equal((2, "BEL_RIM", 0.398), (wheel.Slot, wheel.Label, wheel.Radius));
     }
+
+    [Fact]
+    public void Editor_NewElementWithNoEarlierSiblingGoesFirst()
+    {
+        // A carcols.meta holding only Wheels takes a new Sirens list ahead of it.
+        var carcols = new MetaSet([new MetaFileText(CarcolsPath, "<CVehicleModelInfoVarGlobal>\n  <Wheels />\n</CVehicleModelInfoVarGlobal>")]);
+        MetaEditor.Apply(carcols, [new MetaOp { Op = "sirenAdd", Text = "<Item><id value=\"77\" /></Item>" }]);
+        Assert.Equal(["Sirens", "Wheels"], carcols.Docs.Single().Doc!.Root!.Elements().Select(e => e.Name.LocalName));
+
+        // Toe set after camber still comes before it.
+        var set = new MetaSet(Car());
+        MetaEditor.Apply(set, [
+            new MetaOp { Op = "handling", Model = "belcar", Field = "fCamberFront", Value = "0.1" },
+            new MetaOp { Op = "handling", Model = "belcar", Field = "fToeFront", Value = "0.2" },
+        ]);
+        var car = set.Handling("BELCAR")!.Value.Item.Element("SubHandlingData")!.Element("Item")!;
+        Assert.Equal(["fToeFront", "fCamberFront"], car.Elements().Select(e => e.Name.LocalName));
+    }
 }

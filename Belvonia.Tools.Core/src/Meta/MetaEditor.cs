@@ -825,8 +825,9 @@ $@"<Item>
         {
             el = new XElement(field, new XAttribute("value", value));
             // A new field is placed by CarHandlingOrder, so toe comes before camber, which comes
-            // before castor.
-            Xml.Insert(item, el, Xml.PreviousInOrder(item, field, CarHandlingOrder));
+            // before castor; with no earlier field there, it goes first.
+            XElement? after = Xml.PreviousInOrder(item, field, CarHandlingOrder);
+            Xml.Insert(item, el, after, after is null);
         }
         else
         {

@@ -161,7 +161,7 @@ public static class Xml
 
     /// <summary>
     /// Finds a child element, creating it if it is absent: after the nearest earlier sibling
-    /// in <paramref name="order"/> already there, or at the end if none is.
+    /// in <paramref name="order"/> already there, first if none is, or at the end without an order.
     /// </summary>
     public static XElement Ensure(XElement parent, string name, IReadOnlyList<string> order = null)
     {
@@ -170,8 +170,9 @@ public static class Xml
             return existing;
 
         var created = new XElement(name);
-        // A null from PreviousInOrder, or no order at all, appends at the end.
-        Insert(parent, created, order is null ? null : PreviousInOrder(parent, name, order));
+        // A null from PreviousInOrder puts the child first; no order at all appends at the end.
+        var previous = order is null ? null : PreviousInOrder(parent, name, order);
+        Insert(parent, created, previous, order is not null && previous is null);
         return created;
     }
 
